@@ -1,0 +1,32 @@
+using Google.Cloud.Firestore;
+using Selrivo.Core.DatabaseInterfaces;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace FirestoreCast
+{
+    internal partial class ChangeListener : IChangeListener
+    {
+        /// <summary>
+        /// Wraps the Firestore SDK listener so callers see the shared IChangeListener type.
+        /// </summary>
+        public ChangeListener(FirestoreChangeListener listener)
+        {
+            firestoreChangeListener = listener;
+        }
+
+        public Task ListenerTask => throw new NotSupportedException();
+
+        public string Identifier => throw new NotSupportedException();
+
+        /// <summary>
+        /// Stopping is delegated to the SDK listener, which returns a task that completes when it
+        /// stops.
+        /// </summary>
+        public Task StopAsync(CancellationToken cancellationToken = default)
+        {
+            return firestoreChangeListener.StopAsync(cancellationToken);
+        }
+    }
+}
