@@ -8,5 +8,6 @@ namespace Selrivo.Core.Commom
         Secondary = 0,
         Primary = 1,
         Tertiary = 2,
+        Server = Tertiary,
     }
 }

@@ -35,6 +35,8 @@ namespace Selrivo.Core.Commom.Debugger
         {
         }
 
+        public void Log(string message) => Log(ErrorCode.NotTreated, message);
+
         public void Log(int cod, string message, string filtersContains = null, string filtersNotContains = null)
         {
             // Until settings load, messages are dropped completely, even from the console.

@@ -48,7 +48,7 @@ namespace Selrivo.Core.Commom.Models
         public List<AwardParam> AwardParams { get; set; }
         public List<AwardLevelParam> AwardLevelParams { get; set; }
         public List<ManualParam> ManualParams { get; set; }       
-        public License License { get; set; }
+        public LanlaRiaLicense License { get; set; }
 
     }
 }

@@ -10,5 +10,5 @@ namespace Selrivo.Core.Commom.Settings
     /// <summary>
     /// There are no explicit values, so reordering members changes their numbers.
     /// </summary>
-    public enum BlobStorageProviders { AzureBlob, FileSystem, GoogleCloud, WebApiProxy }
+    public enum BlobStorageProviders { AzureBlob, FileSystem, GoogleCloud, WebApiProxy, Azure = AzureBlob }
 }

@@ -1,0 +1,3 @@
+namespace Selrivo.Core.Commom.Controllers
+{
+}
