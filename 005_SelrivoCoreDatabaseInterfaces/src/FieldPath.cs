@@ -13,5 +13,16 @@ public abstract class FieldPath : IEquatable<FieldPath>, IComparable<FieldPath>
     public abstract bool Equals(FieldPath other);
     public abstract override int GetHashCode();
 
-    public static FieldPath DocumentId { get; }
+    public static FieldPath DocumentId { get; } = new DocumentIdFieldPath();
+
+    /// <summary>
+    /// The id of the document itself; only the shared instance is equal to it.
+    /// </summary>
+    private sealed class DocumentIdFieldPath : FieldPath
+    {
+        public override int CompareTo(FieldPath other) => ReferenceEquals(this, other) ? 0 : -1;
+        public override bool Equals(object obj) => ReferenceEquals(this, obj);
+        public override bool Equals(FieldPath other) => ReferenceEquals(this, other);
+        public override int GetHashCode() => 0;
+    }
 }

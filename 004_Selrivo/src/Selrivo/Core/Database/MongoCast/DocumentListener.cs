@@ -51,6 +51,7 @@ namespace Selrivo.Core.Database.MongoCast
     }
 
     public string Identifier => _identifier;
+    public Task ListenerTask => Task.CompletedTask;
 
     public async Task Fire(ChangeStreamDocument<BsonDocument> change)
     {

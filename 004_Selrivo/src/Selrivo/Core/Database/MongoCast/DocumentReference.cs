@@ -169,6 +169,11 @@ namespace Selrivo.Core.Database.MongoCast
 
         }
 
+        public IChangeListener Listen(Func<IDocumentSnapshot, CancellationToken, Task> callback, CancellationToken cancellationToken = default) =>
+            Listen(snapshot => callback(snapshot, cancellationToken), cancellationToken);
+
+        public T GetValue<T>(string key) => GetSnapshotAsync().Result.GetValue<T>(key);
+
         public IChangeListener Listen(Action<IDocumentSnapshot> callback, CancellationToken cancellationToken = default)
         {
             // Change listening goes through the shared SelrivoMongo instance, scoped to this path
@@ -459,6 +464,9 @@ namespace Selrivo.Core.Database.MongoCast
             public DontCreateOption()
             {
             }
+
+            public override SetOptions MergeFields(params string[] fieldMask) => throw new NotSupportedException();
+            public override SetOptions MergeFields(params FieldPath[] fieldMask) => throw new NotSupportedException();
         }
     }
 }

@@ -28,6 +28,7 @@ namespace Selrivo.Core.Database.MongoCast
         private readonly string _id;
         private string _identifier;
         public string Identifier => _identifier;
+        public Task ListenerTask => Task.CompletedTask;
 
         public QueryListener(string identifier, string path, string id, IMongoDatabase db, Action<IQuerySnapshot> callback, CancellationToken cancellationToken)
         {

@@ -277,6 +277,9 @@ namespace Selrivo.Core.Database.MongoCast
             return total;
         }
 
+        public IEnumerable<ICollectionReference> ListRootCollections() =>
+            ListRootCollectionNames().Where(x => x.LastIndexOf('#') == 0).Select(x => new CollectionReference(x.Substring(1), _db)).ToList();
+
         public List<string> ListRootCollectionNames()
         {
             return _db.ListCollections().ToList().Select(x => { return x.GetValue("name").AsString; }).ToList();

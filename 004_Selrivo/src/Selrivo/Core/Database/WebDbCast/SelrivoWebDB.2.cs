@@ -1,3 +1,5 @@
+using Selrivo.Core.DatabaseInterfaces;
+
 namespace Selrivo.Core.Database.WebDbCast;
 
 public class Result

@@ -36,6 +36,7 @@ namespace Selrivo.Core.Database.WebDbCast
         private WebApiConnectionModes _mode;
 
         private List<ProgressListener> _progressListeners;
+        private List<ChangeListener> _listeners;
 
         private IDisposable _callbackGetBetItemsHandler;
 
@@ -643,8 +644,8 @@ namespace Selrivo.Core.Database.WebDbCast
         public async Task<Result> AddDocumentAsync(string path, dynamic data)
         {
             MongoBody body = new MongoBody() { Path = path, Data = data, QueryOperations = null };
-            var result = await PostAsync<Result>(body, "/mongo/DocumentReference/Add");
-            return result;
+            var result = await PostAsync<IDictionary<string, dynamic>>(body, "/mongo/DocumentReference/Add");
+            return new Result { Id = result["id"]?.ToString() };
         }
 
         public async Task SetDocumentAsync(string path, dynamic data)
