@@ -4,11 +4,12 @@ namespace GodNumber.CPlusPlus;
 /// Recozimento simulado clássico para coberturas: com b blocos fixos, o custo é o número de m-subconjuntos
 /// descobertos; o movimento troca um número de um bloco por um de fora (delta pelos contadores) e aceita
 /// pelo critério de Metropolis. Ao zerar, guarda a solução e tenta com b-1; para quando um nível não zera
-/// em PassosPorNivel movimentos. Começa de uma cobertura rápida e só precisa dos C(v,m) contadores.
+/// em PassosPorNivel movimentos. Começa do guloso quando ele cabe; senão de uma cobertura rápida, e aí só
+/// precisa dos C(v,m) contadores.
 /// </summary>
 public class NewSimulatedAnnealing : CoverMachineBase
 {
-    const int PassosPorNivel = 100_000;
+    const int PassosPorNivel = 20_000;
     public override string Name => "Recozimento simulado";
     public override string MethodName => "SimAnn";
 
@@ -17,7 +18,8 @@ public class NewSimulatedAnnealing : CoverMachineBase
         var sorteio = new Random();
         long nM = (long)C[v, m], descobertos = 0, ciclos = 0;
         var vezes = new int[nM];
-        var blocos = new List<UInt128>();
+        var blocos = CabeExaustivo() ? Guloso(null, 0, 0) : new List<UInt128>();
+        foreach (var bloco in blocos) Encontros(bloco, m, (i, _) => vezes[i]++);
         var todos = Todos;
         // Cobertura rápida: cada m-subconjunto descoberto ganha um bloco com k dos seus números (ou todos e outros ao acaso).
         Encontros(todos, m, (i, subconjunto) =>
