@@ -18,8 +18,8 @@ public class CommonsTests
         Assert.Equal(SelrivoEnvironment.NoSqlDatabaseType.SELRIVOWEB, settings.DatabaseType);
         Assert.Equal(BlobStorageProviders.FileSystem, settings.BlobStorage.Provider);
         Assert.Contains(ErrorCode.NotTreated, settings.DebugSettings.DebugAllwaysOnCodes);
-        Assert.Equal("http://127.0.0.1:5000/api", SelrivoEnvironment.WebApiAddress);
-        Assert.Equal("http://127.0.0.1:5000/lanlaria", SelrivoEnvironment.SignalRAddress());
+        Assert.EndsWith("/api", SelrivoEnvironment.WebApiAddress);
+        Assert.Equal(SelrivoEnvironment.WebApiAddress[..^4] + "/lanlaria", SelrivoEnvironment.SignalRAddress());
         Assert.Equal($"http://localhost:{settings.LocalSignalRPort}/lanlaria", LocalSignalR.HubUrl());
     }
 

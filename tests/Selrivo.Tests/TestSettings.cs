@@ -12,6 +12,7 @@ namespace Selrivo.Tests;
 public static class TestSettings
 {
     private static readonly object _lock = new();
+    private static readonly Dictionary<string, string> _overrides = new();
 
     public static LanlaRiaSettings Load(IDictionary<string, string> overrides = null)
     {
@@ -20,8 +21,9 @@ public static class TestSettings
             var builder = new ConfigurationBuilder()
                 .SetBasePath(InstallLayout.SharedSettingsDirectory)
                 .AddJsonFile("appsettings.json", optional: false);
-            if (overrides != null)
-                builder.AddInMemoryCollection(overrides);
+            foreach (var pair in overrides ?? new Dictionary<string, string>())
+                _overrides[pair.Key] = pair.Value;
+            builder.AddInMemoryCollection(_overrides);
             SingletonPattern<LanlaRiaConfig>.Instance.Load(builder.Build());
             return SingletonPattern<LanlaRiaConfig>.Instance.Settings;
         }
