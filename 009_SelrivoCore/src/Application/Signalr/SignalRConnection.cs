@@ -37,7 +37,7 @@ namespace Selrivo.Core.Application.Signalr
                     try
                     {
                         _connection = new HubConnectionBuilder()
-                                    .WithUrl(Selrivo.Core.Commom.SelrivoEnvironment.SignalRAddress(), options =>
+                                    .WithUrl(Selrivo.Core.Commom.LocalSignalR.HubUrl(), options =>
                                     {
                                         options.UseDefaultCredentials = true;
                                     })
@@ -90,6 +90,7 @@ namespace Selrivo.Core.Application.Signalr
 
         private void RegistrarHandlers()
         {
+            _connection.On<string>("ShowGui", args => ShowGuiEvent?.Invoke(args));
         }
 
         private void RegisterLocalApplication()
