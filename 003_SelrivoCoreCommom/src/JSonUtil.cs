@@ -23,7 +23,7 @@ namespace Selrivo.Core.Commom
                 case JValue value:
                     return value.Value;
                 case IDictionary<string, object> dictionary:
-                    return dictionary.ToDictionary(p => p.Key, p => DeserializeData(p.Value));
+                    return dictionary.ToDictionary(p => p.Key, p => p.Value is string ? p.Value : DeserializeData(p.Value));
                 default:
                     return data;
             }
