@@ -83,6 +83,7 @@ namespace CoverProcess
             // The dependents list is cleared first, so progress events raised while cancelling
             // notify no one.
             method.DependecyDocs = new List<IDocumentSnapshot>();
+            _paused = true;
             method.Cancel(true);
             var processingTasksCollection = SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Collection("methods/" + method.MethodName + "/processing-tasks");
             var waitingTasksCollection = SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Collection("methods/" + method.MethodName + "/waiting-tasks");
@@ -121,7 +122,7 @@ namespace CoverProcess
                 }
 
                 // Roda automatica que esta sendo matada: nao continua rodando/reavisando ate o SIGKILL chegar.
-                if (_methodX.Canceled)
+                if (method.Canceled)
                     return;
 
                 SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"{DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")} Progress de  {methodName} ({key}) {progress} - {message}");
@@ -250,6 +251,8 @@ namespace CoverProcess
         private string _coverKey;
         // True quando esta rodada e a roda privativa. A flag e definida logo no inicio de Solve.
         private bool _privateRun;
+        // A pausa cancela a roda, mas a entrada da biblioteca fica para a tarefa devolvida a waiting-tasks.
+        private bool _paused;
 
         private INewCoverMachine _methodX;
 
@@ -273,7 +276,7 @@ namespace CoverProcess
             // status events and takes its parameters from the key.
             if (doc.Exists)
             {
-                abortNow = doc.GetValue<bool?>("abortNow") ?? false;
+                abortNow = doc.GetValue<bool?>("error") ?? false;
                 startStatus = (TaskStatuses)doc.GetValue<int>("status");
             }
             else
@@ -339,8 +342,7 @@ namespace CoverProcess
             string auditExecutionId = null;
             long auditStartedAt = 0;
 
-            // All work uses a fresh instance. _methodX only supplies the name, Create and the
-            // Canceled check inside status events.
+            // All work uses a fresh instance. _methodX only supplies the name and Create.
             INewCoverMachine method = _methodX.Create();
 
             try
@@ -458,13 +460,14 @@ namespace CoverProcess
 
                             // Cancelling, from a pause or from having no dependents, ends here.
                             // The tracking task is deleted, and so is the public entry for public
-                            // runs. The audit is marked cancelled and the final notify is skipped.
+                            // runs that were not paused. The audit is marked cancelled and the final
+                            // notify is skipped.
                             if (method.Canceled)
                             {
                                 await TaskExecutionAudit.CancelAsync(auditExecutionId, auditStartedAt);
                                 // Execução cancelada: não publica e remove o documento da tarefa pois a solução não é completa.
                                 await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(_processingTaskPath).DeleteAsync();
-                                if (!_privateRun)
+                                if (!_privateRun && !_paused)
                                 {
                                     // A privativa nunca apaga o cover-solutions publico.
                                     await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(coverWhellsPath).DeleteAsync();
@@ -481,9 +484,8 @@ namespace CoverProcess
                                 string path_Y = "methods/" + methodImp.MethodName + "/cover-solutions/" + method.WhellKey;
                                 var doc_Y = await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(path_Y).GetSnapshotAsync();
                                 // An import is not saved when the library already holds a
-                                // published import whose cost is no higher. Here cover["cost"] is
-                                // compared, not the cost stored in doc_Y.
-                                if (doc_Y.Exists && doc_Y.ToDictionary()["status"].Equals((int)TaskStatuses.Published) && Convert.ToInt64(cover["cost"]) <= cost)
+                                // published import whose cost is no higher.
+                                if (doc_Y.Exists && Convert.ToInt32(doc_Y.ToDictionary()["status"]) == (int)TaskStatuses.Published && Convert.ToInt64(doc_Y.ToDictionary()["cost"]) <= cost)
                                 {
                                     saveImportedFile = false;
                                 }

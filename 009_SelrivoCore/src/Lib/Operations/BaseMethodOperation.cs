@@ -297,10 +297,10 @@ public class BaseMethodOperation
                                 : "Iniciando um novo processo  "+_methodX.MethodName+"  "+entityPath);
 							process.WaitForExit();
 							
-							// Only a negative exit code counts as a failure. The error flag is set
+							// Any non-zero exit code counts as a failure (-1 reads back as 255 on Linux). The error flag is set
 							// once the count is already above MAX_COVER_RETRY; until then the task
 							// stays for a retry.
-							if(process.ExitCode < 0)
+							if(process.ExitCode != 0)
 							{
 								//Ocorreu um erro
 								if(_errosDic.ContainsKey(id))
