@@ -199,9 +199,8 @@ public class BaseMethodOperation
             // lower it for the next one.
             var freeMemory = SingletonPattern<PerformanceManager>.Instance.GetFreeMemory();
             var refresh = false;
-            // An async lambda inside ForEach is not awaited: refresh is read before the moves
-            // finish, so ReloadProcessingTasks often runs only from later events.
-            querySnapshot.Documents.ToList().ForEach(async doc =>
+            // The moves are awaited, so refresh is read after they finish.
+            await Task.WhenAll(querySnapshot.Documents.ToList().Select(async doc =>
             {
                 var task = doc.ToDictionary();
                 long memoryRequired = 0;
@@ -233,7 +232,7 @@ public class BaseMethodOperation
                     SelrivoDebugger.Instance.Log(600,  "Não foi aceito para processar agora");
                 }
                 
-            });
+            }));
             if (refresh)
             {
                 await ReloadProcessingTasks();
@@ -358,7 +357,7 @@ public class BaseMethodOperation
         }
         
         /// <summary>
-        /// Finds each tracked task's process by a command line that contains "MethodName id" and
+        /// Finds each tracked task's process by a command line that ends with "MethodName id" and
         /// kills the first match.
         /// </summary>
         void KillAllCoverProcess()
@@ -371,9 +370,9 @@ public class BaseMethodOperation
                 var processos = Process.GetProcesses().Where(x => x.ProcessName.IndexOf(processName) == 0).ToList();
                         
                 Process process = null;
-                if (processos.Where(x=>x.ProcessName.IndexOf(processName) == 0 && x.GetCommandLine().Contains(textToFind)).Any())
+                if (processos.Where(x=>x.ProcessName.IndexOf(processName) == 0 && x.GetCommandLine().TrimEnd().EndsWith(" " + textToFind)).Any())
                 {
-                    process = processos.Where(x=>x.ProcessName.IndexOf(processName) == 0 && x.GetCommandLine().Contains(textToFind)).FirstOrDefault();
+                    process = processos.Where(x=>x.ProcessName.IndexOf(processName) == 0 && x.GetCommandLine().TrimEnd().EndsWith(" " + textToFind)).FirstOrDefault();
                             
                     
                 }

@@ -34,7 +34,7 @@ public static class CoverProcessLauncher
             {
                 // Reading another process's command line can fail, for example on access or on
                 // exit; such processes are treated as non-matching.
-                try { return Commom.ProcessEx.GetCommandLine(x).Contains(args); }
+                try { return Commom.ProcessEx.GetCommandLine(x).TrimEnd().EndsWith(" " + args); }
                 catch { return false; }
             });
     }
