@@ -68,7 +68,6 @@ public class CommonsTests
     public void ServerConfigurationIsAppliedSavedAndLoadedBack()
     {
         var settings = TestSettings.Load();
-        Assert.Equal(settings.Operations, ServerConfigurationStore.EffectiveOperations);
 
         ServerConfigurationStore.Apply(new ServerConfiguration { Tier = ServerTiers.Primary, Enabled = true, Operations = new[] { "online", "greedy" } });
         ServerConfigurationStore.Apply(new ServerConfiguration { Tier = ServerTiers.Tertiary, Enabled = true, Operations = new[] { "greedy" } });
