@@ -77,6 +77,8 @@ public class ServerTests
         await using var guard = new HubConnectionBuilder().WithUrl(hub).Build();
         await guard.StartAsync();
 
+        // Só pode atualizar sem CoverProcess calculando (um de outro teste pode estar terminando).
+        WaitFor(() => !Process.GetProcesses().Any(x => x.ProcessName.StartsWith("CoverProcess")), 60);
         Assert.True(await guard.InvokeAsync<bool>("CanUpdateNow"));
         await guard.InvokeAsync("PrepareToUpdate");
         await prepared.Task.WaitAsync(TimeSpan.FromSeconds(10));
@@ -98,7 +100,7 @@ public class ServerTests
             IDictionary<string, object> entry = null;
             WaitFor(() => (entry = db.Document("methods/GreeAlg/cover-solutions/10-6-5-4").GetSnapshotAsync().Result.ToDictionary()).ContainsKey("file-name"), 60);
             Assert.True(File.Exists(Path.Combine(WebApiStandIn.DataFolder, "storage", "covers", "GreeAlg", (string)entry["file-name"])));
-            Assert.False((await db.Document("methods/GreeAlg/processing-tasks/10-6-5-4").GetSnapshotAsync()).Exists);
+            WaitFor(() => !db.Document("methods/GreeAlg/processing-tasks/10-6-5-4").GetSnapshotAsync().Result.Exists, 30);
             Assert.False((await db.Document("methods/GreeAlg/waiting-tasks/10-6-5-4").GetSnapshotAsync()).Exists);
         }
         finally

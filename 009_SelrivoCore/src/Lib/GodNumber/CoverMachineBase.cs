@@ -35,7 +35,7 @@ public abstract class CoverMachineBase : INewCoverMachine
     protected int v, k, m, t;
     // Lido nos laços do Solve; Cancel vem de outra thread.
     protected volatile bool canceled;
-    long _proximoAviso;
+    long _proximoAviso = Environment.TickCount64 + 1000; // o primeiro aviso sai após 1 s de trabalho
 
     public abstract string Name { get; }
     public abstract string MethodName { get; }
