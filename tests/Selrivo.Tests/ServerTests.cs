@@ -82,6 +82,20 @@ public class ServerTests
         Assert.True(await guard.InvokeAsync<bool>("CanUpdateNow"));
         await guard.InvokeAsync("PrepareToUpdate");
         await prepared.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        // A plataforma pergunta, pelo hub da Web API, se a sessão tem servidor e GUI; o servidor responde pelo hub local.
+        var token = await SingletonPattern<WebApiConnection>.Instance.GetTokenAsync();
+        await using var web = new HubConnectionBuilder().WithUrl(WebApiStandIn.Root + "/lanlaria", o => o.AccessTokenProvider = () => Task.FromResult(token)).Build();
+        var status = new TaskCompletionSource<LocalServerStatus>();
+        web.On<LocalServerStatus>("CallbackClientServerStatus", x => status.TrySetResult(x));
+        await web.StartAsync();
+        // O servidor pode ainda estar entrando no hub da Web API: pergunta de novo a cada segundo.
+        for (var i = 0; i < 20 && !status.Task.IsCompleted; i++)
+        {
+            await web.InvokeAsync("GetClientServerStatus", "sessao-1");
+            await Task.WhenAny(status.Task, Task.Delay(1000));
+        }
+        Assert.True(status.Task.IsCompleted && status.Task.Result.HasService && status.Task.Result.HasGui);
     }
 
     [Fact]
