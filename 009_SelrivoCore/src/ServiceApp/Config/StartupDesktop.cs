@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Selrivo.Core.Commom;
 using Selrivo.Core.Commom.Settings;
@@ -11,13 +10,6 @@ namespace Ore.Core.Lib.Config
     /// </summary>
     public class StartupDesktop
     {
-        public StartupDesktop(IConfiguration configuration)
-        {
-            Configuration = configuration;
-        }
-
-        public IConfiguration Configuration { get; }
-
         public void ConfigureServices(IServiceCollection services)
         {
             var settings = SingletonPattern<LanlaRiaConfig>.Instance.Settings;

@@ -11,7 +11,7 @@ namespace Selrivo.Core.Lib
         public List<BaseMethodOperation> Operations { get; } = new List<BaseMethodOperation>();
 
         /// <summary>Reserva de memória (MB) que deve continuar livre.</summary>
-        public long FreeMemoryRequired { get; set; } = 512;
+        public long FreeMemoryRequired { get; } = 512;
 
         public void Register(BaseMethodOperation operation)
         {

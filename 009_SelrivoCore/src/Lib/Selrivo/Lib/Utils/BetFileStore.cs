@@ -162,15 +162,12 @@ namespace Selrivo.Lib.Utils
 
     public static class LocalStorageProbe
     {
-        public static long FreeBytes { get; private set; }
-        public static long CacheBytes { get; private set; }
-
         public static Task RefreshAsync()
         {
             var root = new DirectoryInfo(BetFileStore.CacheRoot);
-            FreeBytes = new DriveInfo(Path.GetFullPath(SingletonPattern<DatabaseManager>.Instance.WorkDirectory)).AvailableFreeSpace;
-            CacheBytes = root.Exists ? root.EnumerateFiles("*.dat", SearchOption.AllDirectories).Sum(f => f.Length) : 0;
-            SelrivoDebugger.Instance.Log(102, $"Armazenamento local: {FreeBytes / 1024 / 1024} MB livres, cache de apostas {CacheBytes / 1024 / 1024} MB");
+            long freeBytes = new DriveInfo(Path.GetFullPath(SingletonPattern<DatabaseManager>.Instance.WorkDirectory)).AvailableFreeSpace;
+            long cacheBytes = root.Exists ? root.EnumerateFiles("*.dat", SearchOption.AllDirectories).Sum(f => f.Length) : 0;
+            SelrivoDebugger.Instance.Log(102, $"Armazenamento local: {freeBytes / 1024 / 1024} MB livres, cache de apostas {cacheBytes / 1024 / 1024} MB");
             return Task.CompletedTask;
         }
     }
