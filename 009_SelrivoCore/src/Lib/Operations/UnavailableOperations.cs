@@ -1,8 +1,8 @@
 namespace Selrivo.Core.Lib.Operations;
 
 // Operações que o OperationsManager conhece mas que este servidor não traz: tarefas dos clientes
-// ("clientes"), junção dos métodos, relatórios estatísticos ("estatisticas") e atualização de
-// resultados ("resultados"). O Initialize não as cria, então os laços delas não sobem.
+// ("clientes"), junção dos métodos e atualização de resultados ("resultados"). O Initialize não as
+// cria, então os laços delas não sobem.
 
 public class SolveCustomersOperation
 {
@@ -12,11 +12,6 @@ public class SolveCustomersOperation
 public class SolveOperation
 {
     public void Execute() => throw new NotSupportedException("Junção dos métodos não disponível neste servidor.");
-}
-
-public class StatisticsOperatation
-{
-    public void Execute() => throw new NotSupportedException("Relatórios estatísticos não disponíveis neste servidor.");
 }
 
 public class UpdateResultsOperatation

@@ -29,6 +29,7 @@ namespace Selrivo.Core.ServiceApp.Operations
             if (operations.Contains(ServerOperations.SignalR)) TryCreateOperation(ServerOperations.SignalR, () => _signalROperatation = new SignalROperatation());
             if (operations.Contains(ServerOperations.CleanTrash)) TryCreateOperation(ServerOperations.CleanTrash, () => _cleanTrashOperatation = new CleanTrashOperatation());
             if (operations.Contains("fixErros")) TryCreateOperation("fixErros", () => _fixErrosOperatation = new FixErrosOperatation());
+            if (operations.Contains("estatisticas")) TryCreateOperation("estatisticas", () => _statisticsOperatation = new StatisticsOperatation());
             if (operations.Contains("cleanGhosts")) TryCreateOperation("cleanGhosts", () => _cleanGhostOperatation = new CleanGhostsOperatation());
             TryCreateOperation("localCache", () => _localCacheOperatation = new LocalCacheOperatation());
 
