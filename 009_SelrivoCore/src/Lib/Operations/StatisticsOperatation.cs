@@ -67,10 +67,6 @@ public class StatisticsOperatation
 
         try
         {
-            var lotteryDoc = await db.Document(FirebasePath.BuildLotteryPath(task.lotteryId)).GetSnapshotAsync();
-            var lottery = lotteryDoc.Exists
-                ? JsonConvert.DeserializeObject<LotteryModel>(JsonConvert.SerializeObject(lotteryDoc.ToDictionary()))
-                : new LotteryModel();
             var draws = await LoadDrawsAsync(db, task.lotteryId);
 
             long expiration = JavascriptUtil.GetJavascriptTimeStamp(DateTime.Now.Add(Retention));
@@ -88,6 +84,11 @@ public class StatisticsOperatation
                     });
                     break;
                 case "frequency":
+                    // As janelas vêm da configuração da loteria (LotteryModel), se houver.
+                    var lotteryDoc = await db.Document(FirebasePath.BuildLotteryPath(task.lotteryId)).GetSnapshotAsync();
+                    var lottery = lotteryDoc.Exists
+                        ? JsonConvert.DeserializeObject<LotteryModel>(JsonConvert.SerializeObject(lotteryDoc.ToDictionary()))
+                        : new LotteryModel();
                     pages = await WritePagesAsync(db, pagesPath, Frequency(draws, lottery), (items, page, count, index) => new StatisticsFrequencyData
                     {
                         Items = items, Progress = 100f * page / count, Pages = count, Page = page, RegisterIndex = index,
