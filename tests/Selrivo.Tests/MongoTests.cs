@@ -1,0 +1,115 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Selrivo.Core.Database.MongoCast;
+using Selrivo.Core.DatabaseInterfaces;
+using Xunit;
+
+namespace Selrivo.Tests;
+
+/// <summary>
+/// O SelrivoMongoDb de verdade (MongoDB.Driver 2.30) contra stubs/MongoServer, iniciado numa porta
+/// livre de 127.0.0.1 uma vez por execução, com um banco novo.
+/// </summary>
+public class MongoTests
+{
+    private static readonly Lazy<SelrivoMongoDb> Db = new(() =>
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var process = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(WebApiStandIn.RepoRoot, "stubs", "MongoServer", "bin", "Debug", "net10.0", "MongoServer.dll"), "--port", port.ToString() },
+            RedirectStandardOutput = true,
+        })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(true); } catch { } };
+        process.StandardOutput.ReadLine();
+        TestSettings.Load(new Dictionary<string, string>
+        {
+            ["RenviTiaConfig:MongoDb:ConnectionString"] = $"mongodb://127.0.0.1:{port}",
+            ["RenviTiaConfig:MongoDb:Database"] = "lottoloc_" + Guid.NewGuid().ToString("N")[..8],
+        });
+        return new SelrivoMongoDb();
+    });
+
+    private static void WaitFor(Func<bool> condition, Action retry = null)
+    {
+        for (var i = 0; i < 50 && !condition(); i++)
+        {
+            if (i % 5 == 0) retry?.Invoke();
+            Thread.Sleep(200);
+        }
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public async Task DocumentsAreWrittenReadQueriedAndSoftDeleted()
+    {
+        var db = Db.Value;
+        foreach (var (id, num) in new[] { ("L1", 20), ("L2", 30), ("L3", 10) })
+            await db.Document("lottolocos/u1/lotteries/" + id).SetAsync(new { name = "Loteria " + id, num });
+        await db.Document("lottolocos/u2/lotteries/L9").SetAsync(new { num = 90 });
+
+        var l1 = await db.Document("lottolocos/u1/lotteries/L1").GetSnapshotAsync();
+        Assert.Equal(("L1", 20), (l1.Id, l1.GetValue<int>("num")));
+        Assert.Equal(new[] { "_id", "num" }, (await db.Document("lottolocos/u1/lotteries/L1").GetSnapshotSpecificFieldsAsync(new[] { "num" })).ToDictionary().Keys.OrderBy(x => x));
+
+        var query = db.Collection("lottolocos/u1/lotteries").Where("num", ">=", 15).OrderBy("num", "desc");
+        Assert.Equal(new[] { "L2", "L1" }, (await query.GetSnapshotAsync()).Documents.Select(x => x.Id));
+        Assert.Equal(1, query.Skip(1).GetCount());
+        Assert.Equal(new[] { "L3" }, (await db.Collection("lottolocos/u1/lotteries").OrderBy("num", "asc").Limit(1).GetSnapshotAsync()).Documents.Select(x => x.Id));
+        Assert.Equal(4, db.Collection("lottolocos/*/lotteries").GetCount());
+
+        await db.Document("lottolocos/u1/lotteries/L2").SetFieldsAsync(new { num = 5 });
+        await db.Document("lottolocos/u1/lotteries/L2").UnsetFieldsAsync(new { name = true });
+        var l2 = (await db.Document("lottolocos/u1/lotteries/L2").GetSnapshotAsync()).ToDictionary();
+        Assert.Equal(5, l2["num"]);
+        Assert.False(l2.ContainsKey("name"));
+
+        await db.Document("lottolocos/u1/lotteries/L1").DeleteAsync();
+        Assert.False(db.Document("lottolocos/u1/lotteries/L1").Exists);
+        Assert.Equal(2, db.Collection("lottolocos/u1/lotteries").GetCount());
+        Assert.Contains(db.ListRemovedDocuments("#lottolocos#lotteries"), x => x.Id == "L1");
+        Assert.Contains("#lottolocos#lotteries", db.ListRootCollectionNames());
+    }
+
+    [Fact]
+    public async Task ListenerSeesAChangeAndTheSoftDelete()
+    {
+        var db = Db.Value;
+        var doc = db.Document("methods/GreeAlg/waiting-tasks/10-5-4-3");
+        await doc.SetAsync(new { status = 0 });
+        var seen = new ConcurrentQueue<IDocumentSnapshot>();
+        using var cts = new CancellationTokenSource();
+        doc.Listen(x => seen.Enqueue(x), cts.Token);
+
+        // O fluxo de alterações abre em segundo plano: grava de novo até o listener ver a alteração.
+        var status = 0;
+        WaitFor(() => seen.Any(x => x.Exists && x.GetValue<int>("status") > 0), () => doc.SetFieldsAsync(new { status = ++status }).Wait());
+        await doc.DeleteAsync();
+        WaitFor(() => seen.Any(x => !x.Exists));
+        cts.Cancel();
+    }
+
+    [Fact]
+    public async Task MarkExpiredRemovesOnlyExpiredDocumentsAndClearRemovedsDeletesThem()
+    {
+        var db = Db.Value;
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        await db.Document("reports/r1/delays/old").SetAsync(new { ExpirationDate = now - 1000 });
+        await db.Document("reports/r1/delays/new").SetAsync(new { ExpirationDate = now + 3600_000 });
+        await db.Document("reports/r1/delays/none").SetAsync(new { ExpirationDate = (long?)null });
+
+        Assert.Equal(1, db.MarkExpired(now));
+        Assert.Equal(0, db.MarkExpired(now));
+        Assert.False(db.Document("reports/r1/delays/old").Exists);
+        Assert.Single(db.ListRemovedDocuments("#reports#delays"));
+
+        db.ClearRemoveds(db.ListRootCollectionNames(), "", true);
+        Assert.Empty(db.ListRemovedDocuments("#reports#delays"));
+        Assert.Equal(new[] { "new", "none" }, (await db.Collection("reports/r1/delays").GetSnapshotAsync()).Documents.Select(x => x.Id).OrderBy(x => x));
+    }
+}
