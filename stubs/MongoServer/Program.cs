@@ -112,6 +112,10 @@ void Serve(TcpClient client, int connectionId)
     }
     catch (IOException) { }
     catch (ObjectDisposedException) { }
+    finally
+    {
+        server.Closed(connectionId);
+    }
 }
 
 static BsonDocument Read(byte[] data, int offset, int size) =>

@@ -21,6 +21,7 @@ class Server
     class Cursor
     {
         public string Ns;
+        public int Connection;
         public Queue<BsonDocument> Rest;
         // Fluxo de alterações: banco, coleção, última alteração já vista e se traz o documento atual nas atualizações.
         public string Db, Coll;
@@ -47,18 +48,18 @@ class Server
                     "hello" or "ismaster" => Hello(name == "hello", connectionId),
                     "buildinfo" => new BsonDocument { { "version", "7.0.0" }, { "versionArray", new BsonArray { 7, 0, 0, 0 } }, { "maxBsonObjectSize", 16 * 1024 * 1024 } },
                     "ping" or "endsessions" => new BsonDocument(),
-                    "find" => Find(db, command),
-                    "getmore" => GetMore(command),
+                    "find" => Find(db, command, connectionId),
+                    "getmore" => GetMore(command, connectionId),
                     "killcursors" => KillCursors(command),
-                    "aggregate" => Aggregate(db, command),
+                    "aggregate" => Aggregate(db, command, connectionId),
                     "count" => new BsonDocument("n", Filtered(db, command[0].AsString, command.GetValue("query", null) as BsonDocument)
                         .Skip(command.GetValue("skip", 0).ToInt32()).Take(Limit(command)).Count()),
                     "insert" => Insert(db, command),
                     "update" => Update(db, command),
                     "delete" => Delete(db, command),
-                    "listcollections" => ListCollections(db, command),
+                    "listcollections" => ListCollections(db, command, connectionId),
                     "listindexes" => Batch(db + "." + command[0].AsString, Get(db, command[0].AsString, false)?.Indexes
-                        ?? throw new CommandException(26, "ns does not exist"), command),
+                        ?? throw new CommandException(26, "ns does not exist"), command, connectionId),
                     "createindexes" => CreateIndexes(db, command),
                     _ => throw new CommandException(59, "no such command: '" + name + "'"),
                 };
@@ -108,24 +109,32 @@ class Server
         return limit == 0 ? int.MaxValue : limit;
     }
 
-    BsonDocument Find(string db, BsonDocument command)
+    /// <summary>Conexão fechada: seus cursores (e fluxos de alterações) deixam de existir.</summary>
+    public void Closed(int connectionId)
+    {
+        lock (_lock)
+            foreach (var id in _cursors.Where(x => x.Value.Connection == connectionId).Select(x => x.Key).ToList())
+                _cursors.Remove(id);
+    }
+
+    BsonDocument Find(string db, BsonDocument command, int connectionId)
     {
         var coll = command[0].AsString;
         var docs = Matcher.Sort(Filtered(db, coll, command.GetValue("filter", null) as BsonDocument), command.GetValue("sort", null) as BsonDocument)
             .Skip(command.GetValue("skip", 0).ToInt32()).Take(Limit(command))
             .Select(x => Matcher.Project(x, command.GetValue("projection", null) as BsonDocument).DeepClone().AsBsonDocument);
-        return Batch(db + "." + coll, docs, command);
+        return Batch(db + "." + coll, docs, command, connectionId);
     }
 
     // Primeiro lote (batchSize, senão 101 como o servidor) e o resto guardado para getMore.
-    BsonDocument Batch(string ns, IEnumerable<BsonDocument> docs, BsonDocument command)
+    BsonDocument Batch(string ns, IEnumerable<BsonDocument> docs, BsonDocument command, int connectionId)
     {
         var rest = new Queue<BsonDocument>(docs);
         var size = command.GetValue("cursor", new BsonDocument()).AsBsonDocument.GetValue("batchSize", command.GetValue("batchSize", 101)).ToInt32();
         var first = Take(rest, size == 0 ? 101 : size);
         long id = 0;
         if (rest.Count > 0 && !command.GetValue("singleBatch", false).ToBoolean())
-            _cursors[id = ++_cursorIds] = new Cursor { Ns = ns, Rest = rest };
+            _cursors[id = ++_cursorIds] = new Cursor { Ns = ns, Connection = connectionId, Rest = rest };
         return new BsonDocument("cursor", new BsonDocument { { "firstBatch", first }, { "id", id }, { "ns", ns } });
     }
 
@@ -136,11 +145,13 @@ class Server
         return batch;
     }
 
-    BsonDocument GetMore(BsonDocument command)
+    BsonDocument GetMore(BsonDocument command, int connectionId)
     {
         var id = command[0].ToInt64();
         if (!_cursors.TryGetValue(id, out var cursor))
             throw new CommandException(43, "cursor id " + id + " not found");
+        // O driver manda getMore por qualquer conexão do pool: o cursor fica com a última que o usou.
+        cursor.Connection = connectionId;
         var size = command.GetValue("batchSize", 0).ToInt32();
         var result = new BsonDocument { { "id", id }, { "ns", cursor.Ns } };
         if (cursor.Rest != null)
@@ -192,18 +203,21 @@ class Server
 
     static BsonDocument Token(long seq) => new("_data", seq.ToString("X16"));
 
-    BsonDocument Aggregate(string db, BsonDocument command)
+    BsonDocument Aggregate(string db, BsonDocument command, int connectionId)
     {
         var coll = command[0].IsString ? command[0].AsString : throw new CommandException(2, "aggregate sem colecao nao suportado");
         var pipeline = command["pipeline"].AsBsonArray.Select(x => x.AsBsonDocument).ToList();
         if (pipeline.Count > 0 && pipeline[0].GetElement(0).Name == "$changeStream")
         {
             var options = pipeline[0][0].AsBsonDocument;
-            if (options.Contains("resumeAfter") || options.Contains("startAfter") || options.Contains("startAtOperationTime"))
-                throw new CommandException(280, "retomada de fluxo de alteracoes nao suportada");
+            if (options.Contains("startAtOperationTime"))
+                throw new CommandException(280, "startAtOperationTime nao suportado");
+            // Retomada (resumeAfter/startAfter): continua depois da alteração do token, se ela ainda estiver guardada.
+            var token = options.GetValue("resumeAfter", options.GetValue("startAfter", null));
+            var seen = token == null ? _seq : Convert.ToInt64(token["_data"].AsString, 16);
             var id = ++_cursorIds;
-            _cursors[id] = new Cursor { Ns = db + "." + coll, Db = db, Coll = coll, Seen = _seq, UpdateLookup = options.GetValue("fullDocument", "default") == "updateLookup" };
-            return new BsonDocument("cursor", new BsonDocument { { "firstBatch", new BsonArray() }, { "id", id }, { "ns", db + "." + coll }, { "postBatchResumeToken", Token(_seq) } });
+            _cursors[id] = new Cursor { Ns = db + "." + coll, Connection = connectionId, Db = db, Coll = coll, Seen = seen, UpdateLookup = options.GetValue("fullDocument", "default") == "updateLookup" };
+            return new BsonDocument("cursor", new BsonDocument { { "firstBatch", new BsonArray() }, { "id", id }, { "ns", db + "." + coll }, { "postBatchResumeToken", Token(seen) } });
         }
         IEnumerable<BsonDocument> docs = Get(db, coll, false)?.Docs ?? new();
         foreach (var stage in pipeline)
@@ -219,7 +233,7 @@ class Server
                 var other => throw new CommandException(40324, "estagio nao suportado: " + other),
             };
         }
-        return Batch(db + "." + coll, docs.Select(x => x.DeepClone().AsBsonDocument), command);
+        return Batch(db + "." + coll, docs.Select(x => x.DeepClone().AsBsonDocument), command, connectionId);
     }
 
     // Só o agrupamento da contagem do driver: { _id: <constante>, n: { $sum: <número> } }.
@@ -340,7 +354,7 @@ class Server
         return new BsonDocument("n", n);
     }
 
-    BsonDocument ListCollections(string db, BsonDocument command)
+    BsonDocument ListCollections(string db, BsonDocument command, int connectionId)
     {
         var nameOnly = command.GetValue("nameOnly", false).ToBoolean();
         var infos = (_dbs.GetValueOrDefault(db) ?? new()).Keys.Select(name => nameOnly
@@ -351,7 +365,7 @@ class Server
                     { "info", new BsonDocument("readOnly", false) }, { "idIndex", Get(db, name, false).Indexes[0].DeepClone() },
                 })
             .Where(x => command.GetValue("filter", null) is not BsonDocument filter || Matcher.Match(x, filter)).ToList();
-        return Batch(db + ".$cmd.listCollections", infos, command);
+        return Batch(db + ".$cmd.listCollections", infos, command, connectionId);
     }
 
     BsonDocument CreateIndexes(string db, BsonDocument command)
