@@ -108,8 +108,7 @@ namespace UpdateClient
           UseShellExecute = false,
           CreateNoWindow = true
         };
-        psi.ArgumentList.Add("start");
-        psi.ArgumentList.Add(serviceName);
+        psi.Arguments = $"start \"{serviceName}\"";
 
         Process.Start(psi)?.WaitForExit(5000);
       }
@@ -142,7 +141,7 @@ namespace UpdateClient
       SoftwarePack pack = new(_packDownloader!.FileName!);
 
       ChangeState(States.Expanding);
-      _packDeploy = new(pack, FrmMain.BaseDirectory!, _versionInfo!, _ownerProcess!);
+      _packDeploy = new(pack, BaseDirectory!, _versionInfo!, _ownerProcess!);
       _packDeploy.OnTrace += PackDeploy_OnTrace;
       _packDeploy.ExceptionHappened += ExceptionHappened;
       _packDeploy.DeployFinished += PackDeploy_DeployFinished;
@@ -164,12 +163,6 @@ namespace UpdateClient
     {
       WriteLine("Atualização cancelada pelo usuário.");
       StopProcesses("Atualização cancelada pelo usuário.", false);
-    }
-
-    private void Panels_Paint(object sender, PaintEventArgs e)
-    {
-      Panel p = (Panel)sender;
-      ControlPaint.DrawBorder3D(e.Graphics, new Rectangle(0, 0, p.Width, p.Height), Border3DStyle.Etched, Border3DSide.Top);
     }
 
     private void WriteLine(string line)
@@ -298,20 +291,6 @@ namespace UpdateClient
         case States.Expanding:
           _packDeploy!.Cancel();
           ChangeState(States.Cancelled);
-          break;
-      }
-    }
-
-    private void FrmMain_FormClosing(object sender, FormClosingEventArgs e)
-    {
-      switch (_state)
-      {
-        case States.Downloading:
-          _packDownloader!.Cancel();
-          break;
-
-        case States.Expanding:
-          _packDeploy!.Cancel();
           break;
       }
     }
