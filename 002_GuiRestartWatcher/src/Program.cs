@@ -16,7 +16,7 @@ namespace GuiRestartWatcher
             string mainAppPath = Path.Combine(updateFolder, "..", $"{mainAppName}.exe");
 
             int count = 0;
-            while (!Process.GetProcessesByName(processToWatch).Any())
+            while (!IsRunning(processToWatch))
             {
                 await Task.Delay(1000);
                 // Gives up after about 32 one-second polls if the updater never appears, so the
@@ -24,7 +24,7 @@ namespace GuiRestartWatcher
                 if (count++ > 30) return;
             }
 
-            while (Process.GetProcessesByName(processToWatch).Any())
+            while (IsRunning(processToWatch))
             {
                 await Task.Delay(1000);
             }
@@ -57,5 +57,13 @@ namespace GuiRestartWatcher
                 }
             }
         }
+
+        // Sob o Mono o UpdateClient aparece como "mono": procura então o executável na linha de comando.
+        static bool IsRunning(string name) => Process.GetProcessesByName(name).Any() ||
+            Process.GetProcessesByName("mono").Any(p =>
+            {
+                try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0').Any(a => Path.GetFileNameWithoutExtension(a) == name); }
+                catch { return false; }
+            });
     }
 }

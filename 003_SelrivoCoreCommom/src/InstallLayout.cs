@@ -37,7 +37,10 @@ namespace Selrivo.Core.Commom
 
         public static string UpdateDirectory => Path.Combine(Root, "update");
 
-        public static string UpdateClientPath => Path.Combine(UpdateDirectory, Exe("UpdateClient"));
+        /// <summary>UpdateClient é um .exe do .NET Framework em todo sistema; fora do Windows roda com o Mono.</summary>
+        public static string UpdateClientPath => Path.Combine(UpdateDirectory, "UpdateClient.exe");
+
+        public static string GuiRestartWatcherPath => Path.Combine(UpdateDirectory, Exe("GuiRestartWatcher"));
     }
 
     /// <summary>

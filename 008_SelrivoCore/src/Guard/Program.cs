@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using Selrivo.Core.Application.Updates;
 using Selrivo.Core.Commom;
 using Selrivo.Core.Commom.Settings;
 using Selrivo.Core.RenviTiaGuard.Signalr;
@@ -48,13 +49,16 @@ namespace Selrivo.Core.Guard
                     .SetBasePath(versionPath)
                     .AddJsonFile("appsettings.json", optional: true)
                     .AddJsonFile(MachineSettings.FilePath, optional: true)
+                    .AddEnvironmentVariables()
                     .Build();
                 var renvitia = SingletonPattern<LanlaRiaConfig>.Instance;
                 renvitia.Load(rootbuilder);
                 var appsettings = new ConfigurationBuilder()
                     .SetBasePath(conf)
                     .AddJsonFile("appsettings.json", optional: true)
+                    .AddEnvironmentVariables()
                     .Build();
+                Updater.VersionInfoUrl = appsettings.GetValue<string>("AppSettings:VersionInfoUrl");
                 var clientUpdates = appsettings.GetValue<bool?>("AppSettings:ClientUpdates") ?? true;
                 if (clientUpdates)
                     _ = SignalRConnection.Instance.ToString();

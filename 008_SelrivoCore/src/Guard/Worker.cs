@@ -22,6 +22,7 @@ namespace Selrivo.Core.Guard
         int CHECK_UPDATE_TIME = 20;
         private readonly IHostApplicationLifetime _lifetime;
         private readonly bool _clientUpdates;
+        private readonly AppSettings _settings;
         private Process _renvitiaServerProcess;
         private string _renvitiaServerPath;
         private int _verifying;
@@ -30,6 +31,7 @@ namespace Selrivo.Core.Guard
         {
             _lifetime = lifetime;
             _clientUpdates = settings?.Value?.ClientUpdates ?? true;
+            _settings = settings?.Value ?? new AppSettings();
         }
 
         private static string UpdateAttemptFile => Path.Combine(
@@ -144,9 +146,14 @@ namespace Selrivo.Core.Guard
                     if ((int)updatestatus >= (int)UpdateStatus.AtualizacaoDisponivelClienteBaixando && !stoppingToken.IsCancellationRequested)
                     {
                         // Ja existe um UpdateClient rodando: nao abre outro por cima.
-                        if (Process.GetProcessesByName("UpdateClient").Any())
+                        if (UpdateManager.IsUpdateClientRunning())
                         {
                             Console.WriteLine("UpdateClient ja esta em execucao; nova tentativa adiada.");
+                            return;
+                        }
+                        if (!File.Exists(InstallLayout.UpdateClientPath))
+                        {
+                            Console.WriteLine($"UpdateClient ausente em {InstallLayout.UpdateClientPath}; nova tentativa adiada.");
                             return;
                         }
                         // Cooldown persistido: a ultima tentativa fica registrada em arquivo,
@@ -179,7 +186,7 @@ namespace Selrivo.Core.Guard
                     if (!File.Exists(exePath))
                     {
                         Console.WriteLine("❌ Arquivo updatecliente.exe não encontrado.");
-                        return true; // não precisa atualizar
+                        return false; // precisa baixar
                     }
 
                     var minimoExigido = new Version("3.0.1.23");
@@ -212,15 +219,19 @@ namespace Selrivo.Core.Guard
             if (!update && !stoppingToken.IsCancellationRequested)
             {
 
-                var urlDownload = "https://files.update-host.example/releases/LanlaRiaUpdateClient_x86.zip";
+                var urlDownload = _settings.UpdateClientUrlX86;
                 if (Environment.Is64BitOperatingSystem)
                 {
-                    urlDownload = "https://files.update-host.example/releases/LanlaRiaUpdateClient_x64.zip";
+                    urlDownload = _settings.UpdateClientUrlX64;
                 }
 
                 string tempPath = Path.GetTempFileName();
                 Console.WriteLine($"Baixando arquivo temporário atualização do atualizador para: {tempPath}");
-                await DownloadFileAsync(urlDownload, tempPath);
+                if (!await DownloadFileAsync(urlDownload, tempPath))
+                {
+                    File.Delete(tempPath);
+                    return;
+                }
                 Console.WriteLine($"Downlaod concluido em: {tempPath}");
                 var updatepath = InstallLayout.UpdateDirectory;
                 if (!stoppingToken.IsCancellationRequested)
