@@ -87,6 +87,7 @@ namespace Selrivo.Core.Guard
                 .ConfigureAppConfiguration((hostContext, configuration) =>
                 {
                     configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), optional: true);
+                    configuration.AddEnvironmentVariables();
                 })
                 .ConfigureServices((hostContext, services) =>
                 {
