@@ -21,7 +21,7 @@ namespace Selrivo.Results {
         }
 
         public override LotteryDrawn GetResult(string id) {
-            string urlCaixa = "https://servicebus2.caixa.gov.br/portaldeloterias/api/diadesorte";
+            string urlCaixa = ResultsApiAddress + "/diadesorte";
             JObject contestNode = LoadJson(urlCaixa, id);
             if (contestNode == null) return null;
             LotteryDrawn newHolder = new LotteryDrawn();
@@ -68,9 +68,9 @@ namespace Selrivo.Results {
                 distribution.Level = node.Value<int>("faixa");
                 newRangeHolder.Distribution.Add(distribution);
             }
-            // The amount is parsed with the current culture; if it fails, AccumulatedMoney keeps
-            // its default.
-            if (double.TryParse(contestNode.Value<string>("valorAcumuladoProximoConcurso"), out number))
+            // The amount is parsed in the invariant culture (the service sends a JSON number); if it
+            // fails, AccumulatedMoney keeps its default.
+            if (double.TryParse(contestNode.Value<string>("valorAcumuladoProximoConcurso"), NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                 newRangeHolder.AccumulatedMoney = number;
 
             return newHolder;

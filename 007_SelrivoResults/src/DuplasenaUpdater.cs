@@ -19,7 +19,7 @@ namespace Selrivo.Results {
             return GetResult("");
         }
         public override LotteryDrawn GetResult(string id) {
-            string urlCaixa = "https://servicebus2.caixa.gov.br/portaldeloterias/api/duplasena";
+            string urlCaixa = ResultsApiAddress + "/duplasena";
 
             JObject contestNode = LoadJson(urlCaixa, id);
             if (contestNode == null) return null;
@@ -78,7 +78,7 @@ namespace Selrivo.Results {
             double number = 0;
             // The carried-over jackpot is stored only on the second range, because newRangeHolder
             // now points to it.
-            if (double.TryParse(contestNode.Value<string>("valorAcumuladoProximoConcurso"), out number))
+            if (double.TryParse(contestNode.Value<string>("valorAcumuladoProximoConcurso"), NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                 newRangeHolder.AccumulatedMoney = number;
 
             return newHolder;

@@ -1,4 +1,5 @@
 using Selrivo.Core.Commom;
+using Selrivo.Core.Commom.Settings;
 using Selrivo.Core.Database;
 using Selrivo.Core.DataModels;
 using Selrivo.Core.DatabaseInterfaces;
@@ -84,13 +85,28 @@ namespace Selrivo.Results {
             return null;
         }
 
+        public const string DefaultResultsApiAddress = "https://servicebus2.caixa.gov.br/portaldeloterias/api";
+        // Cada consulta desiste em 10 s, para que uma passada por todas as loterias fique bem abaixo dos 5 min do monitor.
+        private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
+
+        /// <summary>
+        /// Endereço base do serviço de resultados (RenviTiaConfig:ResultsApiAddress); cada atualizador
+        /// acrescenta o nome da sua loteria.
+        /// </summary>
+        public static string ResultsApiAddress {
+            get {
+                var address = SingletonPattern<LanlaRiaConfig>.Instance?.Settings?.ResultsApiAddress;
+                return string.IsNullOrWhiteSpace(address) ? DefaultResultsApiAddress : address.TrimEnd('/');
+            }
+        }
+
         public abstract string LotteryId { get; }
         public abstract int JockersByBet { get; }
         public abstract LotteryDrawn GetLastResult();
         public abstract LotteryDrawn GetResult(string id);
 
         internal string LoadFromCaixa(string url) {
-            var client = new RestClient(url);
+            var client = new RestClient(new RestClientOptions(url) { Timeout = RequestTimeout });
             var request = new RestRequest(url, Method.Get);
             request.AddHeader("Accept", "application/json, text/plain, */*");
             request.AddHeader("Accept-Language", "en-US,en;q=0.5");

@@ -18,7 +18,7 @@ namespace Selrivo.Results {
             return GetResult("");
         }
         public override LotteryDrawn GetResult(string id) {
-            string urlCaixa = "https://servicebus2.caixa.gov.br/portaldeloterias/api/loteca";
+            string urlCaixa = ResultsApiAddress + "/loteca";
             var contestNode = LoadJson(urlCaixa, id);
             if (contestNode == null) return null;
             LotteryDrawn lotteryDrawn = new LotteryDrawn();
@@ -68,7 +68,7 @@ namespace Selrivo.Results {
                 lotteryDrawnRange.Distribution.Add(distribution);
             }
             double number = 0;
-            if (double.TryParse(contestNode.Value<string>("valorAcumuladoProximoConcurso"), out number))
+            if (double.TryParse(contestNode.Value<string>("valorAcumuladoProximoConcurso"), NumberStyles.Float, CultureInfo.InvariantCulture, out number))
                 lotteryDrawnRange.AccumulatedMoney = number;
 
             return lotteryDrawn;

@@ -6,7 +6,7 @@ namespace Selrivo.Results
 {
     /// <summary>
     /// Maps one draw from the lotofacil results service into a single-range LotteryDrawn; any
-    /// failure while reading fields is swallowed and the partly filled draw is returned.
+    /// failure while reading fields is swallowed and null is returned.
     /// </summary>
     public class LotofacilUpdater : ILottoResultUpdater
     {
@@ -33,13 +33,13 @@ namespace Selrivo.Results
             LotteryDrawnRange range = new LotteryDrawnRange();
             draw.DrawnRange.Add(range);
 
-            // Unlike the other updaters, errors past this point do not propagate, so a caller may
-            // get a draw with default Id, empty numbers or zero jackpot.
+            // Unlike the other updaters, errors past this point do not propagate: the caller gets
+            // null, as when nothing was fetched, never a partly filled draw.
             try
             {
                 //Recuperando o JSON do Servidor da caixa
                 //Se o ID estar vazio carrega o ultimo resultado direto do api
-                string url = "https://servicebus2.caixa.gov.br/portaldeloterias/api/lotofacil";
+                string url = ResultsApiAddress + "/lotofacil";
                 JObject item = LoadJson(url, id);// Dynamic API             
 
                 //Some item from JSON
@@ -51,7 +51,7 @@ namespace Selrivo.Results
                 draw.Id = item.Value<int>("numero");
                 var apiNumbers = item.Value<JArray>("listaDezenas");
                 // Each number is reparsed and padded to two digits, so "5" becomes "05"; Aggregate
-                // throws on an empty list, which the catch below absorbs.
+                // throws on an empty list, and the catch below then returns null.
                 range.Numbers = apiNumbers.Select(x => int.Parse(x.ToString()).ToString("d2")).Aggregate((x, y) => x + " " + y);
 
                 //Date
@@ -86,6 +86,7 @@ namespace Selrivo.Results
             }
             catch
             {
+                return null;
             }
 
             return draw;

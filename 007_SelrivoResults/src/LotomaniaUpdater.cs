@@ -31,7 +31,7 @@ namespace Selrivo.Results
         {
             //Recuperando o JSON do Servidor da caixa
             //Se o ID estar vazio carrega o ultimo resultado direto do api
-            string url = "https://servicebus2.caixa.gov.br/portaldeloterias/api/lotomania";
+            string url = ResultsApiAddress + "/lotomania";
             JObject item = LoadJson(url, id);// Dynamic API             
 
             //Some item from JSON
@@ -92,9 +92,9 @@ namespace Selrivo.Results
 
             //Dinheiro Acumulado
             double outVal;
-            // The jackpot is read as a string and parsed with the current culture; if parsing
+            // The jackpot is read as a string and parsed in the invariant culture; if parsing
             // fails AccumulatedMoney keeps its default.
-            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), out outVal))
+            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), NumberStyles.Float, CultureInfo.InvariantCulture, out outVal))
             {
                 range.AccumulatedMoney = outVal;
             }

@@ -31,7 +31,7 @@ namespace Selrivo.Results
         {
             //Recuperando o JSON do Servidor da caixa
             //Se o ID estar vazio carrega o ultimo resultado direto do api
-            string url = "https://servicebus2.caixa.gov.br/portaldeloterias/api/megasena";
+            string url = ResultsApiAddress + "/megasena";
             JObject item = LoadJson(url, id);// Dynamic API             
 
             //Some item from JSON
@@ -80,9 +80,8 @@ namespace Selrivo.Results
 
             //Dinheiro Acumulado
             double outVal;
-            // Parsing uses the current culture, so the result depends on the decimal separator in
-            // effect.
-            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), out outVal))
+            // Parsing uses the invariant culture, the form a JSON number takes as text.
+            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), NumberStyles.Float, CultureInfo.InvariantCulture, out outVal))
             {
                 range.AccumulatedMoney = outVal;
             }

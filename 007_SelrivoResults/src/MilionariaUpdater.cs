@@ -32,7 +32,7 @@ namespace Selrivo.Results
         {
             //Recuperando o JSON do Servidor da caixa
             //Se o ID estar vazio carrega o ultimo resultado direto do api
-            string url = "https://servicebus2.caixa.gov.br/portaldeloterias/api/maismilionaria";
+            string url = ResultsApiAddress + "/maismilionaria";
             JObject item = LoadJson(url, id);// Dynamic API             
 
             //Some item from JSON
@@ -85,7 +85,7 @@ namespace Selrivo.Results
             //Dinheiro Acumulado
             double outVal;
             // A value that does not parse leaves AccumulatedMoney at its default.
-            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), out outVal))
+            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), NumberStyles.Float, CultureInfo.InvariantCulture, out outVal))
             {
                 range.AccumulatedMoney = outVal;
             }

@@ -31,7 +31,7 @@ namespace Selrivo.Results
         {
             //Recuperando o JSON do Servidor da caixa
             //Se o ID estar vazio carrega o ultimo resultado direto do api
-            string url = "https://servicebus2.caixa.gov.br/portaldeloterias/api/quina";
+            string url = ResultsApiAddress + "/quina";
             JObject item = LoadJson(url, id);// Dynamic API
 
             //Some item from JSON
@@ -78,9 +78,9 @@ namespace Selrivo.Results
 
             //Dinheiro Acumulado
             double outVal;
-            // The jackpot is parsed from text with the current culture; on failure it stays at its
+            // The jackpot is parsed from text in the invariant culture; on failure it stays at its
             // default.
-            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), out outVal))
+            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), NumberStyles.Float, CultureInfo.InvariantCulture, out outVal))
             {
                 range.AccumulatedMoney = outVal;
             }

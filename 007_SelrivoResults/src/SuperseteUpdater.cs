@@ -31,7 +31,7 @@ namespace Selrivo.Results
         {
             //Recuperando o JSON do Servidor da caixa
             //Se o ID estar vazio carrega o ultimo resultado direto do api
-            string url = "https://servicebus2.caixa.gov.br/portaldeloterias/api/supersete";
+            string url = ResultsApiAddress + "/supersete";
             JObject item = LoadJson(url, id);// Dynamic API             
 
             //Some item from JSON
@@ -81,7 +81,7 @@ namespace Selrivo.Results
             //Dinheiro Acumulado
             double outVal;
             // If the jackpot text does not parse, AccumulatedMoney keeps its default.
-            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), out outVal))
+            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), NumberStyles.Float, CultureInfo.InvariantCulture, out outVal))
             {
                 range.AccumulatedMoney = outVal;
             }

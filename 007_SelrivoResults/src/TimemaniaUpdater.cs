@@ -33,7 +33,7 @@ namespace Selrivo.Results
 
             //Recuperando o JSON do Servidor da caixa
             //Se o ID estar vazio carrega o ultimo resultado direto do api
-            string url = "https://servicebus2.caixa.gov.br/portaldeloterias/api/timemania";
+            string url = ResultsApiAddress + "/timemania";
             JObject item = LoadJson(url, id);// Dynamic API             
 
             //Some item from JSON
@@ -102,9 +102,9 @@ namespace Selrivo.Results
 
             //Dinheiro Acumulado
             double outVal;
-            // The jackpot stays at its default when the text cannot be parsed in the current
+            // The jackpot stays at its default when the text cannot be parsed in the invariant
             // culture.
-            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), out outVal))
+            if (double.TryParse(item.Value<string>("valorAcumuladoProximoConcurso"), NumberStyles.Float, CultureInfo.InvariantCulture, out outVal))
             {
                 range.AccumulatedMoney = outVal;
             }

@@ -20,6 +20,8 @@ namespace Selrivo.Core.Commom.Settings
         public int? CoverProcessMemoryBudgetMB { get; set; }
         public MongoDbSettings MongoDb { get; set; }
         public RenviTiaWebApiSettings RenviTiaWebApi { get; set; }
+        /// <summary>Endereço base do serviço de resultados das loterias (vazio: o endereço oficial).</summary>
+        public string ResultsApiAddress { get; set; }
         public BlobStorageSettings BlobStorage { get; set; }
         public DebugSettings DebugSettings { get; set; }
     }

@@ -1,8 +1,8 @@
 namespace Selrivo.Core.Lib.Operations;
 
 // Operações que o OperationsManager conhece mas que este servidor não traz: tarefas dos clientes
-// ("clientes"), junção dos métodos, relatórios estatísticos ("estatisticas") e atualização de
-// resultados ("resultados"). O Initialize não as cria, então os laços delas não sobem.
+// ("clientes"), junção dos métodos e relatórios estatísticos ("estatisticas"). O Initialize não as
+// cria, então os laços delas não sobem.
 
 public class SolveCustomersOperation
 {
@@ -17,9 +17,4 @@ public class SolveOperation
 public class StatisticsOperatation
 {
     public void Execute() => throw new NotSupportedException("Relatórios estatísticos não disponíveis neste servidor.");
-}
-
-public class UpdateResultsOperatation
-{
-    public void Execute() => throw new NotSupportedException("Atualização de resultados não disponível neste servidor.");
 }

@@ -30,6 +30,7 @@ namespace Selrivo.Core.ServiceApp.Operations
             if (operations.Contains(ServerOperations.CleanTrash)) TryCreateOperation(ServerOperations.CleanTrash, () => _cleanTrashOperatation = new CleanTrashOperatation());
             if (operations.Contains("fixErros")) TryCreateOperation("fixErros", () => _fixErrosOperatation = new FixErrosOperatation());
             if (operations.Contains("cleanGhosts")) TryCreateOperation("cleanGhosts", () => _cleanGhostOperatation = new CleanGhostsOperatation());
+            if (operations.Contains(ServerOperations.Resultados)) TryCreateOperation(ServerOperations.Resultados, () => _updateResultsOperatation = new UpdateResultsOperatation());
             TryCreateOperation("localCache", () => _localCacheOperatation = new LocalCacheOperatation());
 
             // Os métodos de desdobramento só existem onde há o CoverProcess.
