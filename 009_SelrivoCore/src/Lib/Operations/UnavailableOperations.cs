@@ -1,8 +1,7 @@
 namespace Selrivo.Core.Lib.Operations;
 
 // Operações que o OperationsManager conhece mas que este servidor não traz: tarefas dos clientes
-// ("clientes"), junção dos métodos e atualização de resultados ("resultados"). O Initialize não as
-// cria, então os laços delas não sobem.
+// ("clientes") e junção dos métodos. O Initialize não as cria, então os laços delas não sobem.
 
 public class SolveCustomersOperation
 {
@@ -12,9 +11,4 @@ public class SolveCustomersOperation
 public class SolveOperation
 {
     public void Execute() => throw new NotSupportedException("Junção dos métodos não disponível neste servidor.");
-}
-
-public class UpdateResultsOperatation
-{
-    public void Execute() => throw new NotSupportedException("Atualização de resultados não disponível neste servidor.");
 }

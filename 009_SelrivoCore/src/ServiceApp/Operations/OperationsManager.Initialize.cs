@@ -31,6 +31,7 @@ namespace Selrivo.Core.ServiceApp.Operations
             if (operations.Contains("fixErros")) TryCreateOperation("fixErros", () => _fixErrosOperatation = new FixErrosOperatation());
             if (operations.Contains("estatisticas")) TryCreateOperation("estatisticas", () => _statisticsOperatation = new StatisticsOperatation());
             if (operations.Contains("cleanGhosts")) TryCreateOperation("cleanGhosts", () => _cleanGhostOperatation = new CleanGhostsOperatation());
+            if (operations.Contains(ServerOperations.Resultados)) TryCreateOperation(ServerOperations.Resultados, () => _updateResultsOperatation = new UpdateResultsOperatation());
             TryCreateOperation("localCache", () => _localCacheOperatation = new LocalCacheOperatation());
 
             // Os métodos de desdobramento só existem onde há o CoverProcess.
