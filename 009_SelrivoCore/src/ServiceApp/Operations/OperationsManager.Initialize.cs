@@ -29,6 +29,8 @@ namespace Selrivo.Core.ServiceApp.Operations
             if (operations.Contains(ServerOperations.SignalR)) TryCreateOperation(ServerOperations.SignalR, () => _signalROperatation = new SignalROperatation());
             if (operations.Contains(ServerOperations.CleanTrash)) TryCreateOperation(ServerOperations.CleanTrash, () => _cleanTrashOperatation = new CleanTrashOperatation());
             if (operations.Contains("fixErros")) TryCreateOperation("fixErros", () => _fixErrosOperatation = new FixErrosOperatation());
+            // A junção dos métodos não tem operação própria: anda com as tarefas dos clientes.
+            if (operations.Contains("clientes")) TryCreateOperation("clientes", () => { _solveCustomerOperation = new SolveCustomersOperation(); _solveJoinMethodOperation = new SolveOperation(); });
             if (operations.Contains("cleanGhosts")) TryCreateOperation("cleanGhosts", () => _cleanGhostOperatation = new CleanGhostsOperatation());
             TryCreateOperation("localCache", () => _localCacheOperatation = new LocalCacheOperatation());
 

@@ -130,6 +130,36 @@ namespace Selrivo.Lib.Utils
             return local;
         }
 
+        // Cópia no blob (comprimida, com "createDate" para a varredura de órfãos) do arquivo gravado no cache local.
+        public static void UploadBetFile(string userId, string lotteryId, string betId, string solutionFileName)
+        {
+            string relative = FirebasePath.BuildBetPath(userId, lotteryId, betId) + "/" + solutionFileName + ".dat";
+            string packed = Path.GetTempFileName();
+            try
+            {
+                if (BetFileCompression.CompressToFile(SingletonPattern<DatabaseManager>.Instance.WorkDirectory + relative, packed) < 0)
+                    throw new IOException("Falha comprimindo " + relative);
+                using var stream = File.OpenRead(packed);
+                if (StorageFactory.Bets is IStorageMetadata metadata)
+                    metadata.UploadObject(relative, "application/octet-stream", stream,
+                        new Dictionary<string, string> { ["createDate"] = JavascriptUtil.GetJavascriptTimeStamp(DateTime.Now).ToString() }, true);
+                else
+                    StorageFactory.Bets.UploadObject(relative, "application/octet-stream", stream);
+            }
+            finally
+            {
+                File.Delete(packed);
+            }
+        }
+
+        // Apaga o arquivo (cache local e cópia no blob) que uma solução nova substituiu.
+        public static void RemoveBetFile(string userId, string lotteryId, string betId, string solutionFileName)
+        {
+            string relative = FirebasePath.BuildBetPath(userId, lotteryId, betId) + "/" + solutionFileName + ".dat";
+            File.Delete(SingletonPattern<DatabaseManager>.Instance.WorkDirectory + relative);
+            StorageFactory.Bets.RemoveObject(relative);
+        }
+
         // Zip com a listagem: uma aposta por linha, números separados por espaço e coringas depois de '|'.
         public static Stream GetPrepareFileStream(string userId, string lotteryId, string betId, string solutionFileName)
         {
