@@ -32,6 +32,7 @@ namespace Selrivo.Core.ServiceApp.Operations
             // A junção dos métodos não tem operação própria: anda com as tarefas dos clientes.
             if (operations.Contains("clientes")) TryCreateOperation("clientes", () => { _solveCustomerOperation = new SolveCustomersOperation(); _solveJoinMethodOperation = new SolveOperation(); });
             if (operations.Contains("cleanGhosts")) TryCreateOperation("cleanGhosts", () => _cleanGhostOperatation = new CleanGhostsOperatation());
+            if (operations.Contains(ServerOperations.Resultados)) TryCreateOperation(ServerOperations.Resultados, () => _updateResultsOperatation = new UpdateResultsOperatation());
             TryCreateOperation("localCache", () => _localCacheOperatation = new LocalCacheOperatation());
 
             // Os métodos de desdobramento só existem onde há o CoverProcess.
