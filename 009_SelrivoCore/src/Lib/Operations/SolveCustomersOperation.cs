@@ -23,7 +23,7 @@ namespace Selrivo.Core.Lib.Operations;
 /// bet-task = a própria tarefa) e esperam: o CoverProcess acorda a tarefa (status 0), o SolveOperation escolhe o
 /// desdobramento (status Saving) e aqui se grava o arquivo da aposta.
 /// </summary>
-public class SolveCustomersOperation
+public partial class SolveCustomersOperation
 {
     private const string ImportMethod = "ImpCust";
 
@@ -120,6 +120,20 @@ public class SolveCustomersOperation
                 case BetTaskTypes.DeleteSimulate:
                     await Database.Collection(VersionPath(betPath, bet) + (type == BetTaskTypes.DeleteCheck ? "/checks" : "/simulations")).DeleteAsync();
                     break;
+                case BetTaskTypes.Check:
+                    await CheckAsync(userId, task, bet, betPath);
+                    break;
+                case BetTaskTypes.Simulate:
+                    await SimulateAsync(userId, task, bet, betPath, taskPath);
+                    break;
+                case BetTaskTypes.RandomGenerateBets:
+                    await RandomBetsAsync(userId, task, bet);
+                    break;
+                case BetTaskTypes.ImportBets:
+                    await ImportBetsAsync(userId, task, bet);
+                    break;
+                case BetTaskTypes.Filter:
+                    throw new NotSupportedException("As regras de filtragem não existem neste servidor: a tarefa não pode ser feita");
                 default:
                     throw new NotSupportedException($"Tarefa {type} não é atendida por este servidor");
             }
@@ -198,8 +212,8 @@ public class SolveCustomersOperation
     }
 
     /// <summary>
-    /// Grava o arquivo da aposta no formato novo de BetFile ('x', 0 coringas, k números; um byte por número): cada
-    /// bloco do desdobramento escolhido, com a posição n (1..v) trocada pelo n-ésimo número escolhido, em ordem.
+    /// Arquivo da aposta do desdobramento escolhido: cada bloco com a posição n (1..v) trocada pelo n-ésimo número
+    /// escolhido, em ordem; sem coringas.
     /// </summary>
     private static async Task SaveCoverAsync(string userId, LotteryTask task, BetModel bet, string method)
     {
@@ -226,17 +240,31 @@ public class SolveCustomersOperation
         if (blocks.Count == 0) throw new InvalidOperationException("Desdobramento vazio");
 
         var numbers = bet.choosenNumbers.Select(x => x.value).OrderBy(x => x).ToList();
+        var items = blocks.Select(block => new BetItem
+        {
+            bet = Enumerable.Range(0, v).Where(n => ((block >> n) & 1) != 0).Select(n => numbers[n]).ToArray(),
+            jockers = Array.Empty<int>()
+        }).ToList();
+        await WriteBetFileAsync(userId, task, bet, items, k, 0);
+    }
+
+    /// <summary>
+    /// Grava o arquivo da aposta no formato novo de BetFile ('x', coringas por aposta, números por aposta; um byte
+    /// por número ou coringa), sua cópia no blob, e aponta a aposta para ele (nova versão: BetDate).
+    /// </summary>
+    private static async Task WriteBetFileAsync(string userId, LotteryTask task, BetModel bet, IList<BetItem> items, int numbersByBet, int jockersByBet)
+    {
         string name = task.id;
         string local = SingletonPattern<DatabaseManager>.Instance.WorkDirectory + FirebasePath.BuildBetPath(userId, task.lotteryId, task.betId) + "/" + name + ".dat";
         Directory.CreateDirectory(Path.GetDirectoryName(local)!);
         using (var file = File.Create(local))
         {
             file.WriteByte((byte)'x');
-            file.WriteByte(0);
-            file.WriteByte((byte)k);
-            foreach (var block in blocks)
-                for (int n = 0; n < v; n++)
-                    if (((block >> n) & 1) != 0) file.WriteByte((byte)numbers[n]);
+            file.WriteByte((byte)jockersByBet);
+            file.WriteByte((byte)numbersByBet);
+            foreach (var item in items)
+                foreach (var number in item.bet.Concat(item.jockers))
+                    file.WriteByte((byte)number);
         }
         BetFileStore.UploadBetFile(userId, task.lotteryId, task.betId, name);
         if (!string.IsNullOrEmpty(bet.solutionFileName) && bet.solutionFileName != name)
@@ -245,7 +273,7 @@ public class SolveCustomersOperation
         await Database.Document(FirebasePath.BuildBetPath(userId, task.lotteryId, task.betId)).SetFieldsAsync(new
         {
             solutionFileName = name,
-            solutionCount = (long)blocks.Count,
+            solutionCount = (long)items.Count,
             BetDate = JavascriptUtil.GetJavascriptTimeStamp(DateTime.Now)
         });
     }
