@@ -151,11 +151,6 @@ namespace Selrivo.Core.Guard
                             Console.WriteLine("UpdateClient ja esta em execucao; nova tentativa adiada.");
                             return;
                         }
-                        if (!File.Exists(InstallLayout.UpdateClientPath))
-                        {
-                            Console.WriteLine($"UpdateClient ausente em {InstallLayout.UpdateClientPath}; nova tentativa adiada.");
-                            return;
-                        }
                         // Cooldown persistido: a ultima tentativa fica registrada em arquivo,
                         // limitando a uma nova tentativa por janela.
                         if (LastUpdateAttemptWithin(UpdateRetryInterval))
