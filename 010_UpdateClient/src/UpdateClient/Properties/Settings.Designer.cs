@@ -15,7 +15,7 @@ namespace UpdateClient.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("https://files.update-host.example/releases/version-info.json")]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string VersionInfoUrl {
             get {
                 return ((string)(this["VersionInfoUrl"]));
