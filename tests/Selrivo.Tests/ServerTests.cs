@@ -63,7 +63,8 @@ public class ServerTests
         Assert.Contains(Output, x => x.Contains("Inicializando Daemon"));
         Assert.Contains(Output, x => x.EndsWith("Operacoes configuradas: online, signalr, greedy"));
         // signalr, greedy, online, cache local e o laço de estado
-        Assert.Contains(Output, x => x.EndsWith("Server Rodando 5"));
+        // O laço de estado loga a contagem a cada mudança: os laços sobem um a um.
+        WaitFor(() => Output.Any(x => x.EndsWith("Server Rodando 5")), 30);
         using (var http = new HttpClient())
         {
             http.DefaultRequestHeaders.Authorization = new("Bearer", await SingletonPattern<WebApiConnection>.Instance.GetTokenAsync());
