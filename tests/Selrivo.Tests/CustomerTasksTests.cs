@@ -43,15 +43,16 @@ public class CustomerTasksTests
     public async Task CoverTaskWritesTheBetFileOfTheChosenNumbers()
     {
         var bet = await QueueTaskAsync("B1", BetTaskTypes.Cover, new[] { 40, 3, 15, 8, 21, 34, 12 }, 3, 3, 2);
-        ServerConfigurationStore.Apply(new ServerConfiguration { Operations = new[] { "clientes", "greedy" } });
+        ServerConfigurationStore.Apply(new ServerConfiguration { Operations = new[] { "clientes", "linear" } });
         var customers = new SolveCustomersOperation();
 
-        // Passa a tarefa a processing e pede a roda 7-3-3-2 ao GreeAlg; o método a resolve e acorda a tarefa.
+        // Passa a tarefa a processing e pede a roda 7-3-3-2 ao MetLin (o servidor dos ServerTests roda só o
+        // greedy, que a pegaria); o método a resolve e acorda a tarefa.
         await customers.ExecuteAsync();
-        Assert.True((await Db.Document("methods/GreeAlg/waiting-tasks/7-3-3-2").GetSnapshotAsync()).Exists);
+        Assert.True((await Db.Document("methods/MetLin/waiting-tasks/7-3-3-2").GetSnapshotAsync()).Exists);
         Assert.Equal(1, (await Db.Document("lottolocos/" + User).GetSnapshotAsync()).GetValue<int>("processingTasksCount"));
-        await Db.Document("methods/GreeAlg/processing-tasks/7-3-3-2").SetAsync(new Dictionary<string, object> { ["status"] = 0 });
-        await new Solver { Method = new NewGreedyAlgorithm() }.Solve("7-3-3-2", "methods/GreeAlg/processing-tasks");
+        await Db.Document("methods/MetLin/processing-tasks/7-3-3-2").SetAsync(new Dictionary<string, object> { ["status"] = 0 });
+        await new Solver { Method = new LinearMethod() }.Solve("7-3-3-2", "methods/MetLin/processing-tasks");
         await new SolveOperation().ExecuteAsync();
         await customers.ExecuteAsync();
 
@@ -61,9 +62,9 @@ public class CustomerTasksTests
         Assert.Equal((int)LotteryTaskStatuses.Success, (await Db.Document(bet + "/tasks/T1").GetSnapshotAsync()).GetValue<int>("status"));
         Assert.False((await Db.Document($"tasks/lottolocos/processing/{User}").GetSnapshotAsync()).Exists);
 
-        var cover = (await Db.Document("methods/GreeAlg/cover-solutions/7-3-3-2").GetSnapshotAsync()).GetValue<string>("file-name");
+        var cover = (await Db.Document("methods/MetLin/cover-solutions/7-3-3-2").GetSnapshotAsync()).GetValue<string>("file-name");
         var sorted = new[] { 3, 8, 12, 15, 21, 34, 40 };
-        var expected = File.ReadAllLines(Path.Combine(WebApiStandIn.DataFolder, "storage", "covers", "GreeAlg", cover))
+        var expected = File.ReadAllLines(Path.Combine(WebApiStandIn.DataFolder, "storage", "covers", "MetLin", cover))
             .Select(line => CoverMachineBase.Decode(UInt128.Parse(line), 3))
             .Select(block => Enumerable.Range(0, 7).Where(n => ((block >> n) & 1) != 0).Select(n => sorted[n]).ToArray()).ToList();
         var file = SingletonPattern<DatabaseManager>.Instance.WorkDirectory + bet + "/T1.dat";

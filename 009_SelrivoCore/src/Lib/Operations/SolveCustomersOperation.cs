@@ -72,7 +72,7 @@ public partial class SolveCustomersOperation
             {
                 if (doc.GetValue<string>("machineId") != machineId) continue;
                 int status = doc.GetValue<int>("status");
-                if ((status == (int)LotteryTaskStatuses.Processing && _started.Add(doc.Id)) || status == (int)LotteryTaskStatuses.Saving)
+                if ((status == (int)LotteryTaskStatuses.Processing && _started.Add(TasksPath(user.Id, "processing") + "/" + doc.Id)) || status == (int)LotteryTaskStatuses.Saving)
                     await CarryOutAsync(user.Id, doc);
             }
         }
@@ -297,7 +297,7 @@ public partial class SolveCustomersOperation
             });
         }
         await Database.Document(taskPath).DeleteAsync();
-        _started.Remove(task.id);
+        _started.Remove(taskPath);
         await UpdateQueuesAsync(userId);
         SelrivoDebugger.Instance.Log(1002, $"Tarefa {taskPath} terminou: {status} {description}");
     }
