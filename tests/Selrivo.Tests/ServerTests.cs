@@ -78,9 +78,9 @@ public class ServerTests
         await using var guard = new HubConnectionBuilder().WithUrl(hub).Build();
         await guard.StartAsync();
 
-        // Só pode atualizar sem CoverProcess calculando (um de outro teste pode estar terminando).
-        WaitFor(() => !Process.GetProcesses().Any(x => x.ProcessName.StartsWith("CoverProcess")), 60);
-        Assert.True(await guard.InvokeAsync<bool>("CanUpdateNow"));
+        // Só pode atualizar sem CoverProcess calculando (um de outro teste pode estar terminando, ou o servidor
+        // pode iniciar outro por um instante): pergunta até a resposta ser sim.
+        WaitFor(() => guard.InvokeAsync<bool>("CanUpdateNow").Result, 60);
         await guard.InvokeAsync("PrepareToUpdate");
         await prepared.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
