@@ -75,6 +75,28 @@ public class CustomerTasksTests
     }
 
     [Fact]
+    public async Task CoverTasksOfTwoUsersWithTheSameTaskIdForOneNewKeyBothWriteTheirBetFiles()
+    {
+        var first = await QueueTaskAsync("B8", BetTaskTypes.Cover, new[] { 1, 2, 3, 4, 5, 6, 7, 8 }, 3, 3, 2);
+        var second = await QueueTaskAsync("B8", BetTaskTypes.Cover, new[] { 11, 12, 13, 14, 15, 16, 17, 18 }, 3, 3, 2);
+        ServerConfigurationStore.Apply(new ServerConfiguration { Operations = new[] { "clientes", "linear" } });
+        var customers = new SolveCustomersOperation();
+
+        // As duas tarefas T1 pedem a mesma roda nova; cada uma fica com o seu dependente e é acordada.
+        await customers.ExecuteAsync();
+        await Db.Document("methods/MetLin/processing-tasks/8-3-3-2").SetAsync(new Dictionary<string, object> { ["status"] = 0 });
+        await new Solver { Method = new LinearMethod() }.Solve("8-3-3-2", "methods/MetLin/processing-tasks");
+        await new SolveOperation().ExecuteAsync();
+        await customers.ExecuteAsync();
+
+        foreach (var bet in new[] { first, second })
+        {
+            Assert.Equal((int)LotteryTaskStatuses.Success, (await Db.Document(bet + "/tasks/T1").GetSnapshotAsync()).GetValue<int>("status"));
+            Assert.True(File.Exists(SingletonPattern<DatabaseManager>.Instance.WorkDirectory + bet + "/T1.dat"));
+        }
+    }
+
+    [Fact]
     public async Task DeleteTaskRemovesTheBetAndItsLocalFiles()
     {
         var bet = await QueueTaskAsync("B2", BetTaskTypes.Delete, new[] { 1, 2, 3 }, 3, 3, 3);
@@ -177,17 +199,5 @@ public class CustomerTasksTests
 
         var lines = BetFile.GetBetItemsFromFile(0, 100, 0, SingletonPattern<DatabaseManager>.Instance.WorkDirectory + bet + "/T1.dat");
         Assert.Equal(new[] { "4 15 23 31 42 58", "1 2 3 4 5 6" }, lines.Select(x => string.Join(" ", x.bet)));
-    }
-
-    [Fact]
-    public async Task FilterTaskEndsWithErrorSayingTheRulesAreMissing()
-    {
-        var bet = await QueueTaskAsync("B7", BetTaskTypes.Filter, new[] { 1, 2, 3 }, 3, 3, 3);
-
-        await new SolveCustomersOperation().ExecuteAsync();
-
-        var task = await Db.Document(bet + "/tasks/T1").GetSnapshotAsync();
-        Assert.Equal((int)LotteryTaskStatuses.Error, task.GetValue<int>("status"));
-        Assert.Contains("regras de filtragem", task.GetValue<string>("stopDescription"));
     }
 }

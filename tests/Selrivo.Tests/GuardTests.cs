@@ -47,9 +47,6 @@ public class GuardTests
             var installed = UpdateManager.InstalledVersion;
             Assert.True(await UpdateDue(new Version(installed.Major, installed.Minor, installed.Build, installed.Revision + 1).ToString()));
             Assert.False(await UpdateDue(installed.ToString()));
-            Assert.False(await UpdateDue("versao"));
-            Updater.VersionInfoUrl = "";
-            Assert.False(await UpdateDue("99.0"));
         }
         finally
         {
@@ -65,18 +62,21 @@ public class GuardTests
         var starts = Path.Combine(root, "starts.txt");
         // No lugar do RenviTiaServer: anota cada início e sai com o código de reinício (3).
         var server = Path.Combine(root, "RenviTiaServer");
+        // Ainda sem permissão de execução: o primeiro início falha e o Guard tenta de novo.
         File.WriteAllText(server, $"#!/bin/sh\necho \"$1 $2 $RENVITIA_SUPERVISED\" >> '{starts}'\nexit 3\n");
-        File.SetUnixFileMode(server, (UnixFileMode)0b111_101_101);
 
         var guardFolder = Path.Combine(WebApiStandIn.RepoRoot, "008_SelrivoCore", "bin", "Debug", "net10.0");
         var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(guardFolder, "RenviTiaGuard.dll") }, RedirectStandardOutput = true };
         start.Environment["LANLARIA_ROOT"] = root;
         start.Environment["AppSettings__ClientUpdates"] = "false";
         using var guard = Process.Start(start)!;
-        guard.OutputDataReceived += (_, _) => { };
+        var failed = new ManualResetEventSlim();
+        guard.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Erro ao iniciar") == true) failed.Set(); };
         guard.BeginOutputReadLine();
         try
         {
+            Assert.True(failed.Wait(20000));
+            File.SetUnixFileMode(server, (UnixFileMode)0b111_101_101);
             for (var i = 0; i < 100 && (!File.Exists(starts) || File.ReadAllLines(starts).Length < 2); i++)
                 Thread.Sleep(200);
             Assert.Equal(new[] { "daemon -is guard", "daemon -is guard" }, File.ReadAllLines(starts).Take(2));

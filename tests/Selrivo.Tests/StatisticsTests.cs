@@ -59,6 +59,19 @@ public class StatisticsTests
     }
 
     [Fact]
+    public async Task RequestWithoutLotteryIdIsAnsweredWhereItWasFound()
+    {
+        var (db, lottery) = await LotteryWithDrawsAsync();
+        var request = $"config-lotteries/{lottery}/statistics-tasks/semLoteria";
+        await db.Document(request).SetAsync(new { status = 0, reportType = "delay" });
+
+        await new StatisticsOperatation().ExecuteAsync();
+
+        Assert.Equal(10, (await db.Document(request).GetSnapshotAsync()).GetValue<int>("status"));
+        Assert.True((await db.Document(request + "/pages/1").GetSnapshotAsync()).Exists);
+    }
+
+    [Fact]
     public async Task UnknownFilterFieldEndsTheRequestWithError()
     {
         var (db, lottery) = await LotteryWithDrawsAsync();

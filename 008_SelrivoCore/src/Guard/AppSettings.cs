@@ -7,8 +7,6 @@ namespace Selrivo.Core.Guard
         /// UpdateClient e download de updatecliente). O padrao e' "true".
         /// </summary>
         public bool ClientUpdates { get; set; } = true;
-        /// <summary>Manifesto da atualização (Updater.VersionInfoUrl); vazio = sem verificação.</summary>
-        public string VersionInfoUrl { get; set; }
         public string UpdateClientUrlX86 { get; set; } = "https://files.update-host.example/releases/LanlaRiaUpdateClient_x86.zip";
         public string UpdateClientUrlX64 { get; set; } = "https://files.update-host.example/releases/LanlaRiaUpdateClient_x64.zip";
         public string InputFolder { get; set; }

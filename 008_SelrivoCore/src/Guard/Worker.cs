@@ -108,6 +108,7 @@ namespace Selrivo.Core.Guard
                     catch (Exception ex)
                     {
                         Console.WriteLine($"Erro ao iniciar RenviTiaServer.exe: {ex.Message}");
+                        _renvitiaServerProcess = null;
                     }
                 }
 

@@ -179,7 +179,7 @@ public partial class SolveCustomersOperation
         await Database.Document(taskPath).SetFieldsAsync(new { currentStep = 0, totalSteps = methods.Count });
     }
 
-    // O ImpCust confere o arquivo do cliente (linhas de k posições 1..v); a chave do pedido é a própria tarefa.
+    // O ImpCust confere o arquivo do cliente (linhas de k posições 1..v); a chave do pedido é o usuário e a tarefa.
     private static async Task RequestImportAsync(LotteryTask task, BetModel bet, string betPath, string taskPath)
     {
         var (v, k, m, t) = CoverParams(bet);
@@ -189,7 +189,7 @@ public partial class SolveCustomersOperation
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         File.WriteAllText(file, task.data?.ToString() ?? "");
         await Database.Document(betPath).SetFieldsAsync(new { status = (int)TaskStatuses.Processing });
-        await RequestAsync(ImportMethod, task.id, new Dictionary<string, object> { ["v"] = v, ["k"] = k, ["m"] = m, ["t"] = t, ["status"] = 0, ["args"] = Path.GetFullPath(file) }, betPath, taskPath, task.id);
+        await RequestAsync(ImportMethod, $"{betPath.Split('/')[1]}-{task.id}", new Dictionary<string, object> { ["v"] = v, ["k"] = k, ["m"] = m, ["t"] = t, ["status"] = 0, ["args"] = Path.GetFullPath(file) }, betPath, taskPath, task.id);
         await Database.Document(taskPath).SetFieldsAsync(new { currentStep = 0, totalSteps = 1 });
     }
 
@@ -202,7 +202,8 @@ public partial class SolveCustomersOperation
         bool running = entry.Exists && entry.GetValue<int>("status") < (int)TaskStatuses.Published;
         if (!running)
             await Database.Document(entryPath).SetFieldsAsync(request);
-        await Database.Document($"{entryPath}/dependecies/{taskId}").SetAsync(new Dictionary<string, object>
+        // O dependente é do usuário e da tarefa: ids de tarefa se repetem entre usuários.
+        await Database.Document($"{entryPath}/dependecies/{betPath.Split('/')[1]}-{taskId}").SetAsync(new Dictionary<string, object>
             { ["path"] = $"{betPath}/methods/{method}/tasks/{taskId}", ["bet-task"] = taskPath });
         // Pedido já na fila do método (de outra aposta): basta o dependente.
         if (running && ((await Database.Document($"methods/{method}/waiting-tasks/{key}").GetSnapshotAsync()).Exists

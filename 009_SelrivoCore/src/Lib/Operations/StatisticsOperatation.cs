@@ -49,7 +49,9 @@ public class StatisticsOperatation
         foreach (var document in waiting.Documents)
         {
             var task = JsonConvert.DeserializeObject<LotteryDrawnTask>(JsonConvert.SerializeObject(document.ToDictionary()));
-            task.id = document.Id;
+            // A loteria e o pedido vêm de onde o pedido foi achado (_id "<loteria>#<pedido>"), não do corpo.
+            var ids = document.GetValue<string>("_id").Split('#');
+            (task.lotteryId, task.id) = (ids[0], ids[1]);
             await ProcessAsync(db, task);
         }
     }
