@@ -42,8 +42,7 @@ namespace Selrivo.Results {
             Milionaria = 10
         }
         /// <summary>
-        /// Changes to ';' for good once a line splits into fewer than 3 parts, so later calls on
-        /// this instance use it too.
+        /// Starts at ' ' for each line and changes to ';' when the line splits into fewer than 3 parts.
         /// </summary>
         private char _separator = ' ';
         protected Dictionary<string, string> _jockerDic, _jockerDicInverse;
@@ -211,10 +210,11 @@ namespace Selrivo.Results {
         public int GetJokersByBet(string ln, int numbersByBet) {
             if (ln.Trim() == "") return 0;
             int pos = 0;
-            // Drops a leading label up to ")", but the ")" itself stays in the first element.
+            // Drops a leading label up to and including ")".
             if ((pos = ln.IndexOf(')')) > 0)
-                ln = ln.Substring(pos);
+                ln = ln.Substring(pos + 1);
             ln = ln.Replace('\t', ' ');
+            _separator = ' ';
             string[] elems = ln.Trim().Split(_separator);
             if (elems.Length < 3) {
                 _separator = ';';
@@ -254,7 +254,7 @@ namespace Selrivo.Results {
             if (ln.Trim() == "") return null;
             int pos = 0;
             if ((pos = ln.IndexOf(')')) > 0)
-                ln = ln.Substring(pos);
+                ln = ln.Substring(pos + 1);
             ln = ln.Replace('\t', ' ');
             // Check contain Zero or not, if Contain Zero Starts with 0, so it needs to convert for the name of number
             int lastNumIndex = lotteryNumbersConfig.Numbers.Count - 1;
@@ -278,6 +278,7 @@ namespace Selrivo.Results {
             if (jockersByBet < JockersByBet)
                 jockersByBet = JockersByBet;
 
+            _separator = ' ';
             string[] elems = ln.Trim().Split(_separator);
 
             string[] numbers = new string[0]; string[] jockers = new string[0];

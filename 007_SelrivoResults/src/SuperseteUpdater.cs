@@ -70,8 +70,8 @@ namespace Selrivo.Results
             foreach (var distribution in item.Value<JArray>("listaRateioPremio"))
             {
                 LotteryDistribution ld = new LotteryDistribution();
-                // Tier 1 maps to 6 matching columns and tier 5 to 2.
-                ld.Hits = 7 - distribution.Value<int>("faixa");
+                // Tier 1 maps to all 7 matching columns and tier 5 to 3.
+                ld.Hits = 8 - distribution.Value<int>("faixa");
                 ld.Awards = distribution.Value<int>("numeroDeGanhadores");
                 ld.Money = distribution.Value<double>("valorPremio");
                 ld.Level = distribution.Value<int>("faixa");

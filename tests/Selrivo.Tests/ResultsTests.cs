@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using Selrivo.Core.Commom;
 using Selrivo.Core.Commom.Machines;
 using Selrivo.Core.Database;
+using Selrivo.Core.DataModels;
 using Selrivo.Core.Lib.Operations;
 using Selrivo.Results;
 using Xunit;
@@ -26,7 +27,7 @@ public class ResultsTests
     [InlineData(LottoTypes.Timemania, "05 11 28 39 47 63 77", "2", 7)]
     [InlineData(LottoTypes.Lotomania, "00 03 09 12 18 24 30 37 41 45 50 56 61 67 72 78 83 88 94 99", null, 20)]
     [InlineData(LottoTypes.Duplasena, "02 11 19 27 38 45", null, 6)]
-    [InlineData(LottoTypes.Supersete, "31 02 73 14 95 46 57", null, 6)]
+    [InlineData(LottoTypes.Supersete, "31 02 73 14 95 46 57", null, 7)]
     [InlineData(LottoTypes.Loteca, "X00 0X0 00X X00 0X0 00X X00 0X0 00X X00 0X0 00X 0X0 X00", null, 14)]
     [InlineData(LottoTypes.Milionaria, "05 12 21 33 40 48", "2 5", 0)]
     public void EachUpdaterMapsTheServedDraw(LottoTypes lottery, string numbers, string jockers, int topHits)
@@ -54,6 +55,21 @@ public class ResultsTests
         {
             CultureInfo.CurrentCulture = culture;
         }
+    }
+
+    [Fact]
+    public void BetLineIsReadWithItsOwnSeparatorAndWithoutItsLabel()
+    {
+        ResultsApiStandIn.Start();
+        var updater = ILottoResultUpdater.Create(LottoTypes.DiaDeSorte);
+        var config = new LotteryNumbersConfig
+        {
+            Numbers = Enumerable.Range(1, 31).Select(n => new SelrivoNumber { value = n }).ToList(),
+            Jockers = Enumerable.Range(1, 12).Select(n => new SelrivoJocker { key = n }).ToList()
+        };
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 3 }, updater.ConvertStringToBytes(config, "01;02;03;04;05;06;07;3", 7, 1));
+        Assert.Equal(1, updater.GetJokersByBet("1) 08 09 10 11 12 13 14 2", 7));
+        Assert.Equal(new byte[] { 8, 9, 10, 11, 12, 13, 14, 2 }, updater.ConvertStringToBytes(config, "1) 08 09 10 11 12 13 14 2", 7, 1));
     }
 
     [Fact]
