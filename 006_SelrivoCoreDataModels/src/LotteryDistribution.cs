@@ -22,8 +22,9 @@ namespace Selrivo.Core.DataModels
     }
 
     /// <summary>
-    /// This class and GameResult carry no FirestoreData attribute, unlike LotteryDistribution.
+    /// GameResult carries no FirestoreData attribute, unlike this class and LotteryDistribution.
     /// </summary>
+    [FirestoreData]
     public class LotteryAcumulate
     {
         [FirestoreProperty]

@@ -74,4 +74,28 @@ public class CoverProcessTests
         var audit = (await Db.Collection("task-executions").WhereEqualTo("key", key).GetSnapshotAsync()).Documents.Single();
         Assert.Equal("completed", audit.GetValue<string>("status"));
     }
+
+    [Fact]
+    public async Task PauseSeenOnlyByTheFinalPollLetsTheFinishedRunWakeItsDependent()
+    {
+        _ = WebApiStandIn.Root;
+        const string key = "22-6-5-4", bet = "lottolocos/U2/lotteries/L1/bets/B1", task = "methods/GreeAlg/processing-tasks/" + key;
+        await Db.Document("methods/GreeAlg/cover-solutions/" + key).SetAsync(new Dictionary<string, object> { ["v"] = 22, ["k"] = 6, ["m"] = 5, ["t"] = 4, ["status"] = 0 });
+        await Db.Document(task).SetAsync(new Dictionary<string, object> { ["status"] = 0 });
+        await Db.Document(bet).SetAsync(new Dictionary<string, object> { ["status"] = 1 });
+        await Db.Document(bet + "/methods/GreeAlg").SetAsync(new Dictionary<string, object> { ["name"] = "x" });
+        await Db.Document(bet + "/tasks/T1").SetAsync(new Dictionary<string, object> { ["status"] = 1 });
+        await Db.Document($"methods/GreeAlg/cover-solutions/{key}/dependecies/D1").SetAsync(new Dictionary<string, object>
+            { ["path"] = bet + "/methods/GreeAlg/tasks/T1", ["bet-task"] = bet + "/tasks/T1" });
+
+        var run = new Solver { Method = new NewGreedyAlgorithm() }.Solve(key, "methods/GreeAlg/processing-tasks");
+        // A pausa chega com a roda andando (ela dura bem menos de 30 s): só a leitura final a vê.
+        while (!(await Db.Document(task).GetSnapshotAsync()).ToDictionary().ContainsKey("progress"))
+            await Task.Delay(100);
+        await Db.Document(task).SetFieldsAsync(new Dictionary<string, object> { ["state"] = "pause" });
+        await run;
+
+        Assert.Equal(0, (await Db.Document(bet + "/tasks/T1").GetSnapshotAsync()).GetValue<int>("status"));
+        Assert.False((await Db.Document("methods/GreeAlg/waiting-tasks/" + key).GetSnapshotAsync()).Exists);
+    }
 }

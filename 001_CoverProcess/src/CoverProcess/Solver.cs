@@ -30,8 +30,10 @@ namespace CoverProcess
         /// Reads happen at most once every 30 seconds per Solver. Passing force skips that wait,
         /// which the first read and the final 100% update rely on to get a fresh dependents list.
         /// Outside WebDb the listeners in Solve do this job, so this returns at once.
+        /// The final call (finished) reads only the dependents: the work is done, so a pause set
+        /// now is not applied, as the listener stopped before that call does outside WebDb.
         /// </summary>
-        private async Task PollAsync(INewCoverMachine method, bool force = false)
+        private async Task PollAsync(INewCoverMachine method, bool force = false, bool finished = false)
         {
             if (!WebDbMode || (!force && _nextPoll > DateTime.Now))
                 return;
@@ -52,6 +54,9 @@ namespace CoverProcess
             {
                 SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Nao conseguiu ler as dependencias de " + _dependenciesPath + ": " + x.Message);
             }
+
+            if (finished)
+                return;
 
             try
             {
@@ -129,7 +134,7 @@ namespace CoverProcess
 
                 // A 100% update forces a poll, so the final wake-up goes to the current dependents
                 // and not a list up to 30 seconds old.
-                await PollAsync(method, progress == 100);
+                await PollAsync(method, progress == 100, progress == 100);
 
                 var docs = method.DependecyDocs;
 
@@ -665,10 +670,9 @@ namespace CoverProcess
             catch (Exception x)
             {
                 SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, x.Message);
-                // Outside WebDb an upload failure is only logged, and the run still publishes with
-                // this file name. In WebDb it throws, and the run ends up Rejected.
-                if (WebDbMode)
-                    throw new Exception("Nao foi possivel guardar o desdobramento na nuvem: " + x.Message, x);
+                // An upload failure throws in every mode, and the run ends up Rejected instead of
+                // publishing a file name whose file does not exist.
+                throw new Exception("Nao foi possivel guardar o desdobramento na nuvem: " + x.Message, x);
             }
         }
     }

@@ -73,16 +73,18 @@ namespace Selrivo.Core.CoverProcess
             }
 
 
-            // Only logs the argument count; execution continues past here even with fewer than two
-            // arguments.
+            // Logs the argument count; with fewer than two arguments the process ends here with
+            // exit code -1.
             switch (args.Length)
             {
                 case 0:
                     SelrivoDebugger.Instance.Log(1000, "Entrou em CoverProcesses sem algumentos");
-                    break;
+                    Environment.ExitCode = -1;
+                    return;
                 case 1:
                     SelrivoDebugger.Instance.Log(1000, $"Entrou em CoverProcesses {args[0]} faltando um argumento");
-                    break;
+                    Environment.ExitCode = -1;
+                    return;
                 case 2:
                     SelrivoDebugger.Instance.Log(1000, $"Entrou em CoverProcesses {args[0]} {args[1]}");
                     break;
@@ -112,6 +114,11 @@ namespace Selrivo.Core.CoverProcess
                 case "ImpCust":
                     method = new GodNumber.CPlusPlus.ImporterCustomerMethod();
                     break;
+
+                default:
+                    Console.Error.WriteLine($"CoverProcess: metodo desconhecido {args[0]}");
+                    Environment.ExitCode = -1;
+                    return;
             }
 
             Solver solver = new Solver();
