@@ -90,7 +90,7 @@ public class CoverProcessTests
 
         var run = new Solver { Method = new NewGreedyAlgorithm() }.Solve(key, "methods/GreeAlg/processing-tasks");
         // A pausa chega com a roda andando (ela dura bem menos de 30 s): só a leitura final a vê.
-        while (!(await Db.Document(task).GetSnapshotAsync()).ToDictionary().ContainsKey("progress"))
+        while (!run.IsCompleted && !(await Db.Document(task).GetSnapshotAsync()).ToDictionary().ContainsKey("progress"))
             await Task.Delay(100);
         await Db.Document(task).SetFieldsAsync(new Dictionary<string, object> { ["state"] = "pause" });
         await run;
