@@ -11,13 +11,26 @@ namespace Selrivo.Core.DatabaseInterfaces
         public abstract SetOptions MergeFields(params string[] fieldMask);
         public abstract SetOptions MergeFields(params FieldPath[] fieldMask);
 
-        public static SetOptions Overwrite { get; }
-        public static SetOptions MergeAll { get; }
+        public static SetOptions Overwrite { get; } = new Preset(false, null);
+        public static SetOptions MergeAll { get; } = new Preset(true, null);
+
+        protected SetOptions(bool merge = false, IReadOnlyList<FieldPath> fieldMask = null)
+        {
+            Merge = merge;
+            FieldMask = fieldMask;
+        }
 
         public bool Merge { get; }
         /// <summary>
         /// Lists the fields a masked merge may touch; other fields stay as stored.
         /// </summary>
         public IReadOnlyList<FieldPath> FieldMask { get; }
+
+        private sealed class Preset : SetOptions
+        {
+            public Preset(bool merge, IReadOnlyList<FieldPath> fieldMask) : base(merge, fieldMask) { }
+            public override SetOptions MergeFields(params string[] fieldMask) => throw new System.NotSupportedException();
+            public override SetOptions MergeFields(params FieldPath[] fieldMask) => new Preset(true, fieldMask);
+        }
     }
 }

@@ -9,11 +9,13 @@ namespace FirestoreCast
     internal partial class ChangeListener : IChangeListener
     {
         /// <summary>
-        /// Wraps the Firestore SDK listener so callers see the shared IChangeListener type.
+        /// Wraps the Firestore SDK listener so callers see the shared IChangeListener type; cancelling
+        /// the caller's token stops it.
         /// </summary>
-        public ChangeListener(FirestoreChangeListener listener)
+        public ChangeListener(FirestoreChangeListener listener, CancellationToken cancellationToken = default)
         {
             firestoreChangeListener = listener;
+            cancellationToken.Register(() => listener.StopAsync(CancellationToken.None));
         }
 
         public Task ListenerTask => throw new NotSupportedException();

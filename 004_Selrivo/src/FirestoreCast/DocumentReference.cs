@@ -63,30 +63,37 @@ namespace FirestoreCast {
         }
 
         /// <summary>
-        /// The token is only passed through to the callback; the listener itself is not tied to it.
+        /// The token is passed to the callback and cancelling it stops the listener.
         /// </summary>
         public IChangeListener Listen(Func<IDocumentSnapshot, CancellationToken, Task> callback, CancellationToken cancellationToken = default)
         {
-            // Each change is logged with the document path before the callback runs.
+            // Each change is logged with the document path before the callback runs. The lambda
+            // runs as async void, so a callback failure is logged here instead of escaping.
             return new ChangeListener(documentReference.Listen( async (documentSnapshot)=>{
                 SelrivoDebugger.Instance.Log($"Teve modificação no documento {documentReference.Path}");
-                await callback(new DocumentSnapshot(documentSnapshot), cancellationToken);
-            }));
+                try {
+                    await callback(new DocumentSnapshot(documentSnapshot), cancellationToken);
+                } catch(Exception ex){
+                    SelrivoDebugger.Instance.LogError($"Falha no listener de {documentReference.Path}", ex);
+                }
+            }), cancellationToken);
         }
 
         public IChangeListener Listen(Action<IDocumentSnapshot> callback, CancellationToken cancellationToken = default)
         {
             return new ChangeListener(documentReference.Listen( (documentSnapshot) => {
                 callback(new DocumentSnapshot(documentSnapshot));
-            }));
+            }), cancellationToken);
         }
 
         /// <summary>
-        /// Options and the token are not forwarded; any exception from the write yields null
-        /// instead of propagating, so callers must check for null.
+        /// A merge is refused, not turned into an overwrite; the token is not forwarded. Any
+        /// exception from the write yields null instead of propagating, so callers must check for null.
         /// </summary>
         public async Task<IWriteResult?> SetAsync(object documentData, SetOptions? options =null, CancellationToken cancellationToken = default)
         {
+            if (options?.Merge == true)
+                throw new NotImplementedException("SetOptions not implemented.");
             try {
                 return new WriteResult(await documentReference.SetAsync(documentData));
             }  catch(Exception){

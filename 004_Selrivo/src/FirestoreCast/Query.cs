@@ -60,7 +60,7 @@ namespace FirestoreCast {
             return new ChangeListener(query.Listen((querySnapshot)   => {
                 SelrivoDebugger.Instance.Log(25, "Chegou callback no listener de query");
                 callback(new QuerySnapshot(querySnapshot));
-            }));
+            }), cancellationToken);
         }
 
         public IChangeListener Listen(Func<object, object> p)

@@ -195,9 +195,9 @@ namespace Selrivo.Core.Database.BlobStorage
         {
             var relative = path.Replace('/', Path.DirectorySeparatorChar);
             var full = Path.GetFullPath(Path.Combine(_rootFolder, relative));
-            // The prefix check is on the raw string, so a sibling folder whose name starts with
-            // the root name also passes.
-            if (!full.StartsWith(Path.GetFullPath(_rootFolder), StringComparison.OrdinalIgnoreCase))
+            // The prefix ends in a separator, so a sibling folder whose name starts with the root
+            // name does not pass.
+            if (!full.StartsWith(Path.GetFullPath(_rootFolder + Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException("Path fora da pasta de armazenamento: " + path);
             }

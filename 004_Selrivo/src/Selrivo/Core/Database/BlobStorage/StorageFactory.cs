@@ -139,9 +139,9 @@ namespace Selrivo.Core.Database.BlobStorage
                             connection.InvalidateToken);
                     }
 
-                    // This path passes ApiAddress unchanged, so an address ending in "/api" here
-                    // gives "/api/api/storage" routes.
-                    return new WebApiProxyStorage(settings.ApiAddress, settings.UserName, settings.Password);
+                    // The routes already carry "/api", so a trailing "/api" is dropped here too.
+                    var address = settings.ApiAddress?.TrimEnd('/') ?? "";
+                    return new WebApiProxyStorage(address.EndsWith("/api", StringComparison.OrdinalIgnoreCase) ? address[..^4] : address, settings.UserName, settings.Password);
 
                 default:
                     throw new NotSupportedException($"Provedor de storage nao suportado: {settings.Provider}");

@@ -1,3 +1,4 @@
+using Selrivo.Core.Commom.Debugger;
 using Selrivo.Core.DatabaseInterfaces;
 using System;
 using System.Collections.Generic;
@@ -108,29 +109,44 @@ namespace Selrivo.Core.Database.WebDbCast
                     countStart++;
                     _webApiConnection.GetDocumentSnapShotAsync(Path).ContinueWith((task) =>
                     {
-                        _documentData = task.Result;
-                        onNext(new DocumentSnapshot(_documentData));
-                        foreach (var ch in _previousChanges)
+                        lock (_previousChanges)
                         {
-                            threatChange(ch);
+                            if (task.IsFaulted)
+                                onError?.Invoke(task.Exception);
+                            else
+                            {
+                                _documentData = task.Result;
+                                onNext(new DocumentSnapshot(_documentData));
+                            }
+                            foreach (var ch in _previousChanges)
+                            {
+                                threatChange(ch);
+                            }
+                            _previousChanges.Clear();
+                            countStart = 10;
                         }
-                        _previousChanges.Clear();
                     });
                 }
                 else
                 {
-
-                    threatChange(change);
-                    // Changes are buffered only while fewer than two starts have been seen; past
-                    // 1000 buffered changes the count is pushed to 11 so buffering stops.
-                    if (countStart < 2)
+                    lock (_previousChanges)
                     {
-                        _previousChanges.Add(change);
-                        if (_previousChanges.Count > 1000)
-                            countStart = 11;
+                        // Until the first load ends (count below 2) changes are only buffered, to be
+                        // replayed on top of it; past 1000 buffered changes the count is pushed to 11
+                        // so buffering stops.
+                        if (countStart < 2)
+                        {
+                            _previousChanges.Add(change);
+                            if (_previousChanges.Count > 1000)
+                                countStart = 11;
+                        }
+                        else
+                        {
+                            threatChange(change);
+                            if (_previousChanges.Count > 0)
+                                _previousChanges.Clear();
+                        }
                     }
-                    else if (_previousChanges.Count > 0)
-                        _previousChanges.Clear();
                 }
             });
             _webApiConnection.AddListener(changeListener);
@@ -148,8 +164,9 @@ namespace Selrivo.Core.Database.WebDbCast
                     countStart = 10;
                 }
             });
-            // No unsubscribe function is returned; callers get null.
-            return null;
+            // Calling the returned function removes the listener; the Action it returns does the same.
+            Action stop = () => changeListener.StopAsync();
+            return (_, _, _) => { stop(); return stop; };
         }
 
         public async Task<IDocumentSnapshot> GetSnapshotAsync()
@@ -245,29 +262,44 @@ namespace Selrivo.Core.Database.WebDbCast
                     countStart++;
                     _webApiConnection.GetDocumentSnapShotAsync(Path).ContinueWith((task) =>
                     {
-                        _documentData = task.Result;
-                        callback(new DocumentSnapshot(_documentData));
-                        foreach (var ch in _previousChanges)
+                        lock (_previousChanges)
                         {
-                            threatChange(ch);
+                            if (task.IsFaulted)
+                                SelrivoDebugger.Instance.LogError("Falha na carga inicial de " + Path, task.Exception);
+                            else
+                            {
+                                _documentData = task.Result;
+                                callback(new DocumentSnapshot(_documentData));
+                            }
+                            foreach (var ch in _previousChanges)
+                            {
+                                threatChange(ch);
+                            }
+                            _previousChanges.Clear();
+                            countStart = 10;
                         }
-                        _previousChanges.Clear();
                     });
                 }
                 else
                 {
-
-                    threatChange(change);
-                    if (countStart < 2)
+                    lock (_previousChanges)
                     {
-                        _previousChanges.Add(change);
-                        // Above 1000 buffered changes the count is set to 11, so later changes are
-                        // no longer buffered.
-                        if (_previousChanges.Count > 1000)
-                            countStart = 11;
+                        // Until the first load ends changes are only buffered, to be replayed on top of it.
+                        if (countStart < 2)
+                        {
+                            _previousChanges.Add(change);
+                            // Above 1000 buffered changes the count is set to 11, so later changes are
+                            // no longer buffered.
+                            if (_previousChanges.Count > 1000)
+                                countStart = 11;
+                        }
+                        else
+                        {
+                            threatChange(change);
+                            if (_previousChanges.Count > 0)
+                                _previousChanges.Clear();
+                        }
                     }
-                    else if (_previousChanges.Count > 0)
-                        _previousChanges.Clear();
                 }
             });
             _webApiConnection.AddListener(changeListener);

@@ -30,12 +30,12 @@ public class DocumentSnapshot : IDocumentSnapshot
         get
         {
             // Prefers an explicit "id" field; otherwise takes the part of "_id" after the last
-            // "#", so "games#42" gives "42".
+            // "#", so "games#42" gives "42"; with neither, the id is empty.
             if (_documentData == null)
                 return string.Empty;
             if (_documentData.ContainsKey("id"))
                 return _documentData["id"].ToString();
-            return _documentData["_id"].ToString().Split("#").Last();
+            return _documentData.TryGetValue("_id", out var key) ? key.ToString().Split("#").Last() : string.Empty;
         }
     }
 
@@ -74,6 +74,8 @@ public class DocumentSnapshot : IDocumentSnapshot
             if (typeof(T) == typeof(long[])) return (T)(object)new long[0];
             if (typeof(T) == typeof(int[])) return (T)(object)new int[0];
             if (typeof(T) == typeof(List<int>)) return (T)(object)new List<int>();
+            if (typeof(T) == typeof(List<long>)) return (T)(object)new List<long>();
+            if (typeof(T) == typeof(List<string>)) return (T)(object)new List<string>();
             if (typeof(T) == typeof(List<object>)) return (T)(object)new List<object>();
             if (typeof(T) == typeof(object[])) return (T)(object)new object[0];
             return default(T);

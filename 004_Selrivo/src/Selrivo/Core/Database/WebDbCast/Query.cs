@@ -1,3 +1,4 @@
+using Selrivo.Core.Commom.Debugger;
 using Selrivo.Core.DatabaseInterfaces;
 using System;
 using System.Collections.Generic;
@@ -132,9 +133,7 @@ namespace Selrivo.Core.Database.WebDbCast
 
         /// <summary>
         /// Applies the operations in memory to the locally held documents. Order is fixed by kind,
-        /// not by the order they were added: orderBy, startAt, limit, whereEqualTo, then where.
-        /// Limit therefore runs before the filters, so a limit of 10 followed by a filter can leave
-        /// fewer than 10 documents.
+        /// not by the order they were added: orderBy, startAt, whereEqualTo, where, then limit.
         /// </summary>
         public List<IDictionary<string, object>> ApplyQueryOperations()
         {
@@ -163,15 +162,6 @@ namespace Selrivo.Core.Database.WebDbCast
                 result = result.Where(x => x["_id"].ToString().CompareTo(op.value.ToString()) >= 0).ToList();
                 appliedCount++;
             }
-            // Apply limit if it exists
-            foreach (var op in QueryOperations.Where(x => x.key == "limit"))
-            {
-                if (result.Count > op.limit)
-                {
-                    result = result.Take(op.limit).ToList();
-                }
-                appliedCount++;
-            }
             // Equality is tested on ToString() forms, case-insensitively, so the number 5 and the
             // string "5" both match.
             foreach (var op in QueryOperations.Where(x => x.key == "whereEqualTo"))
@@ -195,6 +185,15 @@ namespace Selrivo.Core.Database.WebDbCast
                 else if (op.opStr == "containsSimilar" && op.value != null && !string.IsNullOrEmpty(op.value.ToString()))
                 {
                     result = result.Where(x => x[op.fieldPath.ToString()].ToString().IndexOf(op.value.ToString(), StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+                }
+                appliedCount++;
+            }
+            // Apply limit if it exists
+            foreach (var op in QueryOperations.Where(x => x.key == "limit"))
+            {
+                if (result.Count > op.limit)
+                {
+                    result = result.Take(op.limit).ToList();
                 }
                 appliedCount++;
             }
@@ -301,14 +300,15 @@ namespace Selrivo.Core.Database.WebDbCast
         /// </summary>
         public IChangeListener Listen(Action<IQuerySnapshot> callback, CancellationToken cancellationToken = default)
         {
-            // Operation types: 0 and 2 add the full document, 1 merges and removes fields on the
-            // document with the same "_id", 3 removes it. Updates and deletes for ids not held
-            // locally are ignored.
+            // Operation types: 0 and 2 put the full document in place of any held one with the same
+            // "_id", 1 merges and removes fields on the document with the same "_id", 3 removes it.
+            // Updates and deletes for ids not held locally are ignored.
             Action<ChangeSnapshot> threatChange = (change) =>
             {
                 switch (change.operationType)
                 {
                     case 0:
+                        this._documentData.RemoveAll(x => x["_id"].ToString() == change.fullDocument["_id"].ToString());
                         this._documentData.Add(change.fullDocument);
                         var data0 = this.ApplyQueryOperations();
                         // Only type 0 suppresses the callback when the filtered result is the same
@@ -332,7 +332,8 @@ namespace Selrivo.Core.Database.WebDbCast
                             return;
                         }
                         break;
-                    case 2: // Insert
+                    case 2: // Replace
+                        this._documentData.RemoveAll(x => x["_id"].ToString() == change.fullDocument["_id"].ToString());
                         this._documentData.Add(change.fullDocument);
                         var data2 = this.ApplyQueryOperations();
                         this._previousFinalDocumentData = new List<object>(data2);
@@ -364,35 +365,36 @@ namespace Selrivo.Core.Database.WebDbCast
                         this._webApiConnection.GetQuerySnapshotAsync(Path, QueryOperations)
                             .ContinueWith((task) =>
                             {
-                                // The loaded result replaces the local documents outright.
-                                // Buffered changes are then replayed, which may apply some of them
-                                // twice if the load already held them.
-                                this._documentData = task.Result;
-                                this._previousFinalDocumentData = new List<object>(this._documentData);
-                                callback(new QuerySnapshot(this._documentData));
-
-                                List<ChangeSnapshot> listLocalChange;
+                                // The loaded result replaces the local documents outright; a failed
+                                // load is logged and keeps them. Buffered changes are then replayed
+                                // (an insert of a held "_id" replaces it) and buffering ends. The
+                                // lock keeps hub changes out until then.
                                 lock (this._previousChanges)
                                 {
-                                    listLocalChange = new(this._previousChanges);
-                                }
-                                foreach (var localChange in listLocalChange)
-                                {
-                                    threatChange(localChange);
-                                }
-                                lock (this._previousChanges)
-                                {
+                                    if (task.IsFaulted)
+                                        SelrivoDebugger.Instance.LogError("Falha na carga inicial da consulta " + Path, task.Exception);
+                                    else
+                                    {
+                                        this._documentData = task.Result;
+                                        this._previousFinalDocumentData = new List<object>(this._documentData);
+                                        callback(new QuerySnapshot(this._documentData));
+                                    }
+                                    foreach (var localChange in this._previousChanges)
+                                    {
+                                        threatChange(localChange);
+                                    }
                                     this._previousChanges.Clear();
+                                    countStart = 10;
                                 }
                             });
                         return;
                     }
-                    threatChange(change);
                     lock (this._previousChanges)
                     {
-                        // Buffering stays on while countStart is below 2. It stops once the buffer
-                        // passes 1000 entries or after the one-second timer sees the load started.
-                        // After that, the buffer is cleared on the next change.
+                        // Until the load ends (countStart below 2) changes are only buffered. Buffering
+                        // also stops once the buffer passes 1000 entries or after the one-second timer
+                        // sees the load started. After that, changes are applied and the buffer is
+                        // cleared on the next change.
                         if (countStart < 2)
                         {
                             this._previousChanges.Add(change);
@@ -402,9 +404,11 @@ namespace Selrivo.Core.Database.WebDbCast
                                 return;
                             }
                         }
-                        else if (this._previousChanges.Count > 0)
+                        else
                         {
-                            this._previousChanges.Clear();
+                            threatChange(change);
+                            if (this._previousChanges.Count > 0)
+                                this._previousChanges.Clear();
                         }
                     }
                 });

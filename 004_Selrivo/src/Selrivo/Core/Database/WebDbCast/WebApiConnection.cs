@@ -117,6 +117,8 @@ namespace Selrivo.Core.Database.WebDbCast
                 })
                 .WithAutomaticReconnect()
                 .Build();
+                // O retorno de GetItemsFromFile fica registrado na conexao antiga: registra de novo nesta.
+                _callbackGetBetItemsHandler = null;
 
                 RegistrarHandlers();
 
