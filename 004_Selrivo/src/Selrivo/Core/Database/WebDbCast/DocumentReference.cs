@@ -181,7 +181,7 @@ namespace Selrivo.Core.Database.WebDbCast
 
         public async Task<IWriteResult> SetAsync(object documentData, SetOptions options = null, CancellationToken cancellationToken = default)
         {
-            if (options != null)
+            if (options?.Merge == true)
                 throw new NotImplementedException("SetOptions not implemented.");
             await _webApiConnection.SetDocumentAsync(Path, documentData);
             return new WriteResult();
