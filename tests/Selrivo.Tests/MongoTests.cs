@@ -77,6 +77,37 @@ public class MongoTests
     }
 
     [Fact]
+    public async Task QueriesHonourStrictOperatorsBoundsWithoutDirectionAndLiteralSearch()
+    {
+        var db = Db.Value;
+        foreach (var (id, name, num) in new[] { ("A", "c", 1), ("B", "b", 2), ("C", "a", 3), ("D", "mega (sena)", 4) })
+            await db.Document("queries/q1/items/" + id).SetAsync(new { name, num });
+        var items = db.Collection("queries/q1/items");
+
+        Assert.Equal(new[] { "A" }, (await items.Where("num", "<", 2).GetSnapshotAsync()).Documents.Select(x => x.Id));
+        Assert.Equal(new[] { "D" }, (await items.Where("num", ">", 3).GetSnapshotAsync()).Documents.Select(x => x.Id));
+        Assert.Equal(3, items.Where("num", "!=", 2).GetCount());
+        Assert.Equal(new[] { "B", "A", "D" }, (await items.OrderBy("name", null).StartAt("b").GetSnapshotAsync()).Documents.Select(x => x.Id));
+        Assert.Equal(new[] { "C", "B" }, (await items.OrderBy("name", null).EndAt("b").GetSnapshotAsync()).Documents.Select(x => x.Id));
+        Assert.Equal(new[] { "D" }, (await items.Where("name", "containsSimilar", "Mega (Sena)").GetSnapshotAsync()).Documents.Select(x => x.Id));
+    }
+
+    [Fact]
+    public async Task NullStringsDirectSubcollectionsAndWriteErrorsAreReported()
+    {
+        var db = Db.Value;
+        await db.Document("owners/o1/pets/p1").SetAsync(new { name = (string)null });
+        Assert.Equal("", (await db.Document("owners/o1/pets/p1").GetSnapshotAsync()).GetValue<string>("name"));
+
+        await db.Document("owners/o1/pets/p1/toys/t1").SetAsync(new { n = 1 });
+        await db.Document("owners/o1/petsx/p1/bones/b1").SetAsync(new { n = 1 });
+        Assert.Equal(new[] { "owners/o1/pets/p1/toys" }, db.Document("owners/o1/pets/p1").ListCollections().Select(x => x.Path));
+
+        await Assert.ThrowsAsync<InvalidCastException>(() => db.Document("owners/o1/pets/p2").SetAsync(new { _removed = 1 }));
+        await Assert.ThrowsAsync<InvalidCastException>(() => db.Document("owners/o1/pets/p1").SetFieldsAsync(new { _removed = 1 }));
+    }
+
+    [Fact]
     public async Task ListenerSeesAChangeAndTheSoftDelete()
     {
         var db = Db.Value;
@@ -111,5 +142,28 @@ public class MongoTests
         db.ClearRemoveds(db.ListRootCollectionNames(), "", true);
         Assert.Empty(db.ListRemovedDocuments("#reports#delays"));
         Assert.Equal(new[] { "new", "none" }, (await db.Collection("reports/r1/delays").GetSnapshotAsync()).Documents.Select(x => x.Id).OrderBy(x => x));
+    }
+
+    [Fact]
+    public async Task CopyAndClearKeepToTheirBranchCollectionsAndDatabase()
+    {
+        var db = Db.Value;
+        var other = new SelrivoMongoDb(SelrivoMongo.Instance.MongoClient.GetDatabase("other_" + Guid.NewGuid().ToString("N")[..8]));
+        foreach (var path in new[] { "cp/1", "cp/10", "cp/1/sub/s1", "cpx/1" })
+            await db.Document(path).SetAsync(new { n = 1 });
+        db.CopyBranchTo("cp/1", other);
+        Assert.Equal(new[] { "#cp", "#cp#sub" }, other.ListRootCollectionNames().OrderBy(x => x));
+        Assert.Equal(new[] { "1" }, (await other.Collection("cp").GetSnapshotAsync()).Documents.Select(x => x.Id));
+
+        await other.Document("cp/1").DeleteAsync();
+        other.ClearRemoveds(other.ListRootCollectionNames(), "", true, true);
+        Assert.Empty(other.ListRemovedDocuments("#cp"));
+        Assert.False(other.Document("cp/1/sub/s1").Exists);
+
+        await db.Document("cl/1").SetAsync(new { n = 1 });
+        await db.Document("cly/1/sub/s1").SetAsync(new { n = 1 });
+        await db.Document("cl/1").DeleteAsync();
+        db.ClearRemoveds(new List<string> { "#cl", "#cly", "#cly#sub" }, "", true, true);
+        Assert.True(db.Document("cly/1/sub/s1").Exists);
     }
 }

@@ -14,6 +14,8 @@ internal class CollectionReference : Query, ICollectionReference
 {
     private Google.Cloud.Firestore.CollectionReference _collectionReference;
     private IMongoDatabase _ravenDatabase;
+    private static readonly object _addIdLock = new object();
+    private static long _lastAddId;
 
     public CollectionReference(string path, IMongoDatabase mongoDatabase) : base(path, mongoDatabase)
     {
@@ -29,8 +31,10 @@ internal class CollectionReference : Query, ICollectionReference
     public Task AddAsync(Dictionary<string, object?> dic)
     {
 
-        // The id is the current local time in ticks, so two adds within the same tick share an id.
-        var Id = DateTime.Now.Ticks.ToString();
+        // The id is the current local time in ticks, raised past the last id given here, so two
+        // adds within the same tick still get different ids.
+        string Id;
+        lock (_addIdLock) Id = (_lastAddId = Math.Max(DateTime.Now.Ticks, _lastAddId + 1)).ToString();
         DocumentReference document = new DocumentReference(this._path, Id, _ravenDatabase);
         return document.SetAsync(dic);
     }
@@ -110,8 +114,7 @@ internal class CollectionReference : Query, ICollectionReference
         catch (Exception err)
         {
 
-            // The original exception and its details are dropped here.
-            throw (new Exception());
+            throw;
         }
         return new WriteResult();
     }

@@ -286,7 +286,7 @@ namespace Selrivo.Core.Database.MongoCast
             }
             catch (Exception e)
             {
-                throw new Exception();
+                throw;
             }
 
             return new WriteResult();
@@ -304,9 +304,9 @@ namespace Selrivo.Core.Database.MongoCast
             List<ICollectionReference> result = new List<ICollectionReference>();
             total.ForEach(x =>
             {
-                // The prefix test is on the raw name, so the segment-count check above does the
-                // real depth filtering.
-                if (x.StartsWith(mongoCol.CollectionName))
+                // The prefix ends with the separator, so only collections under this one pass; the
+                // segment-count check below keeps the direct children.
+                if (x.StartsWith(mongoCol.CollectionName + "#"))
                 {
 
                     var subcolList = x.Split('#');
@@ -393,7 +393,7 @@ namespace Selrivo.Core.Database.MongoCast
             }
             catch (Exception e)
             {
-                throw new Exception();
+                throw;
             }
 
             return new WriteResult();
@@ -448,7 +448,7 @@ namespace Selrivo.Core.Database.MongoCast
             }
             catch (Exception e)
             {
-                throw new Exception();
+                throw;
             }
 
             return new WriteResult();

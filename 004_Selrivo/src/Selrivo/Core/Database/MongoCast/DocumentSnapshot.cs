@@ -82,7 +82,7 @@ namespace Selrivo.Core.Database.MongoCast
       try
       {
         if (typeof(T) == typeof(string))
-          return (T)(object)value.ToString();
+          return (T)(object)(value.IsBsonNull ? string.Empty : value.ToString());
 
         if (typeof(T) == typeof(long) && value.IsInt64)
           return (T)(object)value.AsInt64;

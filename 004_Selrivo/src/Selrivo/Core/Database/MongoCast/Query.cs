@@ -188,8 +188,17 @@ namespace Selrivo.Core.Database.MongoCast
                     case "<=":
                         filter &= builder.Lte(x.FieldPath, x.Value);
                         break;
-                    // Operators other than "==", ">=" and "<=" are silently dropped, so the query
-                    // is not narrowed by them.
+                    case ">":
+                        filter &= builder.Gt(x.FieldPath, x.Value);
+                        break;
+                    case "<":
+                        filter &= builder.Lt(x.FieldPath, x.Value);
+                        break;
+                    case "!=":
+                        filter &= builder.Ne(x.FieldPath, x.Value);
+                        break;
+                    // Operators other than "==", ">=", "<=", ">", "<" and "!=" are silently
+                    // dropped, so the query is not narrowed by them.
                     default:
                         break;
                 }
@@ -200,8 +209,9 @@ namespace Selrivo.Core.Database.MongoCast
             {
                 // Case-insensitive match where each space may match any run of whitespace, or
                 // none. Example: " new york " becomes "(?i)new\s*york", matching "NewYork" and
-                // "new   York". Other regex characters in the value are not escaped.
-                var like = "(?i)" + x.Value.ToString().Trim().Replace(" ", "\\s*");
+                // "new   York". Other regex characters in the value are escaped, so they match
+                // themselves.
+                var like = "(?i)" + System.Text.RegularExpressions.Regex.Escape(x.Value.ToString().Trim()).Replace("\\ ", "\\s*");
                 filter &= builder.Regex(x.FieldPath, new BsonRegularExpression(like));
             });
 
@@ -218,7 +228,7 @@ namespace Selrivo.Core.Database.MongoCast
                 {
                     filter &= builder.Lte(orderQuery.FieldPath, x.Value);
                 } //if exists empty or asc
-                else if ((orderQuery = QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || y.DirectionStr == ""))) != null)
+                else if ((orderQuery = QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || string.IsNullOrEmpty(y.DirectionStr)))) != null)
                 {
                     filter &= builder.Gte(orderQuery.FieldPath, x.Value);
                 }
@@ -239,7 +249,7 @@ namespace Selrivo.Core.Database.MongoCast
                 {
                     filter &= builder.Gte(orderQuery.FieldPath, x.Value);
                 } //if exists empty or asc
-                else if ((orderQuery = QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || y.DirectionStr == ""))) != null)
+                else if ((orderQuery = QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || string.IsNullOrEmpty(y.DirectionStr)))) != null)
                 {
                     filter &= builder.Lte(orderQuery.FieldPath, x.Value);
                 }

@@ -30,7 +30,7 @@ namespace Selrivo.Core.Database.MongoCast
         public int Limit { get; internal set; }
 
         /// <summary>
-        /// Set only for "where" operations; FillFilter understands "==", "&gt;=" and "&lt;=".
+        /// Set only for "where" operations; FillFilter understands "==", "&gt;=", "&lt;=", "&gt;", "&lt;" and "!=".
         /// </summary>
         public string Operation { get; internal set; }
     }

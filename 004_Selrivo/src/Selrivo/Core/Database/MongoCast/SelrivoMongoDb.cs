@@ -61,9 +61,10 @@ namespace Selrivo.Core.Database.MongoCast
         public void CopyBranchTo(string rawCollectionName, SelrivoMongoDb target)
         {
             var mongoRegister  = MongoUtil.ConvertPathToMongoRegister(rawCollectionName);
-            // Prefix match on the mapped name, so the root collection and every subcollection
-            // under it is copied. For "a/1" that is "#a", "#a#b" and so on.
-            var collectionNames = _db.ListCollections().ToList().Select(x => { return x.GetValue("name").AsString; }).ToList().Where(x => x.IndexOf(mongoRegister.CollectionName) == 0 ).ToList();
+            // Prefix match on the mapped name followed by the separator, so the root collection and
+            // every subcollection under it is copied. For "a/1" that is "#a", "#a#b" and so on,
+            // but not "#ab".
+            var collectionNames = _db.ListCollections().ToList().Select(x => { return x.GetValue("name").AsString; }).ToList().Where(x => (x + "#").IndexOf(mongoRegister.CollectionName + "#") == 0 ).ToList();
             collectionNames.ForEach(name =>
             {
                 // PathId is the owner part of the path ("1" for "a/1"). It is empty when the path
@@ -95,9 +96,9 @@ namespace Selrivo.Core.Database.MongoCast
                 }
                 else
                 {
-                    // In a root collection the owner id is the document id itself, so only the
-                    // prefix is matched.
-                    docFilter &= filterBuilder.Regex("_id", new BsonRegularExpression("^" + ownerId));
+                    // In a root collection the owner id is the document id itself, so the whole id
+                    // is matched.
+                    docFilter &= filterBuilder.Regex("_id", new BsonRegularExpression("^" + ownerId + "$"));
                 }
             }
 
@@ -133,6 +134,7 @@ namespace Selrivo.Core.Database.MongoCast
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
                 
 
@@ -180,7 +182,7 @@ namespace Selrivo.Core.Database.MongoCast
                 .Where(x => x.IndexOf("#") == 0).ToList()
                 .ForEach(collectionName =>
                 {
-                    var coll = SingletonPattern<SelrivoMongo>.Instance.Db.GetCollection<BsonDocument>(collectionName);
+                    var coll = _db.GetCollection<BsonDocument>(collectionName);
                     FilterDefinition<BsonDocument> docFilter = new BsonDocument();
 
                     FilterDefinitionBuilder<BsonDocument> filterBuilder = Builders<BsonDocument>.Filter;
@@ -219,10 +221,10 @@ namespace Selrivo.Core.Database.MongoCast
                                 // parent ids can still be read.
                                 if (recursive)
                                 {
-                                    // Subcollections are picked by name prefix. The prefix filter
-                                    // in the call reaches all depths, so the call does not recurse
-                                    // again.
-                                    var subCollectionNames = collectionNames.Where(x => x.IndexOf(collectionName) == 0 && x != collectionName).ToList();
+                                    // Subcollections are picked by name prefix followed by the
+                                    // separator. The prefix filter in the call reaches all depths,
+                                    // so the call does not recurse again.
+                                    var subCollectionNames = collectionNames.Where(x => x.IndexOf(collectionName + "#") == 0 && x != collectionName).ToList();
                                     // Assumes _id is a string; other id types throw here.
                                     ClearRemoveds(subCollectionNames, outKeyModel.Value.AsString, false);
                                 }
@@ -287,7 +289,7 @@ namespace Selrivo.Core.Database.MongoCast
 
         public async Task UpdateIndexes(Dictionary<string, string[]> collectionKeys)
         {
-            _db.ListCollections().ToList().ForEach(async c =>
+            _db.ListCollections().ToList().ForEach(c =>
             {
                 var collectionName = c.GetValue("name").AsString;
                 // _pathIds is checked in every collection, plus any extra keys given for that
@@ -306,7 +308,7 @@ namespace Selrivo.Core.Database.MongoCast
 
                     bool needCreateKey = true;
 
-                    cursor.ForEachAsync(i =>
+                    cursor.ToList().ForEach(i =>
                     {
                         // A key counts as indexed if it appears in any index, compound indexes
                         // included.
@@ -326,7 +328,7 @@ namespace Selrivo.Core.Database.MongoCast
                         var createIndexModel =
                             new CreateIndexModel<BsonDocument>(indexKeysDefinition, createIndexOptions);
 
-                        collection.Indexes.CreateOneAsync(createIndexModel).ConfigureAwait(false);
+                        collection.Indexes.CreateOne(createIndexModel);
 
                     }
 
