@@ -2,11 +2,13 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Microsoft.AspNetCore.SignalR.Client;
 using Selrivo.Core.Commom;
 using Selrivo.Core.Commom.Machines;
 using Selrivo.Core.Database;
 using Selrivo.Core.Database.WebDbCast;
+using Selrivo.Core.Lib;
 using Selrivo.Core.Lib.Operations;
 using Xunit;
 
@@ -123,6 +125,25 @@ public class ServerTests
             if (saved == null) ServerTokenStore.Delete();
             else File.WriteAllBytes(ServerTokenStore.FilePath, saved);
         }
+    }
+
+    [Fact]
+    public async Task OneWaitingTasksSnapshotStartsOnlyWhatTheFreeMemoryHolds()
+    {
+        _ = WebApiStandIn.Root;
+        var db = SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase();
+        var operation = new SimulatedAnnealingOperation();
+        // Cada tarefa cabe sozinha na memória livre; as duas juntas não.
+        var memory = (SingletonPattern<PerformanceManager>.Instance.GetFreeMemory() - SingletonPattern<PerformanceManager>.Instance.FreeMemoryRequired) * 2 / 3;
+        foreach (var key in new[] { "31-6-5-4", "32-6-5-4" })
+            await db.Document("methods/SimAnn/waiting-tasks/" + key).SetAsync(new Dictionary<string, object> { ["status"] = 0, ["memory"] = memory });
+        typeof(BaseMethodOperation).GetMethod("WaitingTasksArrivedTasksArrived", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(operation, new object[] { await db.Collection("methods/SimAnn/waiting-tasks").GetSnapshotAsync() });
+
+        WaitFor(() => db.Collection("methods/SimAnn/waiting-tasks").GetSnapshotAsync().Result.Count < 2, 10);
+        Thread.Sleep(1000);
+        Assert.Equal(1, (await db.Collection("methods/SimAnn/processing-tasks").GetSnapshotAsync()).Count);
+        Assert.Equal(1, (await db.Collection("methods/SimAnn/waiting-tasks").GetSnapshotAsync()).Count);
     }
 
     [Fact]

@@ -59,8 +59,8 @@ namespace Selrivo.Core.Commom.Debugger
                     }
                     else
                     {
-                        _allwaysOnCodes.Clear();
-                        _allwaysOnCodes.Add(1);
+                        // Uma lista nova, não a compartilhada limpa e refeita: outras threads podem estar lendo-a.
+                        _allwaysOnCodes = new List<int> { 1 };
                     }
                 }
                 catch (Exception ex)

@@ -133,9 +133,9 @@ namespace Selrivo.Core.Commom.Machines
         {
             a ??= Array.Empty<string>();
             b ??= Array.Empty<string>();
-            // Order and case are ignored. Duplicates can hide a difference: {"a","a"} against
-            // {"a","b"} has equal length and an empty Except, so it counts as the same.
-            return a.Length == b.Length && !a.Except(b, StringComparer.OrdinalIgnoreCase).Any();
+            // Order and case are ignored. Except runs both ways, so duplicates cannot hide a
+            // difference: {"a","a"} against {"a","b"} counts as changed.
+            return a.Length == b.Length && !a.Except(b, StringComparer.OrdinalIgnoreCase).Any() && !b.Except(a, StringComparer.OrdinalIgnoreCase).Any();
         }
     }
 }

@@ -28,6 +28,8 @@ namespace Selrivo.Core.Commom.Management
             _mutexName = mutexName;
             _hangerThread = new Thread(HangerOp);
             _hangerThread.Name = "_hangerThread";
+            // Em segundo plano: a espera pelo mutex não segura o processo quando o aplicativo sai.
+            _hangerThread.IsBackground = true;
             _hangerThread.Start();
         }
 

@@ -43,6 +43,8 @@ namespace Selrivo.Core.RenviTiaGuard.Signalr
                 }
                 catch (Exception ex)
                 {
+                    // A conexão que falhou é descartada antes da próxima tentativa criar outra.
+                    if (_connection != null) await _connection.DisposeAsync();
                     Console.WriteLine($"❌ Erro ao conectar: {ex.Message}. Tentando novamente em 3s...");
                     await Task.Delay(3000);
                 }

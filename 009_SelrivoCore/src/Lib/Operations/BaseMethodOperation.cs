@@ -195,47 +195,55 @@ public class BaseMethodOperation
         async void WaitingTasksArrivedTasksArrived(IQuerySnapshot querySnapshot)
         {
             SelrivoDebugger.Instance.Log(600, _methodX.Name + "  Entrou em private async void WaitingTasksArrivedTasksArrived(IQuerySnapshot querySnapshot)");
-            // Free memory is read once per snapshot, so tasks accepted in the same batch do not
-            // lower it for the next one.
+            // Free memory is read once per snapshot; each task accepted lowers it for the next one.
             var freeMemory = SingletonPattern<PerformanceManager>.Instance.GetFreeMemory();
             var refresh = false;
             // The moves are awaited, so refresh is read after they finish.
-            await Task.WhenAll(querySnapshot.Documents.ToList().Select(async doc =>
+            try
             {
-                var task = doc.ToDictionary();
-                long memoryRequired = 0;
-                if (task.ContainsKey("memory"))
+                await Task.WhenAll(querySnapshot.Documents.ToList().Select(async doc =>
                 {
-                    memoryRequired = Convert.ToInt64(task["memory"]);
-                }
-                SelrivoDebugger.Instance.Log(600, _methodX.Name);
-                task.ToList().ForEach(a =>
-                {
-                    SelrivoDebugger.Instance.Log(600, a.Key+":"+a.Value?.ToString()??"");
-                });
-                SelrivoDebugger.Instance.Log(600, "Free memory : "+freeMemory);
-                SelrivoDebugger.Instance.Log(600, "PerformanceManager.Instance.FreeMemoryRequired : "+  SingletonPattern<PerformanceManager>.Instance.FreeMemoryRequired  );
-                if (SkipClaimed(task, doc.Id)) return;
-				// A task with no memory field needs 0. The check is skipped when nothing is
-				// running, so one task can always start even when memory is short.
-				if (freeMemory - memoryRequired > SingletonPattern<PerformanceManager>.Instance.FreeMemoryRequired || _executionList.Count == 0)
-                {
-                    SelrivoDebugger.Instance.Log(600,  "Passando para processamento");
-                    // Copied to processing before it is deleted from waiting: a failure between
-                    // the two steps leaves a copy, not a lost task.
-                    await _processingTasksCollection.Document(doc.Id).SetAsync(doc.ToDictionary());
-                    await _waitingTasksCollection.Document(doc.Id).DeleteAsync();
-                    refresh = true;
-                }
-                else
-                {
-                    SelrivoDebugger.Instance.Log(600,  "Não foi aceito para processar agora");
-                }
+                    var task = doc.ToDictionary();
+                    long memoryRequired = 0;
+                    if (task.ContainsKey("memory"))
+                    {
+                        memoryRequired = Convert.ToInt64(task["memory"]);
+                    }
+                    SelrivoDebugger.Instance.Log(600, _methodX.Name);
+                    task.ToList().ForEach(a =>
+                    {
+                        SelrivoDebugger.Instance.Log(600, a.Key+":"+a.Value?.ToString()??"");
+                    });
+                    SelrivoDebugger.Instance.Log(600, "Free memory : "+freeMemory);
+                    SelrivoDebugger.Instance.Log(600, "PerformanceManager.Instance.FreeMemoryRequired : "+  SingletonPattern<PerformanceManager>.Instance.FreeMemoryRequired  );
+                    if (SkipClaimed(task, doc.Id)) return;
+					// A task with no memory field needs 0. The check is skipped when nothing is
+					// running, so one task can always start even when memory is short.
+					if (freeMemory - memoryRequired > SingletonPattern<PerformanceManager>.Instance.FreeMemoryRequired || (_executionList.Count == 0 && !refresh))
+                    {
+                        SelrivoDebugger.Instance.Log(600,  "Passando para processamento");
+                        freeMemory -= memoryRequired;
+                        refresh = true;
+                        // Copied to processing before it is deleted from waiting: a failure between
+                        // the two steps leaves a copy, not a lost task.
+                        await _processingTasksCollection.Document(doc.Id).SetAsync(doc.ToDictionary());
+                        await _waitingTasksCollection.Document(doc.Id).DeleteAsync();
+                    }
+                    else
+                    {
+                        SelrivoDebugger.Instance.Log(600,  "Não foi aceito para processar agora");
+                    }
                 
-            }));
-            if (refresh)
+                }));
+                if (refresh)
+                {
+                    await ReloadProcessingTasks();
+                }
+            }
+            catch (Exception e)
             {
-                await ReloadProcessingTasks();
+                // async void: uma falha que escapasse daqui derrubaria o processo.
+                SelrivoDebugger.Instance.Log(1010, e.Message);
             }
         }
         
@@ -363,26 +371,30 @@ public class BaseMethodOperation
         void KillAllCoverProcess()
         {
             const string processName = "CoverProcess";
-            _executionList.ForEach(id =>
+            // Sob o mesmo lock das threads de monitor, que tiram o id da lista quando o processo sai.
+            lock (_executionList)
             {
-
-                string textToFind =_methodX.MethodName + " "+id;
-                var processos = Process.GetProcesses().Where(x => x.ProcessName.IndexOf(processName) == 0).ToList();
-                        
-                Process process = null;
-                if (processos.Where(x=>x.ProcessName.IndexOf(processName) == 0 && x.GetCommandLine().TrimEnd().EndsWith(" " + textToFind)).Any())
+                _executionList.ForEach(id =>
                 {
-                    process = processos.Where(x=>x.ProcessName.IndexOf(processName) == 0 && x.GetCommandLine().TrimEnd().EndsWith(" " + textToFind)).FirstOrDefault();
+
+                    string textToFind =_methodX.MethodName + " "+id;
+                    var processos = Process.GetProcesses().Where(x => x.ProcessName.IndexOf(processName) == 0).ToList();
+                        
+                    Process process = null;
+                    if (processos.Where(x=>x.ProcessName.IndexOf(processName) == 0 && x.GetCommandLine().TrimEnd().EndsWith(" " + textToFind)).Any())
+                    {
+                        process = processos.Where(x=>x.ProcessName.IndexOf(processName) == 0 && x.GetCommandLine().TrimEnd().EndsWith(" " + textToFind)).FirstOrDefault();
                             
                     
-                }
-                SelrivoDebugger.Instance.Log(1000, $"Processo ativos: {processos.Count}   ");
-                process?.Kill();
+                    }
+                    SelrivoDebugger.Instance.Log(1000, $"Processo ativos: {processos.Count}   ");
+                    process?.Kill();
                         
                 
                 
-            });
-            _executionList.Clear();
+                });
+                _executionList.Clear();
+            }
         }
         public void CheckMemory()
         {
@@ -418,15 +430,16 @@ public class BaseMethodOperation
 
         /// <summary>
         /// Static: reloads the waiting tasks of every registered operation, not only this one. The
-        /// async lambdas are not awaited, so the returned task ends early.
+        /// snapshots are awaited, so a failed read reaches the caller; each operation then moves its
+        /// tasks on its own, after the returned task ends.
         /// </summary>
         static async Task ReloadWaitingTasks()
         {
-            SingletonPattern<PerformanceManager>.Instance.Operations.ForEach(async operation =>
+            await Task.WhenAll(SingletonPattern<PerformanceManager>.Instance.Operations.Select(async operation =>
             {
                 var snapshot = await operation._waitingTasksCollection.GetSnapshotAsync();
                 operation.WaitingTasksArrivedTasksArrived(snapshot);
-            });
+            }));
         }
         
         async Task Solve2(String id,Dictionary<string,object> task,  string path)

@@ -75,13 +75,6 @@ namespace Selrivo.Core.Lib.Operations
             var data = await collection.GetSnapshotAsync();
             string path = Path.Combine(SingletonPattern<LanlaRiaConfig>.Instance.Settings.WorkDirectory, "lottolocos");
 
-            // Without the root folder nothing is removed at all, not even the Mongo documents of
-            // ghost users.
-            if (!Directory.Exists(path))
-            {
-                return;
-            }
-
             // 2. Colete IDs dos usuários que estão no Mongo
             var mongoUsers = new HashSet<string>(
                 data.Documents.Select(d => HttpUtility.UrlEncode(d.Id)),
@@ -122,7 +115,8 @@ namespace Selrivo.Core.Lib.Operations
             // ----------------------------------------------------------
             // 4. Remover pastas de usuários que não existem no Web
             // ----------------------------------------------------------
-            var folders = Directory.GetDirectories(path);
+            // Without the root folder there are no folders to check; the documents were still swept above.
+            var folders = Directory.Exists(path) ? Directory.GetDirectories(path) : Array.Empty<string>();
 
             foreach (var f in folders)
             {

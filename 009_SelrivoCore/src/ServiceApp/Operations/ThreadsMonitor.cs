@@ -19,7 +19,7 @@ public class ThreadsMonitor: SingletonPattern<ThreadsMonitor>
     /// </summary>
     Dictionary<string, ThreadMonitor> _lastCheck = new();
     /// <summary>
-    /// Not locked: NotifyException can run from the watchdog thread and from callers at once.
+    /// Guarded by its own lock: NotifyException can run from the watchdog thread and from callers at once.
     /// </summary>
     Dictionary<string, ThreadMonitor> _lastNotified = new();
     
@@ -105,33 +105,37 @@ public class ThreadsMonitor: SingletonPattern<ThreadsMonitor>
             return;
         // At most one mail per key per 60 minutes; alerts inside that window are dropped and are
         // not counted.
-        if (_lastNotified.ContainsKey(threadKey))
+        string text;
+        lock (_lastNotified)
         {
-            if ((DateTime.Now - _lastNotified[threadKey].LastNotified).TotalMinutes <60)
+            if (_lastNotified.ContainsKey(threadKey))
             {
-                return;
+                if ((DateTime.Now - _lastNotified[threadKey].LastNotified).TotalMinutes <60)
+                {
+                    return;
+                }
             }
-        }
-        if (!_lastNotified.ContainsKey(threadKey))
-        {
-            _lastNotified[threadKey] = new ThreadMonitor
+            if (!_lastNotified.ContainsKey(threadKey))
             {
-                Key = threadKey,
-                LastNotified = DateTime.Now,
-                Count = 1
+                _lastNotified[threadKey] = new ThreadMonitor
+                {
+                    Key = threadKey,
+                    LastNotified = DateTime.Now,
+                    Count = 1
+                
+                };
+            }
+            else
+            {
+                _lastNotified[threadKey].LastNotified = DateTime.Now;
+                 _lastNotified[threadKey].Count ++;
+            }
             
-            };
+            
+                        
+            // Count is the number of mails sent for this key, not the number of errors seen.
+            text =$"Erro em {threadKey} . Repetições: {_lastNotified[threadKey].Count} \n Exceção:\n {e.Message}";
         }
-        else
-        {
-            _lastNotified[threadKey].LastNotified = DateTime.Now;
-             _lastNotified[threadKey].Count ++;
-        }
-        
-        
-                    
-        // Count is the number of mails sent for this key, not the number of errors seen.
-        string text =$"Erro em {threadKey} . Repetições: {_lastNotified[threadKey].Count} \n Exceção:\n {e.Message}";
         
         try
         {
@@ -145,6 +149,7 @@ public class ThreadsMonitor: SingletonPattern<ThreadsMonitor>
             SmtpClient SmtpServer = new SmtpClient("smtplw.com.br")
             {
                 Port = 587 ,         
+                EnableSsl = true,
             };
             NetworkCredential  networkCredential = new NetworkCredential("SMTP_USER", "SMTP_PASSWORD") ;          
             SmtpServer.UseDefaultCredentials = false;
