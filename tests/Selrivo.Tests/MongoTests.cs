@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using Selrivo.Core.Database.MongoCast;
 using Selrivo.Core.DatabaseInterfaces;
 using Xunit;
@@ -16,17 +18,8 @@ public class MongoTests
 {
     private static readonly Lazy<SelrivoMongoDb> Db = new(() =>
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var process = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { Path.Combine(WebApiStandIn.RepoRoot, "stubs", "MongoServer", "bin", "Debug", "net10.0", "MongoServer.dll"), "--port", port.ToString() },
-            RedirectStandardOutput = true,
-        })!;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(true); } catch { } };
-        process.StandardOutput.ReadLine();
+        var port = FreePort();
+        StartServer(port);
         TestSettings.Load(new Dictionary<string, string>
         {
             ["RenviTiaConfig:MongoDb:ConnectionString"] = $"mongodb://127.0.0.1:{port}",
@@ -34,6 +27,26 @@ public class MongoTests
         });
         return new SelrivoMongoDb();
     });
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static void StartServer(int port)
+    {
+        var process = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(WebApiStandIn.RepoRoot, "stubs", "MongoServer", "bin", "Debug", "net10.0", "MongoServer.dll"), "--port", port.ToString() },
+            RedirectStandardOutput = true,
+        })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { process.Kill(true); } catch { } };
+        process.StandardOutput.ReadLine();
+    }
 
     private static void WaitFor(Func<bool> condition, Action retry = null)
     {
@@ -123,6 +136,69 @@ public class MongoTests
         await doc.DeleteAsync();
         WaitFor(() => seen.Any(x => !x.Exists));
         cts.Cancel();
+    }
+
+    [Fact]
+    public async Task CancellingADocumentListenerStopsIt()
+    {
+        var db = Db.Value;
+        var doc = db.Document("c43/u1/items/A");
+        await doc.SetAsync(new { num = 0 });
+        var cancelled = new ConcurrentQueue<IDocumentSnapshot>();
+        var kept = new ConcurrentQueue<IDocumentSnapshot>();
+        using var cts = new CancellationTokenSource();
+        doc.Listen(x => cancelled.Enqueue(x), cts.Token);
+        doc.Listen(x => kept.Enqueue(x));
+        var num = 0;
+        WaitFor(() => cancelled.Any(), () => doc.SetFieldsAsync(new { num = ++num }).Wait());
+        cts.Cancel();
+        var count = cancelled.Count;
+        await doc.SetFieldsAsync(new { num = -1 });
+        WaitFor(() => kept.Any(x => x.GetValue<int>("num") == -1));
+        Assert.Equal(count, cancelled.Count);
+    }
+
+    [Fact]
+    public async Task QueryListenersApplyTheirOperationsOrTheGivenFind()
+    {
+        var db = Db.Value;
+        await db.Document("q12/u1/items/A").SetAsync(new { num = 1 });
+        await db.Document("q12/u1/items/B").SetAsync(new { num = 20 });
+        var seen = new ConcurrentQueue<IQuerySnapshot>();
+        db.Collection("q12/u1/items").Where("num", ">=", 15).Listen(x => seen.Enqueue(x));
+        Assert.Equal(new[] { "B" }, seen.Single().Documents.Select(x => x.Id));
+
+        var mongo = SelrivoMongo.Instance;
+        var find = mongo.Db.GetCollection<BsonDocument>("#q12#items").Find(Builders<BsonDocument>.Filter.Lt("num", 15));
+        var found = new ConcurrentQueue<IQuerySnapshot>();
+        mongo.CreateListener(mongo.Db, "q12/u1/items", new List<QueryOperation>(), find, x => found.Enqueue(x));
+        var num = 1;
+        WaitFor(() => found.Any(), () => db.Document("q12/u1/items/A").SetFieldsAsync(new { num = ++num }).Wait());
+        Assert.All(found, x => Assert.Equal(new[] { "A" }, x.Documents.Select(d => d.Id)));
+    }
+
+    [Fact]
+    public void RootEndpointsFireOnceForAnEmptyDocumentId()
+    {
+        var element = new MongoWatcherElement();
+        var calls = 0;
+        element.RegisterDocument("root", "", _ => calls++);
+        element.Fire("", null);
+        Assert.Equal(1, calls);
+    }
+
+    [Fact]
+    public void OldWatcherKeepsRetryingUntilTheServerIsUp()
+    {
+        var port = FreePort();
+        var db = new MongoClient($"mongodb://127.0.0.1:{port}/?serverSelectionTimeoutMS=300").GetDatabase("w61");
+        var seen = new ConcurrentQueue<ChangeStreamDocument<BsonDocument>>();
+        var watcher = new MongoWatcherOld("w61", "w/u1/items", null, db, seen.Enqueue, default);
+        Thread.Sleep(1000);
+        StartServer(port);
+        var items = new MongoClient($"mongodb://127.0.0.1:{port}").GetDatabase("w61").GetCollection<BsonDocument>("#w#items");
+        WaitFor(() => seen.Any(), () => items.InsertOne(new BsonDocument("_id", "u1#" + Guid.NewGuid())));
+        watcher.StopAsync().Wait();
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Selrivo.Core.Commom.Debugger;
 using Selrivo.Core.Database.MongoModel;
 using Selrivo.Core.Database.RavenCast;
 using Selrivo.Core.DatabaseInterfaces;
@@ -230,9 +231,9 @@ namespace Selrivo.Core.Database.MongoCast
             };
             PipelineDefinitionBuilder.Match(new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>>(), filterChange);
             var filter = 
-                PipelineDefinitionBuilder.Match(new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>>(), builder.Eq("fullDocument._id", "items#user@mail.example"));
-            // The loop never exits. Any failure in opening or reading the stream is swallowed and
-            // the watch is reopened immediately.
+                PipelineDefinitionBuilder.Match(new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>>(), filterChange);
+            // The loop never exits. Any failure in opening or reading the stream is logged and the
+            // watch is reopened after a pause.
             while (true)
             {
                 try {
@@ -247,7 +248,9 @@ namespace Selrivo.Core.Database.MongoCast
                 }
                 catch
                 {
+                    SelrivoDebugger.Instance.Log(100, "Reconectando lister no banco " + Path);
                 }
+                Thread.Sleep(500);
             }
         }
 
@@ -257,9 +260,8 @@ namespace Selrivo.Core.Database.MongoCast
             QueryOperations.Where(x => x.Key == "whereEqualTo")
                 .ToList().ForEach(x =>
                 {
-                    // Here the field path is used as given, without the "fullDocument." prefix
-                    // that the startAt and endAt bounds add.
-                    filter &= builder.Eq(x.FieldPath, x.Value);
+                    // The field is read from the changed document, as the startAt and endAt bounds do.
+                    filter &= builder.Eq("fullDocument." + x.FieldPath, x.Value);
                 });
             QueryOperations.Where(x => x.Key == "startAt")
                 .ToList().ForEach(x =>

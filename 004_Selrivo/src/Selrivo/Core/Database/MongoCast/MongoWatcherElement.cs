@@ -23,9 +23,9 @@ namespace Selrivo.Core.Database.MongoCast
     }
 
     /// <summary>
-    /// Endpoints for the specific document fire first, then the root ("") endpoints. A root
-    /// subscriber registered under docId "" runs only once, because the second lookup hits the same
-    /// dictionary.
+    /// Endpoints for the specific document fire first, then the root ("") endpoints. With docId ""
+    /// both lookups hit the same dictionary, so the root lookup is skipped and each root subscriber
+    /// runs only once.
     /// </summary>
     internal void Fire(string docId, ChangeStreamDocument<BsonDocument> change)
     {
@@ -35,7 +35,7 @@ namespace Selrivo.Core.Database.MongoCast
           endpoint.Fire(change);
 
       var endPointsRootTask = _watcherDocuments.GetValueOrDefault("");
-      if (endPointsRootTask != null)
+      if (endPointsRootTask != null && docId != "")
         foreach (var endpoint in endPointsRootTask.Values)
           endpoint.Fire(change);
     }

@@ -32,20 +32,21 @@ namespace Selrivo.Core.Database.MongoCast {
             } else {
                 options = PipelineDefinitionBuilder.Match (new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>> (), builderFilter.Eq ("documentKey._id", _mongoRegister.DocId));
             }
-            // Any failure disposes the cursor and opens a new stream, until _cts is cancelled.
+            // Any failure, opening the stream included, disposes the cursor and opens a new stream,
+            // until _cts is cancelled.
             do {
-                using (var cursor = collection.Watch<ChangeStreamDocument<BsonDocument>> (options, null, _cts.Token)) {
-                    try {
+                try {
+                    using (var cursor = collection.Watch<ChangeStreamDocument<BsonDocument>> (options, null, _cts.Token)) {
                         foreach (var change in cursor.ToEnumerable (_cts.Token)) {
                             SelrivoDebugger.Instance.Log (8, ToString (change), Path, Path);
                             Fire (change);
                         }
-                    } catch (Exception) {
-                        // The reconnect is logged only when the failure was not caused by
-                        // cancellation.
-                        if (!_cts.IsCancellationRequested) {
-                            SelrivoDebugger.Instance.Log (100, "Reconectando lister no banco " + Path);
-                        }
+                    }
+                } catch (Exception) {
+                    // The reconnect is logged only when the failure was not caused by
+                    // cancellation.
+                    if (!_cts.IsCancellationRequested) {
+                        SelrivoDebugger.Instance.Log (100, "Reconectando lister no banco " + Path);
                     }
                 }
                 // The pause keeps a server that keeps failing from being retried in a tight loop.

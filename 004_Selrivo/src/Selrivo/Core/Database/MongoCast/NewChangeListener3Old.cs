@@ -1,6 +1,8 @@
 #pragma warning disable CS8618, CS0162
 
+using System.Text.RegularExpressions;
 using Selrivo.Core.Commom.Logging;
+using Selrivo.Core.Commom.Debugger;
 using Selrivo.Core.DatabaseInterfaces;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -37,12 +39,12 @@ namespace Selrivo.Core.Database.MongoCast
 			// otherwise only the one key is matched.
 			var pipeline = _mongoRegister.PathId == _mongoRegister.DocId
 				? new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>>()
-					.Match(builder.Regex("documentKey._id", new BsonRegularExpression($"^[{_mongoRegister.PathId}#]")))
+					.Match(builder.Regex("documentKey._id", new BsonRegularExpression($"^{Regex.Escape(_mongoRegister.PathId)}#")))
 				: new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>>()
 						.Match(builder.Eq("documentKey._id", _mongoRegister.DocId));
 
-			// Any failure, including a dropped stream, reopens the watch; only cancellation ends
-			// the loop.
+			// Any failure, including a dropped stream, is logged and reopens the watch after a
+			// pause; only cancellation ends the loop.
 			do//満了するまで、これでリトライ
 			{
 				try
@@ -59,11 +61,14 @@ namespace Selrivo.Core.Database.MongoCast
 				}
 				catch (Exception)
 				{
+					if (!_cts.IsCancellationRequested)
+						SelrivoDebugger.Instance.Log(100, "Reconectando lister no banco " + Path);
 				}
 				if (_cts.IsCancellationRequested)
 				{
 					break;//満了後、終わる
 				}
+				Thread.Sleep(500);
 			} while (true);
 		}
 

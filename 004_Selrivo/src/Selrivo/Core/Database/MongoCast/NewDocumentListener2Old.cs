@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Selrivo.Core.Commom.Debugger;
 using Selrivo.Core.DatabaseInterfaces;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -35,14 +37,14 @@ namespace Selrivo.Core.Database.MongoCast
 
             var filterBuilder = Builders<ChangeStreamDocument<BsonDocument>>.Filter;
 
-            // When PathId equals DocId, changes are matched on documentKey._id by regular
-            // expression; otherwise only the exact DocId matches.
+            // When PathId equals DocId, changes are matched on documentKey._id by the prefix PathId
+            // followed by "#"; otherwise only the exact DocId matches.
             var watchStartPipeline = _mongoRegister.PathId == _mongoRegister.DocId
-                ? new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>>().Match(filterBuilder.Regex("documentKey._id", new BsonRegularExpression($"^[{_mongoRegister.PathId}#]")))
+                ? new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>>().Match(filterBuilder.Regex("documentKey._id", new BsonRegularExpression($"^{Regex.Escape(_mongoRegister.PathId)}#")))
                 : new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>>().Match(filterBuilder.Eq("documentKey._id", _mongoRegister.DocId));
 
-            // Each pass opens a fresh change stream; any exception ends that pass and the loop
-            // reopens the stream until _cts is cancelled.
+            // Each pass opens a fresh change stream; any exception is logged and ends that pass, and
+            // the loop reopens the stream after a pause until _cts is cancelled.
             do
             {
                 try
@@ -57,7 +59,10 @@ namespace Selrivo.Core.Database.MongoCast
                 }
                 catch (Exception)
                 {
+                    if (!_cts.IsCancellationRequested)
+                        SelrivoDebugger.Instance.Log(100, "Reconectando lister no banco " + Path);
                 }
+                Thread.Sleep(500);
             }
             while (!_cts.IsCancellationRequested);
         }

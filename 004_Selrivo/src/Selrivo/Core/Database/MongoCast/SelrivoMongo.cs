@@ -160,7 +160,8 @@ namespace Selrivo.Core.Database.MongoCast
 
         public IChangeListener CreateListener(IMongoDatabase db, string path, List<QueryOperation> queryOperations, Action<IQuerySnapshot> callback, string? identifier = null, CancellationToken cancellationToken = default)
         {
-            var m = new QueryListener(identifier, path, null, db, callback, cancellationToken);
+            var query = new Query(path, db) { QueryOperations = queryOperations };
+            var m = new QueryListener(identifier, path, null, db, s => callback(query.GetSnapshotAsync().GetAwaiter().GetResult()), cancellationToken);
             m.Fire(null);
 
             return m;
@@ -168,12 +169,13 @@ namespace Selrivo.Core.Database.MongoCast
 
         public IChangeListener CreateListener(IMongoDatabase db, string path, string id, Action<IDocumentSnapshot> callback, string? identifier = null, CancellationToken cancellationToken = default)
         {
-            return this.CreateDocumentListenerNew(db, identifier, path, id, callback, default);
+            return this.CreateDocumentListenerNew(db, identifier, path, id, callback, cancellationToken);
         }
 
         internal IChangeListener CreateListener(IMongoDatabase db, string path, List<QueryOperation> queryOperations, IFindFluent<BsonDocument, BsonDocument> findFluent, Action<IQuerySnapshot> callback, string? identifier = null, CancellationToken cancellationToken = default)
         {
-            return new QueryListener(identifier, path, null, db, callback, cancellationToken);
+            var query = new Query(path, db) { QueryOperations = queryOperations };
+            return new QueryListener(identifier, path, null, db, s => callback(findFluent == default ? query.GetSnapshotAsync().GetAwaiter().GetResult() : new QuerySnapshot(findFluent.ToList())), cancellationToken);
         }
 
         public IChangeListener CreateListener(IMongoDatabase db, string path, string id, Action<IChangeSnapshot> callback, string? identifier = null, CancellationToken cancellationToken = default)

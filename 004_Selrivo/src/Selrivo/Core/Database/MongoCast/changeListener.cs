@@ -63,7 +63,7 @@ internal class ChangeListener : IChangeListener, IDisposable
             updateDescription = change.UpdateDescription,
             collectionName = change.CollectionNamespace.CollectionName,
             documentKey = change.DocumentKey,
-            messageId = messageId++,
+            messageId = Interlocked.Increment(ref messageId) - 1,
         };
 
         // An update setting "_removed" to true, or a replacement whose document has "_removed"
