@@ -230,6 +230,9 @@ public class MongoTests
         db.CopyBranchTo("cp/1", other);
         Assert.Equal(new[] { "#cp", "#cp#sub" }, other.ListRootCollectionNames().OrderBy(x => x));
         Assert.Equal(new[] { "1" }, (await other.Collection("cp").GetSnapshotAsync()).Documents.Select(x => x.Id));
+        await db.Document("cp/a+b").SetAsync(new { n = 1 });
+        db.CopyBranchTo("cp/a+b", other);
+        Assert.True(other.Document("cp/a+b").Exists);
 
         await other.Document("cp/1").DeleteAsync();
         other.ClearRemoveds(other.ListRootCollectionNames(), "", true, true);

@@ -272,8 +272,8 @@ namespace Selrivo.Core.Database.MongoCast
                     if(QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && y.DirectionStr == "desc") != default){
                         filter &= builder.Lte("fullDocument." + QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && y.DirectionStr == "desc").FieldPath, x.Value);                        
                     }   
-                    else if(QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || y.DirectionStr == "")) != default){
-                        filter &= builder.Gte("fullDocument." + QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || y.DirectionStr == "")).FieldPath, x.Value);                        
+                    else if(QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || string.IsNullOrEmpty(y.DirectionStr))) != default){
+                        filter &= builder.Gte("fullDocument." + QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || string.IsNullOrEmpty(y.DirectionStr))).FieldPath, x.Value);                        
                     }
                     else
                         filter &= builder.Gte("fullDocument._id", x.Value);
@@ -286,8 +286,8 @@ namespace Selrivo.Core.Database.MongoCast
                     if(QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && y.DirectionStr == "desc") != default){
                         filter &= builder.Gte("fullDocument." + QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && y.DirectionStr == "desc").FieldPath, x.Value);                        
                     }   
-                    else if(QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || y.DirectionStr == "")) != default){
-                        filter &= builder.Lte("fullDocument." + QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || y.DirectionStr == "")).FieldPath, x.Value);                        
+                    else if(QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || string.IsNullOrEmpty(y.DirectionStr))) != default){
+                        filter &= builder.Lte("fullDocument." + QueryOperations.FirstOrDefault(y => y.Key == "orderBy" && (y.DirectionStr == "asc" || string.IsNullOrEmpty(y.DirectionStr))).FieldPath, x.Value);                        
                     }
                     else
                         filter &= builder.Lte("fullDocument._id", x.Value);

@@ -28,7 +28,7 @@ namespace Selrivo.Core.Database.MongoCast {
             // "#" is watched; for PathId "a" that matches "a#1" but not "ab#1". Otherwise only the
             // one document with _id equal to DocId is watched.
             if (_mongoRegister.PathId == _mongoRegister.DocId) {
-                options = PipelineDefinitionBuilder.Match (new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>> (), builderFilter.Regex ("documentKey._id", new BsonRegularExpression ("^" + _mongoRegister.PathId + "#")));
+                options = PipelineDefinitionBuilder.Match (new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>> (), builderFilter.Regex ("documentKey._id", new BsonRegularExpression ("^" + System.Text.RegularExpressions.Regex.Escape (_mongoRegister.PathId) + "#")));
             } else {
                 options = PipelineDefinitionBuilder.Match (new EmptyPipelineDefinition<ChangeStreamDocument<BsonDocument>> (), builderFilter.Eq ("documentKey._id", _mongoRegister.DocId));
             }

@@ -90,15 +90,14 @@ namespace Selrivo.Core.Database.MongoCast
                 // prefix, so the owner must be followed by '#'.
                 if (collectionName.Count(x => x == '#') > 1)
                 {
-                    // ownerId goes into the pattern unescaped, so any regex characters in it take
-                    // effect.
-                    docFilter &= filterBuilder.Regex("_id", new BsonRegularExpression("^" + ownerId + "#"));
+                    // ownerId is escaped, so a '.' or '+' in it matches only itself.
+                    docFilter &= filterBuilder.Regex("_id", new BsonRegularExpression("^" + System.Text.RegularExpressions.Regex.Escape(ownerId) + "#"));
                 }
                 else
                 {
                     // In a root collection the owner id is the document id itself, so the whole id
                     // is matched.
-                    docFilter &= filterBuilder.Regex("_id", new BsonRegularExpression("^" + ownerId + "$"));
+                    docFilter &= filterBuilder.Regex("_id", new BsonRegularExpression("^" + System.Text.RegularExpressions.Regex.Escape(ownerId) + "$"));
                 }
             }
 
@@ -197,7 +196,7 @@ namespace Selrivo.Core.Database.MongoCast
                     }
                     else
                     {
-                        docFilter &= filterBuilder.Regex("_id", new BsonRegularExpression("^" + ownerId + "#"));
+                        docFilter &= filterBuilder.Regex("_id", new BsonRegularExpression("^" + System.Text.RegularExpressions.Regex.Escape(ownerId) + "#"));
                     }
 
                     using (var cursor = coll.Find(docFilter).ToCursor())
