@@ -65,9 +65,9 @@ namespace CoverProcess
                     .GetSnapshotAsync();
                 if (taskDoc != null && taskDoc.Exists)
                 {
-                    var dicX = taskDoc.ToDictionary();
-                    if (dicX.ContainsKey("state") && dicX["state"]?.ToString() == "pause")
-                        await PauseAsync(method, dicX);
+                    var taskData = taskDoc.ToDictionary();
+                    if (taskData.ContainsKey("state") && taskData["state"]?.ToString() == "pause")
+                        await PauseAsync(method, taskData);
                 }
             }
             catch (Exception x)
@@ -101,7 +101,7 @@ namespace CoverProcess
             await processingTasksCollection.Document(_coverKey).DeleteAsync();
         }
 
-        public INewCoverMachine Method { get => _methodX; set => _methodX = value; }
+        public INewCoverMachine Method { get => _method; set => _method = value; }
 
         private void _method_ChangeStatusEvent(INewCoverMachine method, string methodName, string key, float progress, long cycles, long cost, TaskStatuses status, string message)
         {
@@ -162,11 +162,11 @@ namespace CoverProcess
                 // In an independent run the tracking path may not be set yet. In that case it
                 // falls back to the public processing-tasks path built from the method name and
                 // key.
-                string msgX = _processingTaskPath;
-                if (msgX == null)
-                    msgX = "methods/" + methodName + "/processing-tasks/" + key;
+                string trackingPath = _processingTaskPath;
+                if (trackingPath == null)
+                    trackingPath = "methods/" + methodName + "/processing-tasks/" + key;
 
-                await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(msgX).SetFieldsAsync(dependecyObj);
+                await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(trackingPath).SetFieldsAsync(dependecyObj);
 
                 SelrivoDebugger.Instance.Log(ErrorCode.Notify, $"Sinalizando para tarefa principal  {method.Name} ({method.WhellKey}) = {progress} {cost}  {cycles}");
 
@@ -259,7 +259,7 @@ namespace CoverProcess
         // A pausa cancela a roda, mas a entrada da biblioteca fica para a tarefa devolvida a waiting-tasks.
         private bool _paused;
 
-        private INewCoverMachine _methodX;
+        private INewCoverMachine _method;
 
         public async Task Solve(string coverKey, string path, string privateTaskPath = null)
         {
@@ -290,9 +290,9 @@ namespace CoverProcess
                 independetProcess = true;
             }
 
-            string coverWhellsPath = "methods/" + _methodX.MethodName + "/cover-solutions/" + coverKey;
+            string coverWhellsPath = "methods/" + _method.MethodName + "/cover-solutions/" + coverKey;
 
-            SelrivoDebugger.Instance.Log(ErrorCode.Job, $"Entrando em solve  {_methodX.MethodName} ({coverKey}) ");
+            SelrivoDebugger.Instance.Log(ErrorCode.Job, $"Entrando em solve  {_method.MethodName} ({coverKey}) ");
 
             IDictionary<string, object> cover = new Dictionary<string, object>();
             // A public run needs its cover-solutions entry. If the entry is gone, the request was
@@ -347,8 +347,8 @@ namespace CoverProcess
             string auditExecutionId = null;
             long auditStartedAt = 0;
 
-            // All work uses a fresh instance. _methodX only supplies the name and Create.
-            INewCoverMachine method = _methodX.Create();
+            // All work uses a fresh instance. _method only supplies the name and Create.
+            INewCoverMachine method = _method.Create();
 
             try
             {
@@ -358,7 +358,7 @@ namespace CoverProcess
                 if (!independetProcess)
                     method.ChangeStatusEvent += _method_ChangeStatusEvent;
 
-                _dependenciesPath = $"methods/{_methodX.MethodName}/cover-solutions/{coverKey}/dependecies";
+                _dependenciesPath = $"methods/{_method.MethodName}/cover-solutions/{coverKey}/dependecies";
                 IChangeListener _listener = null;
                 IChangeListener _listenerPath = null;
                 if (WebDbMode)
@@ -415,7 +415,7 @@ namespace CoverProcess
                     // Gera o executionId apos o check Waiting/Processing.
                     auditExecutionId = TaskExecutionAudit.NewExecutionId();
                     auditStartedAt = JavascriptUtil.GetJavascriptTimeStamp(DateTime.UtcNow);
-                    await TaskExecutionAudit.StartAsync(auditExecutionId, "cover", _methodX.MethodName, coverKey, MachineIdentifier.GetMachineId(), null, null, null,
+                    await TaskExecutionAudit.StartAsync(auditExecutionId, "cover", _method.MethodName, coverKey, MachineIdentifier.GetMachineId(), null, null, null,
                         new { v = v, k = k, m = m, t = t, privateRun = _privateRun, import = isImport });
 
                     string fileName = string.Empty;
@@ -531,7 +531,7 @@ namespace CoverProcess
                         }
                         else
                         {
-                            SelrivoDebugger.Instance.Log(ErrorCode.Job, $"Acusou impossibilidade no can solve{_methodX.MethodName} ({coverKey}) ");
+                            SelrivoDebugger.Instance.Log(ErrorCode.Job, $"Acusou impossibilidade no can solve{_method.MethodName} ({coverKey}) ");
                             method.Stop();
 
                             status = TaskStatuses.Rejected;
@@ -581,7 +581,7 @@ namespace CoverProcess
                 }
                 else
                 {
-                    SelrivoDebugger.Instance.Log(ErrorCode.Job, $"Quando entrou o processo ja tava conmcluido {_methodX.MethodName} ({coverKey}) ");
+                    SelrivoDebugger.Instance.Log(ErrorCode.Job, $"Quando entrou o processo ja tava conmcluido {_method.MethodName} ({coverKey}) ");
                     // A finished entry is assumed to exist here. Without a cost or status field
                     // this throws, and the finally block still disposes the method.
                     var snpDone = await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(coverWhellsPath).GetSnapshotAsync();
