@@ -312,11 +312,11 @@ namespace CoverProcess
                 // The key must hold at least four dash-separated parts, for example "10-5-4-3"
                 // giving v=10, k=5, m=4, t=3. With fewer parts an IndexOutOfRangeException is
                 // thrown before the try block.
-                var vKKKTT = coverKey.Split('-');
-                cover["v"] = vKKKTT[0];
-                cover["k"] = vKKKTT[1];
-                cover["m"] = vKKKTT[2];
-                cover["t"] = vKKKTT[3];
+                var keyParts = coverKey.Split('-');
+                cover["v"] = keyParts[0];
+                cover["k"] = keyParts[1];
+                cover["m"] = keyParts[2];
+                cover["t"] = keyParts[3];
                 if (_privateRun)
                 {
                     // A private run gets a tick-based tempId, so each private run passes a
@@ -486,11 +486,11 @@ namespace CoverProcess
                             {
                                 bool saveImportedFile = true;
                                 INewCoverMachine methodImp = new ImportedFileMethod();
-                                string path_Y = "methods/" + methodImp.MethodName + "/cover-solutions/" + method.WhellKey;
-                                var doc_Y = await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(path_Y).GetSnapshotAsync();
+                                string importedCoverPath = "methods/" + methodImp.MethodName + "/cover-solutions/" + method.WhellKey;
+                                var importedCoverDoc = await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(importedCoverPath).GetSnapshotAsync();
                                 // An import is not saved when the library already holds a
                                 // published import whose cost is no higher.
-                                if (doc_Y.Exists && Convert.ToInt32(doc_Y.ToDictionary()["status"]) == (int)TaskStatuses.Published && Convert.ToInt64(doc_Y.ToDictionary()["cost"]) <= cost)
+                                if (importedCoverDoc.Exists && Convert.ToInt32(importedCoverDoc.ToDictionary()["status"]) == (int)TaskStatuses.Published && Convert.ToInt64(importedCoverDoc.ToDictionary()["cost"]) <= cost)
                                 {
                                     saveImportedFile = false;
                                 }
@@ -499,13 +499,13 @@ namespace CoverProcess
                                     // The file name holds the wheel key and the cost, for example
                                     // key "K" with 120 rows becomes "K_120.dat".
                                     fileName = method.WhellKey + "_" + list.Count.ToString() + ".dat";
-                                    var ppcath = "covers/" + methodImp.MethodName + "/" + fileName;
-                                    Save(list, ppcath);
+                                    var storagePath = "covers/" + methodImp.MethodName + "/" + fileName;
+                                    Save(list, storagePath);
 
                                     cover["status"] = (int)TaskStatuses.Published;
                                     cover["cost"] = cost;
                                     cover["file-name"] = fileName;
-                                    await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(path_Y).SetAsync(cover);
+                                    await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(importedCoverPath).SetAsync(cover);
                                 }
                             }
                             else
@@ -523,8 +523,8 @@ namespace CoverProcess
                                 else
                                 {
                                     fileName = method.WhellKey + "_" + list.Count.ToString() + ".dat";
-                                    var ppcath = "covers/" + method.MethodName + "/" + fileName;
-                                    Save(list, ppcath);
+                                    var storagePath = "covers/" + method.MethodName + "/" + fileName;
+                                    Save(list, storagePath);
                                 }
                             }
                             status = TaskStatuses.Published;
