@@ -50,9 +50,9 @@ namespace CoverProcess
                 // without a null check.
                 method.DependecyDocs = coleta?.Documents?.ToList() ?? new List<IDocumentSnapshot>();
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Nao conseguiu ler as dependencias de " + _dependenciesPath + ": " + x.Message);
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Nao conseguiu ler as dependencias de " + _dependenciesPath + ": " + ex.Message);
             }
 
             if (finished)
@@ -70,9 +70,9 @@ namespace CoverProcess
                         await PauseAsync(method, taskData);
                 }
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Nao conseguiu ler a tarefa " + _processingTaskPath + ": " + x.Message);
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Nao conseguiu ler a tarefa " + _processingTaskPath + ": " + ex.Message);
             }
         }
         /// <summary>
@@ -196,7 +196,7 @@ namespace CoverProcess
                             // Waking one bet task can fail without stopping the remaining
                             // dependents from being notified.
                             try { await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(betTask).SetFieldsAsync(new { status = 0 }); }
-                            catch (Exception xw) { SelrivoDebugger.Instance.Log(ErrorCode.Nothing, "Nao conseguiu acordar a tarefa dependente " + betTask + ": " + xw.Message); }
+                            catch (Exception ex) { SelrivoDebugger.Instance.Log(ErrorCode.Nothing, "Nao conseguiu acordar a tarefa dependente " + betTask + ": " + ex.Message); }
                             SelrivoDebugger.Instance.Log(1002, $"Sinalizando para tarefa principal o termino de {method.Name} ({method.WhellKey})");
                         }
                     }
@@ -211,9 +211,9 @@ namespace CoverProcess
                         await SingletonPattern<WebApiConnection>.Instance.NotifyCoverFinishedAsync(methodName, key);
                         SelrivoDebugger.Instance.Log(ErrorCode.Nothing, $"WebApi avisada do fim de {methodName} ({key}).");
                     }
-                    catch (Exception xy)
+                    catch (Exception ex)
                     {
-                        SelrivoDebugger.Instance.Log(ErrorCode.Nothing, $"Nao conseguiu avisar a WebApi do fim de {methodName} ({key}): {xy.Message}");
+                        SelrivoDebugger.Instance.Log(ErrorCode.Nothing, $"Nao conseguiu avisar a WebApi do fim de {methodName} ({key}): {ex.Message}");
                     }
                 }
             }
@@ -231,14 +231,14 @@ namespace CoverProcess
         /// </summary>
         private async Task<bool> OwnerExists(string dependecyPath)
         {
-            int x = dependecyPath.LastIndexOf("/tasks/");
-            var betTaskPath = dependecyPath.Substring(0, x);
+            int index = dependecyPath.LastIndexOf("/tasks/");
+            var betTaskPath = dependecyPath.Substring(0, index);
             var betTask = await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(betTaskPath).GetSnapshotAsync();
             if (!betTask.Exists)
                 return false;
 
-            x = dependecyPath.LastIndexOf("/methods/");
-            var methodPath = dependecyPath.Substring(0, x);
+            index = dependecyPath.LastIndexOf("/methods/");
+            var methodPath = dependecyPath.Substring(0, index);
             var method = await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(methodPath).GetSnapshotAsync();
             if (!method.Exists)
                 return false;
@@ -540,19 +540,19 @@ namespace CoverProcess
                             else error = "Combinacao acima da capacidade estipulada para o método";
                         }
                     }
-                    catch (Exception x)
+                    catch (Exception ex)
                     {
                         method.Stop();
                         status = TaskStatuses.Rejected;
                         // Native failures surface as "external component" messages. They are
                         // reported as a capacity error instead of the raw text.
-                        if ((x.Message ?? "").ToLower().Contains("external component"))
+                        if ((ex.Message ?? "").ToLower().Contains("external component"))
                         {
                             if (isImport) error = "Ocorreu um erro desconhecido na importação do arquivo";
                             else error = "Combinação acima da capacidade do método";
                         }
                         else
-                            error = x.Message;
+                            error = ex.Message;
                     }
 
                     // A public run always writes its result, even a rejection. A private run
@@ -667,12 +667,12 @@ namespace CoverProcess
             {
                 storageInterface.UploadObject(filename, "application/octet-stream", ms);
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, x.Message);
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, ex.Message);
                 // An upload failure throws in every mode, and the run ends up Rejected instead of
                 // publishing a file name whose file does not exist.
-                throw new Exception("Nao foi possivel guardar o desdobramento na nuvem: " + x.Message, x);
+                throw new Exception("Nao foi possivel guardar o desdobramento na nuvem: " + ex.Message, ex);
             }
         }
     }
