@@ -17,7 +17,7 @@ public class ProxyConfig {
     /// CreateSubKey opens the "Proxy" subkey, creating it if needed, so the first read works before
     /// anything has been saved.
     /// </summary>
-    private RegistryKey ProxyKey => AppRegistry2.Instance.UserKey.CreateSubKey("Proxy");
+    private RegistryKey ProxyKey => AppRegistry.Instance.UserKey.CreateSubKey("Proxy");
 
     private void SaveValue(string keyName, object val) => ProxyKey.SetValue(keyName, val);
 
