@@ -24,7 +24,7 @@ namespace Selrivo.Core.Commom.Debugger
         private bool _logFileFull;
         private DateTime _logFileDay = DateTime.MinValue;
 
-        private readonly object _oDummyObject = new object();
+        private readonly object _logFileLock = new object();
         private List<int> _allwaysOnCodes = new List<int>();
         private List<FilterConditions> _filteredOnCodes = new List<FilterConditions>();
         private DateTime nextReconfig = DateTime.MinValue;
@@ -137,7 +137,7 @@ namespace Selrivo.Core.Commom.Debugger
                 if (path == null)
                     return;
 
-                lock (_oDummyObject)
+                lock (_logFileLock)
                 {
                     if (_logFileFull)
                         return;

@@ -37,8 +37,7 @@ public class MachineIdentifier
     /// </summary>
     public static Task<LocalServerData> GetLocalServerData()
     {
-        LocalServerData data = BuildLocalServerData();
-        return Task.FromResult(data);
+        return Task.FromResult(BuildLocalServerData());
     }
 
     private static LocalServerData BuildLocalServerData()

@@ -31,8 +31,8 @@ namespace Selrivo.Core.Commom.Machines
         {
             get
             {
-                var v = Current?.Operations;
-                if (v != null && v.Length > 0) return v;
+                var operations = Current?.Operations;
+                if (operations != null && operations.Length > 0) return operations;
                 // An empty operations array in Current counts as absent and falls back to
                 // app.config.
                 return SingletonPattern<Selrivo.Core.Commom.Settings.LanlaRiaConfig>.Instance?.Settings?.Operations ?? Array.Empty<string>();

@@ -68,8 +68,8 @@ public class ProxyConfig {
     public bool VerifyConnection(ref string errorMessage) {
         try {
             using (var responseStream = new StreamReader(
-                ((HttpWebResponse)((HttpWebRequest)WebRequest.Create(PROXY_TEST_PAGE))
-                .GetResponse())
+                WebRequest.Create(PROXY_TEST_PAGE)
+                .GetResponse()
                 .GetResponseStream())) {
                 responseStream.ReadToEnd();
             }
