@@ -8,9 +8,9 @@ namespace Selrivo.Core.DatabaseInterfaces;
 /// </summary>
 public interface IStorage
 {
-    void UploadObject(string filename, string v, Stream stream);
+    void UploadObject(string filename, string contentType, Stream stream);
     void DownloadObject(string path, Stream file);
-    void RemoveObject(string pathNew);
+    void RemoveObject(string path);
 }
 
 public interface IStorageMetadata
