@@ -53,17 +53,17 @@ namespace Selrivo.Core.DataModels
                 {
                     // Round-trips each element through JSON text to map its fields onto a
                     // LotteryDrawnRange.
-                    var itemList =
+                    var range =
                         JsonConvert.DeserializeObject<LotteryDrawnRange>(JsonConvert.SerializeObject((Dictionary<string, object>)o, Formatting.Indented));
 
                     // A missing or zero Index is normalised to 1, which matches the constructor
                     // default.
-                    if (itemList.Index == 0)
+                    if (range.Index == 0)
                     {
-                        itemList.Index = 1;
+                        range.Index = 1;
                     }
 
-                    l.Add(itemList);
+                    l.Add(range);
                 }
             }
 
