@@ -118,12 +118,12 @@ namespace Selrivo.Results {
             request.AddHeader("Sec-Fetch-Site", "same-site");
             // Blocks on the async call; a failed response returns null, and callers treat null or
             // empty content as "no result".
-            var xx = Task.Run(async () => await client.ExecuteAsync(request)).Result;
+            var response = Task.Run(async () => await client.ExecuteAsync(request)).Result;
 
-            if (!xx.IsSuccessful) {
+            if (!response.IsSuccessful) {
                 return null;
             }
-            return xx.Content;
+            return response.Content;
         }
         public int LastResultId { get; set; }
         /// <summary>
@@ -341,7 +341,7 @@ namespace Selrivo.Results {
                 List<string> auxList = jockers.ToList();
                 for (int x = 0; x < (jockersByBet - jockers.Length); x++) {
                     // Throws if Jockers is null here, because padding needs jocker entries.
-                    var firstNotContained = lotteryNumbersConfig.Jockers.First(x => !auxList.Contains(((SelrivoJocker)x).key.ToString())).key;
+                    var firstNotContained = lotteryNumbersConfig.Jockers.First(x => !auxList.Contains(x.key.ToString())).key;
                     auxList.Add(firstNotContained.ToString()); //trying not duplicate
                 }
                 jockers = auxList.ToArray();
@@ -356,14 +356,12 @@ namespace Selrivo.Results {
             if (jockersByBet < JockersByBet) return null;
             for (int x = 0; x < numbersByBet; x++) {
                 // Values above 255 wrap when cast to byte.
-                byte l = (byte)Convert.ToInt16(numbers[x]);
-                ret.Add(l);
+                ret.Add((byte)Convert.ToInt16(numbers[x]));
             }
 
             if (lotteryNumbersConfig.Jockers != null)
                 for (int x = 0; x < jockersByBet; x++) {
-                    byte l = (byte)Convert.ToInt16(jockers[x]);
-                    ret.Add(l);
+                    ret.Add((byte)Convert.ToInt16(jockers[x]));
                 }
 
             return ret.ToArray();
