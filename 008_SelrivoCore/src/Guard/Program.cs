@@ -20,8 +20,8 @@ namespace Selrivo.Core.Guard
         /// </summary>
         public static void Main(string[] args)
         {
-            string conf = AppDomain.CurrentDomain.BaseDirectory;
-            var logPath = Path.Combine(conf, "App_Data", "logs", "log.txt");
+            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            var logPath = Path.Combine(baseDirectory, "App_Data", "logs", "log.txt");
 
             Log.Logger = new LoggerConfiguration()
              .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Warning)
@@ -42,11 +42,11 @@ namespace Selrivo.Core.Guard
            .CreateLogger();
             try
             {
-                var versionPath = File.Exists(Path.Combine(InstallLayout.SharedSettingsDirectory, "appsettings.json"))
+                var settingsDirectory = File.Exists(Path.Combine(InstallLayout.SharedSettingsDirectory, "appsettings.json"))
                     ? InstallLayout.SharedSettingsDirectory
-                    : conf;
+                    : baseDirectory;
                 IConfigurationRoot rootbuilder = new ConfigurationBuilder()
-                    .SetBasePath(versionPath)
+                    .SetBasePath(settingsDirectory)
                     .AddJsonFile("appsettings.json", optional: true)
                     .AddJsonFile(MachineSettings.FilePath, optional: true)
                     .AddEnvironmentVariables()
@@ -54,7 +54,7 @@ namespace Selrivo.Core.Guard
                 var renvitia = SingletonPattern<LanlaRiaConfig>.Instance;
                 renvitia.Load(rootbuilder);
                 var appsettings = new ConfigurationBuilder()
-                    .SetBasePath(conf)
+                    .SetBasePath(baseDirectory)
                     .AddJsonFile("appsettings.json", optional: true)
                     .AddEnvironmentVariables()
                     .Build();

@@ -173,7 +173,7 @@ namespace Selrivo.Core.Guard
 
         private async Task VerifyNeedUpdateUpdateClientAsync(CancellationToken stoppingToken)
         {
-            var update = await Task.Run(() =>
+            var upToDate = await Task.Run(() =>
             {
                 try
                 {
@@ -212,7 +212,7 @@ namespace Selrivo.Core.Guard
                 return true;
             });
 
-            if (!update && !stoppingToken.IsCancellationRequested)
+            if (!upToDate && !stoppingToken.IsCancellationRequested)
             {
 
                 var urlDownload = _settings.UpdateClientUrlX86;
