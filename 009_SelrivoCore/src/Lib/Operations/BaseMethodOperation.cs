@@ -33,11 +33,11 @@ public class BaseMethodOperation
     
     public object CommandLineUtilities { get; private set; }
     
-    protected INewCoverMachine _methodX;
+    protected INewCoverMachine _method;
     /// <summary>
     /// Count of failed runs for each task id, kept in memory only, so it is reset on restart.
     /// </summary>
-    readonly ConcurrentDictionary<string, int> _errosDic = new ConcurrentDictionary<string, int>();
+    readonly ConcurrentDictionary<string, int> _errorCounts = new ConcurrentDictionary<string, int>();
     
     //Listeners
     private ICollectionReference _waitingTasksCollection;
@@ -63,7 +63,7 @@ public class BaseMethodOperation
 		if(!CoverClaim.IsHeldByOther(doc, machineId, DateTime.Now)) return false;
 		DateTime limit = JavascriptUtil.FromJavascriptTimeStamp(CoverClaim.ClaimedUntil(doc)).AddSeconds(5);
 		if (limit < _nextClaimRecheck) _nextClaimRecheck = limit;
-		SelrivoDebugger.Instance.Log(1001, $"{_methodX.MethodName} {id}: reservada por {CoverClaim.ClaimedBy(doc)} ate' {limit:HH:mm:ss}; deixando com ele.");
+		SelrivoDebugger.Instance.Log(1001, $"{_method.MethodName} {id}: reservada por {CoverClaim.ClaimedBy(doc)} ate' {limit:HH:mm:ss}; deixando com ele.");
 		return true;
 	}
     
@@ -71,14 +71,14 @@ public class BaseMethodOperation
     {
         
         SingletonPattern<PerformanceManager>.Instance.Register(this);
-        _methodX = method;
-        string waintingCollection = $"methods/{_methodX.MethodName}/waiting-tasks";
-        string processingCollection = $"methods/{_methodX.MethodName}/processing-tasks";
+        _method = method;
+        string waintingCollection = $"methods/{_method.MethodName}/waiting-tasks";
+        string processingCollection = $"methods/{_method.MethodName}/processing-tasks";
 
        
         // Marks the method as active with a JavaScript timestamp; the constructor blocks until the
         // write is done.
-        SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document($"methods/{_methodX.MethodName}").SetFieldsAsync(new { lastTime =JavascriptUtil.GetJavascriptTimeStamp(DateTime.Now)}).Wait();
+        SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document($"methods/{_method.MethodName}").SetFieldsAsync(new { lastTime =JavascriptUtil.GetJavascriptTimeStamp(DateTime.Now)}).Wait();
         
         _waitingTasksCollection = SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Collection(waintingCollection);
         _processingTasksCollection = SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Collection(processingCollection);
@@ -194,7 +194,7 @@ public class BaseMethodOperation
         
         async void WaitingTasksArrivedTasksArrived(IQuerySnapshot querySnapshot)
         {
-            SelrivoDebugger.Instance.Log(600, _methodX.Name + "  Entrou em private async void WaitingTasksArrivedTasksArrived(IQuerySnapshot querySnapshot)");
+            SelrivoDebugger.Instance.Log(600, _method.Name + "  Entrou em private async void WaitingTasksArrivedTasksArrived(IQuerySnapshot querySnapshot)");
             // Free memory is read once per snapshot; each task accepted lowers it for the next one.
             var freeMemory = SingletonPattern<PerformanceManager>.Instance.GetFreeMemory();
             var refresh = false;
@@ -209,7 +209,7 @@ public class BaseMethodOperation
                     {
                         memoryRequired = Convert.ToInt64(task["memory"]);
                     }
-                    SelrivoDebugger.Instance.Log(600, _methodX.Name);
+                    SelrivoDebugger.Instance.Log(600, _method.Name);
                     task.ToList().ForEach(a =>
                     {
                         SelrivoDebugger.Instance.Log(600, a.Key+":"+a.Value?.ToString()??"");
@@ -249,7 +249,7 @@ public class BaseMethodOperation
         
         public void ProcessTasksArrived(IQuerySnapshot querySnapshot)
         {
-            SelrivoDebugger.Instance.Log(600, $"Sinalizou ProcessTasksArrived dados em {_methodX.MethodName}" );
+            SelrivoDebugger.Instance.Log(600, $"Sinalizou ProcessTasksArrived dados em {_method.MethodName}" );
 			
 
             foreach (var queryResult in querySnapshot.Documents)
@@ -262,15 +262,15 @@ public class BaseMethodOperation
 			   var status = queryResult.GetValue<int>("status");
                if (SkipClaimed(queryResult.ToDictionary(), queryResult.Id)) continue;
                SelrivoDebugger.Instance.Log(1001,
-                "Chegou uma tarefa "+queryResult.Id+" nova para "+_methodX.MethodName);
-			   bool execute = false;
+                "Chegou uma tarefa "+queryResult.Id+" nova para "+_method.MethodName);
+			   bool alreadyTracked = false;
 			   // Guards against two monitors for one task when snapshots overlap; an id already in
 			   // the list is ignored.
 			   lock(_executionList)
 			   {
 					if(_executionList.Contains(queryResult.Id))
 					{
-						execute = true;
+						alreadyTracked = true;
 					}
 					else
 					{
@@ -280,10 +280,10 @@ public class BaseMethodOperation
                var id = queryResult.Id;
                var task = queryResult.ToDictionary();
 				
-               if (!execute)
+               if (!alreadyTracked)
                {
 					SelrivoDebugger.Instance.Log(1000,
-					"Chegou uma tarefa  não registrada "+queryResult.Id+" nova para "+_methodX.MethodName);
+					"Chegou uma tarefa  não registrada "+queryResult.Id+" nova para "+_method.MethodName);
 
 				 Task.Run(async () =>
 				 {
@@ -293,15 +293,15 @@ public class BaseMethodOperation
                         // slot is released when the using block ends.
                         using (await CoverProcessLimiter.AcquireAsync())
                         {
-							string entityPath = $"{_methodX.MethodName} {id}";
+							string entityPath = $"{_method.MethodName} {id}";
 
                             bool alreadyRunning;
-                            Process process = CoverProcessLauncher.StartOrAttach(_methodX.MethodName, id, out alreadyRunning);
+                            Process process = CoverProcessLauncher.StartOrAttach(_method.MethodName, id, out alreadyRunning);
                             if (process == null) throw new InvalidOperationException("CoverProcess nao encontrado nesta maquina.");
 
                             SelrivoDebugger.Instance.Log(1000, alreadyRunning
-                                ? $"Somente monitorando processo {_methodX.MethodName}  {entityPath}. Pois ja estava rodando"
-                                : "Iniciando um novo processo  "+_methodX.MethodName+"  "+entityPath);
+                                ? $"Somente monitorando processo {_method.MethodName}  {entityPath}. Pois ja estava rodando"
+                                : "Iniciando um novo processo  "+_method.MethodName+"  "+entityPath);
 							process.WaitForExit();
 							
 							// Any non-zero exit code counts as a failure (-1 reads back as 255 on Linux). The error flag is set
@@ -310,33 +310,33 @@ public class BaseMethodOperation
 							if(process.ExitCode != 0)
 							{
 								//Ocorreu um erro
-								if(_errosDic.ContainsKey(id))
+								if(_errorCounts.ContainsKey(id))
 								{
-                                    if (_errosDic[id] > BetsConstants.MAX_COVER_RETRY)
+                                    if (_errorCounts[id] > BetsConstants.MAX_COVER_RETRY)
                                     {
                                         await _processingTasksCollection.Document(id).SetFieldsAsync(new { error = true });
                                     }
                                     else
                                     {
-                                        _errosDic[id] += 1;
+                                        _errorCounts[id] += 1;
                                   
                                     }
 								}
 								else
 								{
-                                    _errosDic[id] = 1;
+                                    _errorCounts[id] = 1;
                                    
 								}
                                 
                             }
                             
                             
-                            SelrivoDebugger.Instance.Log(1000, "Saiu do processo "+queryResult.Id+" nova para "+_methodX.MethodName);
+                            SelrivoDebugger.Instance.Log(1000, "Saiu do processo "+queryResult.Id+" nova para "+_method.MethodName);
 						}
 					}
 					catch (Exception e)
 					{
-						SelrivoDebugger.Instance.Log(-1, $" Erro em {_methodX.MethodName} {e.Message}");
+						SelrivoDebugger.Instance.Log(-1, $" Erro em {_method.MethodName} {e.Message}");
 					}
 					// Removed even after an exception, so a later snapshot can start the task
 					// again.
@@ -357,7 +357,7 @@ public class BaseMethodOperation
                else
                {
 					SelrivoDebugger.Instance.Log(1001,
-                    $"{DateTime.Now:dd/MM/yyyy HH:mm:ss} Ignorando a tarefa "+queryResult.Id+" nova para "+_methodX.MethodName ); 
+                    $"{DateTime.Now:dd/MM/yyyy HH:mm:ss} Ignorando a tarefa "+queryResult.Id+" nova para "+_method.MethodName ); 
                }
 
            
@@ -377,7 +377,7 @@ public class BaseMethodOperation
                 _executionList.ForEach(id =>
                 {
 
-                    string textToFind =_methodX.MethodName + " "+id;
+                    string textToFind =_method.MethodName + " "+id;
                     var processos = Process.GetProcesses().Where(x => x.ProcessName.IndexOf(processName) == 0).ToList();
                         
                     Process process = null;
@@ -408,7 +408,7 @@ public class BaseMethodOperation
             // Bytes to MB. For example, 3 processes with 3,145,728,000 bytes in total give 3000
             // MB, with an average of 1000 MB.
             var mem = memorySum / (1024 * 1024);// mb
-            var mem2 = (processs.Count == 0 ? 0 : mem / (processs.Count));// mb
+            var memAverage = (processs.Count == 0 ? 0 : mem / (processs.Count));// mb
             long availableMemory = 0;
             try
             {
@@ -419,13 +419,13 @@ public class BaseMethodOperation
                 // -1 in the log means the GC memory figure could not be read.
                 availableMemory = -1;
             }
-            SelrivoDebugger.Instance.Log(1000, $"CoverProcess: {processs.Count} vivos, {CoverProcessLimiter.InUse} de teto {CoverProcessLimiter.Limit}; working set {mem} MB, media {mem2} MB; " + $"memoria disponivel ao processo {availableMemory} MB");
+            SelrivoDebugger.Instance.Log(1000, $"CoverProcess: {processs.Count} vivos, {CoverProcessLimiter.InUse} de teto {CoverProcessLimiter.Limit}; working set {mem} MB, media {memAverage} MB; " + $"memoria disponivel ao processo {availableMemory} MB");
         }
         
        async  Task ReloadProcessingTasks()
         {
-            var c = await _processingTasksCollection.GetSnapshotAsync();
-            ProcessTasksArrived(c);
+            var snapshot = await _processingTasksCollection.GetSnapshotAsync();
+            ProcessTasksArrived(snapshot);
         }
 
         /// <summary>
