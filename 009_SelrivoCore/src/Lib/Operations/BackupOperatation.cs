@@ -34,7 +34,7 @@ public class BackupOperatation
         // Exists is read synchronously after the two awaited writes above.
         bool  exists = SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(path).Exists;
         var document = await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(path).GetSnapshotAsync();
-        var document2 = await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(path).GetSnapshotSpecificFieldsAsync(new[] {"xxx"});
+        var partialDocument = await SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(path).GetSnapshotSpecificFieldsAsync(new[] {"xxx"});
         SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Collection("lottolocos").Document("usuario").ListCollections();
         SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Document(path).ListCollections();
         
@@ -47,7 +47,7 @@ public class BackupOperatation
     async Task  TesteAsync()
     {
         
-        var query =await   ((IQuery)SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Collection("lottolocos/YW5kcmVAc3BvbHRpLmNvbS5icg==/lotteries/1/bets")).GetSnapshotAsync();
+        var query =await   SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().Collection("lottolocos/YW5kcmVAc3BvbHRpLmNvbS5icg==/lotteries/1/bets").GetSnapshotAsync();
         
         foreach (var documento in query.Documents)
         {

@@ -89,8 +89,7 @@ public class CleanTrashOperatation
             // Runs on every machine, regardless of role, once a day.
             if(keyUpdated < DateTime.Now)
             {
-                var t = SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().UpdateIndexes(_collectionKeys);
-                t.Wait();
+                SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase().UpdateIndexes(_collectionKeys).Wait();
                 keyUpdated = DateTime.Now.AddDays(1.0);
             }
 
@@ -124,7 +123,7 @@ public class CleanTrashOperatation
     static int PurgeStaleVersionCollection(IDatabase database, string[] parts, System.Collections.Generic.IDictionary<string, string?> currentByBet)
     {
         string collection = string.Join("/*/", parts);
-        var snapshot = (database.Collection(collection) as IQuery).GetSnapshotAsync().GetAwaiter().GetResult();
+        var snapshot = database.Collection(collection).GetSnapshotAsync().GetAwaiter().GetResult();
         if(snapshot == null) return 0;
 
         int versionIndex = Array.IndexOf(parts, "version");
@@ -187,7 +186,7 @@ public class CleanTrashOperatation
 
         var database = SingletonPattern<DatabaseManager>.Instance.GetDefaultDatabase();
         var collection = database.Collection("recycles");
-        var snapshot = (collection as IQuery)!.GetSnapshotAsync().GetAwaiter().GetResult();
+        var snapshot = collection.GetSnapshotAsync().GetAwaiter().GetResult();
         if(snapshot == null) return 0;
 
         long horizon = JavascriptUtil.GetJavascriptTimeStamp(DateTime.UtcNow.AddDays(-HorizonDays));

@@ -44,15 +44,13 @@ public class FixErrosOperatation
             {
                 string id =  items["id"].ToString();
                 string waitingTasksPath = "lottolocos/" + id + "/tasks/waiting/tasks";
-                long wCount = (SingletonPattern<DatabaseManager>.
-                    Instance.GetDefaultDatabase().Collection(waitingTasksPath) 
-                    as IQuery ).
+                long wCount = SingletonPattern<DatabaseManager>.
+                    Instance.GetDefaultDatabase().Collection(waitingTasksPath).
                     GetCount();
 
                 string processingTasksPath = "lottolocos/" + id + "/tasks/processing/tasks";
-                long pCount = (SingletonPattern<DatabaseManager>.
-                    Instance.GetDefaultDatabase().Collection(processingTasksPath) 
-                    as IQuery ).
+                long pCount = SingletonPattern<DatabaseManager>.
+                    Instance.GetDefaultDatabase().Collection(processingTasksPath).
                     GetCount();
 
                 System.Console.WriteLine(id + " " + wCount.ToString() + "/" + pCount.ToString());

@@ -139,12 +139,12 @@ public class ThreadsMonitor: SingletonPattern<ThreadsMonitor>
         
         try
         {
-            MailMessage martyrMailMessage = new MailMessage() {
+            MailMessage mailMessage = new MailMessage() {
                 From = new MailAddress("alertas@empresa.example"),
                 Body = text,
             };
-            martyrMailMessage.To.Add(new MailAddress("alertas@empresa.example"));
-            martyrMailMessage.Subject = $"Erro do LanlaRia)";
+            mailMessage.To.Add(new MailAddress("alertas@empresa.example"));
+            mailMessage.Subject = $"Erro do LanlaRia)";
 
             SmtpClient SmtpServer = new SmtpClient("smtplw.com.br")
             {
@@ -154,7 +154,7 @@ public class ThreadsMonitor: SingletonPattern<ThreadsMonitor>
             NetworkCredential  networkCredential = new NetworkCredential("SMTP_USER", "SMTP_PASSWORD") ;          
             SmtpServer.UseDefaultCredentials = false;
             SmtpServer.Credentials = networkCredential;
-            SmtpServer.Send(martyrMailMessage);
+            SmtpServer.Send(mailMessage);
         }catch (Exception ee)
         {
             Console.WriteLine(ee.Message);
