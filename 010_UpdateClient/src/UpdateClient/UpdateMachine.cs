@@ -120,14 +120,14 @@ namespace UpdateClient
 
     private void ExceptionHappened(object sender, EventArgs e)
     {
-      Exception? ec = null;
+      Exception? innerException = null;
       if (sender == _packDeploy)
-        ec = _packDeploy.InnerException;
+        innerException = _packDeploy.InnerException;
       else
         if (sender == _packDownloader)
-        ec = _packDownloader!.InnerException;
+        innerException = _packDownloader!.InnerException;
 
-      StopProcesses($"Erro na Atualização: \r\n\r\n{ec!.Message}", false);
+      StopProcesses($"Erro na Atualização: \r\n\r\n{innerException!.Message}", false);
     }
 
     private void PackDownloader_DownloadStarted(object sender, EventArgs e)

@@ -78,15 +78,15 @@ namespace Selrivo.Core.Application.Updates
       try
       {
         log($"⬇️ Baixando .NET {label} Runtime {version}...");
-        var tmp = Path.Combine(Path.GetTempPath(), $"dotnet-{label.ToLower()}-{version}.exe");
+        var installerPath = Path.Combine(Path.GetTempPath(), $"dotnet-{label.ToLower()}-{version}.exe");
 
         using (var wc = new WebClient())
-          wc.DownloadFile(url, tmp);
+          wc.DownloadFile(url, installerPath);
 
         log($"⚙️ Instalando .NET {label} Runtime {version}...");
         var psi = new ProcessStartInfo
         {
-          FileName = tmp,
+          FileName = installerPath,
           Arguments = "/install /quiet /norestart",
           UseShellExecute = true,
           Verb = "runas"
