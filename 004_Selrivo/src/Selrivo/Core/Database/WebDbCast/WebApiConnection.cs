@@ -221,7 +221,7 @@ namespace Selrivo.Core.Database.WebDbCast
                 }
                 catch (Exception ex)
                 {
-                    SelrivoDebugger.Instance.Log(-1, $"PrepareBetToDownload falhou ({betId}): {ex}");
+                    SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"PrepareBetToDownload falhou ({betId}): {ex}");
                     SentrySdk.CaptureException(ex);
                     info = null;
                 }
@@ -350,14 +350,14 @@ namespace Selrivo.Core.Database.WebDbCast
             var response = await client.PostAsync(SelrivoEnvironment.WebApiAddress + "/machines/token", body);
             if (!response.IsSuccessStatusCode)
             {
-                SelrivoDebugger.Instance.Log(-1, $"Token de servidor ainda nao disponivel ({(int)response.StatusCode}): seguindo com o token do usuario.");
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Token de servidor ainda nao disponivel ({(int)response.StatusCode}): seguindo com o token do usuario.");
                 return null;
             }
             var result = Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync());
             var token = result.Value<string>("accessToken");
             if (!string.IsNullOrEmpty(token))
             {
-                SelrivoDebugger.Instance.Log(-1, $"Token de servidor obtido para {result.Value<string>("machineId")} (escopo {result.Value<string>("scope")}).");
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Token de servidor obtido para {result.Value<string>("machineId")} (escopo {result.Value<string>("scope")}).");
             }
             return token;
         }
@@ -381,7 +381,7 @@ namespace Selrivo.Core.Database.WebDbCast
                 var text = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
                 {
-                    SelrivoDebugger.Instance.Log(-1, $"Servidor local nao registrado ({(int)response.StatusCode}): {text}");
+                    SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Servidor local nao registrado ({(int)response.StatusCode}): {text}");
                     return false;
                 }
                 var result = JObject.Parse(text);
@@ -389,12 +389,12 @@ namespace Selrivo.Core.Database.WebDbCast
                 var expires = result.Value<DateTime?>("expiresAtUtc") ?? DateTime.UtcNow.AddDays(30);
                 if (string.IsNullOrEmpty(token)) return false;
                 ServerTokenStore.Save(machineId, token, expires);
-                SelrivoDebugger.Instance.Log(-1, $"Servidor local {machineId} registrado; token gravado em {ServerTokenStore.FilePath}.");
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Servidor local {machineId} registrado; token gravado em {ServerTokenStore.FilePath}.");
                 return true;
             }
             catch (Exception ex)
             {
-                SelrivoDebugger.Instance.Log(-1, "Falha registrando o servidor local: " + ex.Message);
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Falha registrando o servidor local: " + ex.Message);
                 return false;
             }
         }
@@ -486,14 +486,13 @@ namespace Selrivo.Core.Database.WebDbCast
                 var response = await _http.PostAsync(route, formData);
 
                 response.EnsureSuccessStatusCode();
-                JObject response1 = JObject.Parse(await response.Content.ReadAsStringAsync());
-                var result = new Selrivo.Core.Commom.Models.FileToDownloadInfo()
+                JObject responseJson = JObject.Parse(await response.Content.ReadAsStringAsync());
+                return new Selrivo.Core.Commom.Models.FileToDownloadInfo()
                 {
                     Length = stream.Length,
-                    Name = response1.Value<string>("fileName"),
+                    Name = responseJson.Value<string>("fileName"),
                     Status = 1
                 };
-                return result;
             }
         }
      
@@ -507,7 +506,7 @@ namespace Selrivo.Core.Database.WebDbCast
                 {
                     _token = serverToken;
                     _hasServerToken = true;
-                    SelrivoDebugger.Instance.Log(-1, "Usando o token de servidor gravado pelo aplicativo.");
+                    SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Usando o token de servidor gravado pelo aplicativo.");
                     return new LoginResult { Success = true, Token = serverToken };
                 }
                 return new LoginResult { Message = "Usuário ou senha não definidos.", code = 400 };
@@ -531,7 +530,7 @@ namespace Selrivo.Core.Database.WebDbCast
 
                 if (token != null)
                 {
-                    SelrivoDebugger.Instance.Log(-1, "Login bem-sucedido: " + jsonData.Value<string>("email"));
+                    SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Login bem-sucedido: " + jsonData.Value<string>("email"));
 
                     _token = token;
 
@@ -665,29 +664,25 @@ namespace Selrivo.Core.Database.WebDbCast
         public async Task<IDictionary<string, dynamic>> GetDocumentSnapShotAsync(string path)
         {
             MongoBody body = new MongoBody() { Path = path, Data = null, QueryOperations = null };
-            var result = await PostAsync<IDictionary<string, dynamic>>(body, "/mongo/DocumentReference/GetSnapshotAsync");
-            return result;
+            return await PostAsync<IDictionary<string, dynamic>>(body, "/mongo/DocumentReference/GetSnapshotAsync");
         }
 
         public async Task<IDictionary<string, dynamic>> GetSnapshotSpecificFieldsAsync(string path, string[] fields)
         {
             MongoBody body = new MongoBody() { Path = path, Data = fields, QueryOperations = null };
-            var result = await PostAsync<IDictionary<string, dynamic>>(body, "/mongo/DocumentReference/GetSnapshotSpecificFieldsAsync");
-            return result;
+            return await PostAsync<IDictionary<string, dynamic>>(body, "/mongo/DocumentReference/GetSnapshotSpecificFieldsAsync");
         }
 
         public async Task<List<IDictionary<string, dynamic>>> GetQuerySnapshotAsync(string path, List<QueryOperation> queryOperations)
         {
             var body = new MongoBody() { Path = path, Data = null, QueryOperations = queryOperations };
-            var result = await PostCollectionAsync(body, "/mongo/Query/GetSnapshotAsync");
-            return result;
+            return await PostCollectionAsync(body, "/mongo/Query/GetSnapshotAsync");
         }
 
         public async Task<int> GetQueryCountAsync(string path, List<QueryOperation> queryOperations)
         {
             var body = new MongoBody() { Path = path, Data = null, QueryOperations = queryOperations };
-            var result = await PostAsync<int>(body, "/mongo/Query/GetCountAsync");
-            return result;
+            return await PostAsync<int>(body, "/mongo/Query/GetCountAsync");
         }
 
         /// <summary>
@@ -808,8 +803,7 @@ namespace Selrivo.Core.Database.WebDbCast
 
                 object documentsList = JsonConvert.DeserializeObject(content) as JArray;
 
-                var result = (((Object[])JSonUtil.DeserializeData(documentsList)).Cast<IDictionary<string, dynamic>>()).ToList();
-                return result;
+                return (((Object[])JSonUtil.DeserializeData(documentsList)).Cast<IDictionary<string, dynamic>>()).ToList();
             }
             catch (Exception ex)
             {
@@ -838,8 +832,7 @@ namespace Selrivo.Core.Database.WebDbCast
 
 
                 _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _token);
-                var response = await _http.GetByteArrayAsync(SelrivoEnvironment.WebApiAddress + route);
-                return response;
+                return await _http.GetByteArrayAsync(SelrivoEnvironment.WebApiAddress + route);
             }
             catch (Exception ex)
             {
