@@ -38,9 +38,8 @@ namespace FirestoreCast {
 
         public async Task<IQuerySnapshot> GetSnapshotAsync()
         {
-            // The local variable shadows the field; here it holds the snapshot result.
-            var query = await this.query.GetSnapshotAsync();
-            return new QuerySnapshot(query);
+            var snapshot = await query.GetSnapshotAsync();
+            return new QuerySnapshot(snapshot);
         }
 
         public IQuery Limit(int limit)
@@ -79,11 +78,11 @@ namespace FirestoreCast {
             }
 
             if(fieldPath is Selrivo.Core.DatabaseInterfaces.FieldPath) {
-               var fieldPathTmp = Google.Cloud.Firestore.FieldPath.DocumentId;
+               var firestoreFieldPath = Google.Cloud.Firestore.FieldPath.DocumentId;
                // Reference comparison: only the shared DocumentId instance is recognised as a
                // field path object.
-               if(fieldPath == (object)Selrivo.Core.DatabaseInterfaces.FieldPath.DocumentId) {
-                fieldPathTmp = Google.Cloud.Firestore.FieldPath.DocumentId;
+               if(fieldPath == Selrivo.Core.DatabaseInterfaces.FieldPath.DocumentId) {
+                firestoreFieldPath = Google.Cloud.Firestore.FieldPath.DocumentId;
                }else{
                throw new NotImplementedException();
                }
@@ -91,9 +90,9 @@ namespace FirestoreCast {
 
                 // Only the exact string "desc" sorts descending; any other value sorts ascending.
                 if(direction == "desc") {
-                    return new Query(query.OrderByDescending(fieldPathTmp));
+                    return new Query(query.OrderByDescending(firestoreFieldPath));
                 } else {
-                    return new Query(query.OrderBy(fieldPathTmp));
+                    return new Query(query.OrderBy(firestoreFieldPath));
                 
                 }
             }

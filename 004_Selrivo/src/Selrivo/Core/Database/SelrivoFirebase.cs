@@ -37,14 +37,12 @@ namespace Selrivo.Core.Database {
             // The variable must be set before FirestoreDb.Create, which picks up default
             // credentials from it.
             Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", GoogleConstants.SERVICE_ACCOUNT_PATH_RELEASE);
-            var serviceAccountPath = Environment.GetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS");
             _db = FirestoreDb.Create("selrivo");
         }
 
         private void InitialzeDebug()
         {
             Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", GoogleConstants.SERVICE_ACCOUNT_PATH_DEBUG);
-            var serviceAccountPath = Environment.GetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS");
             _db = FirestoreDb.Create("selrivo-debug");
         }
 
