@@ -53,7 +53,7 @@ namespace Selrivo.Core.Database.WebDbCast
         {
             // Applies one change to the cached document and reports the result; operation types 0
             // to 3 map to insert, update, replace and delete, and any other value throws.
-            var threatChange = (ChangeSnapshot change) =>
+            var handleChange = (ChangeSnapshot change) =>
             {
                 if (Path.Contains("check"))
                     Console.WriteLine("Handling change for " + Path);
@@ -120,7 +120,7 @@ namespace Selrivo.Core.Database.WebDbCast
                             }
                             foreach (var ch in _previousChanges)
                             {
-                                threatChange(ch);
+                                handleChange(ch);
                             }
                             _previousChanges.Clear();
                             countStart = 10;
@@ -142,7 +142,7 @@ namespace Selrivo.Core.Database.WebDbCast
                         }
                         else
                         {
-                            threatChange(change);
+                            handleChange(change);
                             if (_previousChanges.Count > 0)
                                 _previousChanges.Clear();
                         }
@@ -211,7 +211,7 @@ namespace Selrivo.Core.Database.WebDbCast
         /// </summary>
         public IChangeListener Listen(Action<IDocumentSnapshot> callback, CancellationToken cancellationToken = default)
         {
-            var threatChange = (ChangeSnapshot change) =>
+            var handleChange = (ChangeSnapshot change) =>
             {
                 if (Path.Contains("check"))
                     Console.WriteLine("Handling change for " + Path);
@@ -273,7 +273,7 @@ namespace Selrivo.Core.Database.WebDbCast
                             }
                             foreach (var ch in _previousChanges)
                             {
-                                threatChange(ch);
+                                handleChange(ch);
                             }
                             _previousChanges.Clear();
                             countStart = 10;
@@ -295,7 +295,7 @@ namespace Selrivo.Core.Database.WebDbCast
                         }
                         else
                         {
-                            threatChange(change);
+                            handleChange(change);
                             if (_previousChanges.Count > 0)
                                 _previousChanges.Clear();
                         }

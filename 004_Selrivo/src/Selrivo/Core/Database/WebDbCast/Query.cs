@@ -254,7 +254,7 @@ namespace Selrivo.Core.Database.WebDbCast
             // Only the document-id FieldPath is mapped (to "id"); any other FieldPath throws.
             if (fieldPath is FieldPath)
             {
-                if ((FieldPath)fieldPath == FieldPath.DocumentId)
+                if (fieldPath == FieldPath.DocumentId)
                 {
                     fieldPath = "id";
                 }
@@ -303,7 +303,7 @@ namespace Selrivo.Core.Database.WebDbCast
             // Operation types: 0 and 2 put the full document in place of any held one with the same
             // "_id", 1 merges and removes fields on the document with the same "_id", 3 removes it.
             // Updates and deletes for ids not held locally are ignored.
-            Action<ChangeSnapshot> threatChange = (change) =>
+            Action<ChangeSnapshot> handleChange = (change) =>
             {
                 switch (change.operationType)
                 {
@@ -381,7 +381,7 @@ namespace Selrivo.Core.Database.WebDbCast
                                     }
                                     foreach (var localChange in this._previousChanges)
                                     {
-                                        threatChange(localChange);
+                                        handleChange(localChange);
                                     }
                                     this._previousChanges.Clear();
                                     countStart = 10;
@@ -406,7 +406,7 @@ namespace Selrivo.Core.Database.WebDbCast
                         }
                         else
                         {
-                            threatChange(change);
+                            handleChange(change);
                             if (this._previousChanges.Count > 0)
                                 this._previousChanges.Clear();
                         }
