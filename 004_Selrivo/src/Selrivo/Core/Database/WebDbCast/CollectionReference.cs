@@ -11,7 +11,7 @@ namespace Selrivo.Core.Database.WebDbCast {
         /// <summary>
         /// Passes no document id, so the base query starts at collection level.
         /// </summary>
-        public CollectionReference(string path, WebApiConnection httpMongo):base(path, null, httpMongo)
+        public CollectionReference(string path, WebApiConnection webApiConnection):base(path, null, webApiConnection)
         {
         }
 

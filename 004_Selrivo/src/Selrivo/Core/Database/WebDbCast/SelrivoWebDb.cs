@@ -14,11 +14,11 @@ namespace Selrivo.Core.Database.WebDbCast
     /// </summary>
     class SelrivoWebDb : Selrivo.Core.DatabaseInterfaces.IDatabase
     {
-        public WebApiConnection _httpMongo;
+        public WebApiConnection _webApiConnection;
 
         public SelrivoWebDb()
         {
-            _httpMongo = SingletonPattern<WebApiConnection>.Instance;
+            _webApiConnection = SingletonPattern<WebApiConnection>.Instance;
         }
 
         public IStorage Storage
@@ -26,7 +26,7 @@ namespace Selrivo.Core.Database.WebDbCast
             get
             {
                 // A new Storage wrapper is created on each access over the same connection.
-                return new Storage(_httpMongo);
+                return new Storage(_webApiConnection);
             }
         }
 
@@ -47,7 +47,7 @@ namespace Selrivo.Core.Database.WebDbCast
 
         public ICollectionReference Collection(string path)
         {
-            return new CollectionReference(path, _httpMongo);
+            return new CollectionReference(path, _webApiConnection);
         }
 
         public IChangeListener CreateListener(string path, string id, Action<IChangeSnapshot> callback, string identifier = null, CancellationToken cancellationToken = default)
@@ -60,7 +60,7 @@ namespace Selrivo.Core.Database.WebDbCast
             // Splits "a/b/c" into collection "a/b" and id "c"; a path with no "/" makes Substring
             // get a negative length and throw.
             var lastPath = path.Split("/").ToList().Last();
-            return new DocumentReference(path.Substring(0, path.Length - lastPath.Length - 1), lastPath, _httpMongo);
+            return new DocumentReference(path.Substring(0, path.Length - lastPath.Length - 1), lastPath, _webApiConnection);
         }
 
         public char GetCollectionSeparator()
