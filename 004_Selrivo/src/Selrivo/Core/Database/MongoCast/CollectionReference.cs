@@ -47,7 +47,7 @@ internal class CollectionReference : Query, ICollectionReference
     public async Task<IWriteResult> DeleteAsync()
     {
        // Soft delete: writes only the removal flag and never creates a missing document.
-       return   await SetFieldsAsync(new d<bool>(true),new DocumentReference.DontCreateOption());
+       return   await SetFieldsAsync(new RemovedFlag<bool>(true),new DocumentReference.DontCreateOption());
     }
 
     

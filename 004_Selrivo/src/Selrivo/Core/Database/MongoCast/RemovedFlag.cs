@@ -3,11 +3,11 @@ namespace Selrivo.Core.Database.MongoCast
     /// <summary>
     /// Corpo da remoção lógica: grava só {"_removed": valor}.
     /// </summary>
-    public class d<T>
+    public class RemovedFlag<T>
     {
-        public d(T v)
+        public RemovedFlag(T removed)
         {
-            _removed = v;
+            _removed = removed;
         }
 
         public T _removed { get; set; }

@@ -10,9 +10,9 @@ using ChangeStreamOptions=MongoDB.Driver.ChangeStreamOptions;
 
 namespace Selrivo.Core.Database.MongoCast
 {
-	internal partial class NewChangeListener3Old : MongoWatcherBase
+	internal partial class ChangeWatcherOld : MongoWatcherBase
 	{
-		public NewChangeListener3Old(string identifier, string path, string id, IMongoDatabase db, Action<IChangeSnapshot> callback, CancellationToken cancellationToken)
+		public ChangeWatcherOld(string identifier, string path, string id, IMongoDatabase db, Action<IChangeSnapshot> callback, CancellationToken cancellationToken)
 			: base(identifier)
 		{
 			_path = path;

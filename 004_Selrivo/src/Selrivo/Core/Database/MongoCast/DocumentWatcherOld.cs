@@ -9,9 +9,9 @@ using MongoDB.Driver;
 
 namespace Selrivo.Core.Database.MongoCast
 {
-    internal class NewDocumentListener2Old : MongoWatcherBase
+    internal class DocumentWatcherOld : MongoWatcherBase
     {
-        public NewDocumentListener2Old(string identifier, string path, string id, IMongoDatabase db, Action<IDocumentSnapshot> callback, CancellationToken cancellationToken) : base(identifier)
+        public DocumentWatcherOld(string identifier, string path, string id, IMongoDatabase db, Action<IDocumentSnapshot> callback, CancellationToken cancellationToken) : base(identifier)
         {
             _id = id;
             _ravenDatabase = db;
