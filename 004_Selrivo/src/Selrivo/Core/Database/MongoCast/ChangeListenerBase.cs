@@ -27,7 +27,7 @@ namespace Selrivo.Core.Database.MongoCast
 
         protected IFindFluent<BsonDocument, BsonDocument> _findFluent;
 
-        protected IMongoDatabase _ravenDatabase;
+        protected IMongoDatabase _mongoDatabase;
         protected string _identifier;
         static long _count = 0;
 
@@ -61,7 +61,7 @@ namespace Selrivo.Core.Database.MongoCast
         {
             _path = path;
             _id = id;
-            _ravenDatabase = db;
+            _mongoDatabase = db;
             this.callback = callback;
             this.cancellationToken = cancellationToken;
             _mongoRegister = MongoUtil.ConvertPathToMongoRegister(_path, _id);
@@ -104,11 +104,11 @@ namespace Selrivo.Core.Database.MongoCast
         {
             _path = path;
             _id = id;
-            _ravenDatabase = db;
+            _mongoDatabase = db;
             this.callback = callback;
             this.cancellationToken = cancellationToken;
             _mongoRegister = MongoUtil.ConvertPathToMongoRegister(_path, _id);
-            IMongoCollection<BsonDocument> collection = _ravenDatabase.GetCollection<BsonDocument>(_mongoRegister.CollectionName);
+            IMongoCollection<BsonDocument> collection = _mongoDatabase.GetCollection<BsonDocument>(_mongoRegister.CollectionName);
             FilterDefinition<BsonDocument> filter = new BsonDocument
             {
                 {"_id", BsonString.Create(_mongoRegister.DocId)}
@@ -161,9 +161,9 @@ namespace Selrivo.Core.Database.MongoCast
             _path = path;
             this.callback = callback;
             this.cancellationToken = cancellationToken;
-            _ravenDatabase = db;
+            _mongoDatabase = db;
             _mongoRegister = MongoUtil.ConvertPathToMongoRegister(_path, null);
-            _collection = _ravenDatabase.GetCollection<BsonDocument>(_mongoRegister.CollectionName);
+            _collection = _mongoDatabase.GetCollection<BsonDocument>(_mongoRegister.CollectionName);
             var filter = new BsonDocument();
             // An exact array equality on _pathIds means the document's path ids must equal this
             // sequence in the same order.
@@ -215,7 +215,7 @@ namespace Selrivo.Core.Database.MongoCast
         private void StartWatch()
         {
             var mongoRegister = MongoUtil.ConvertPathToMongoRegister(_path, null);
-            var collection = _ravenDatabase.GetCollection<BsonDocument>(mongoRegister.CollectionName);
+            var collection = _mongoDatabase.GetCollection<BsonDocument>(mongoRegister.CollectionName);
             FilterDefinition<ChangeStreamDocument<BsonDocument>> filterChange = new BsonDocument();
             var builder = Builders<ChangeStreamDocument<BsonDocument>>.Filter;
             new List<BsonDocument>();

@@ -17,7 +17,7 @@ namespace Selrivo.Core.Database.MongoCast
 		{
 			_path = path;
 			_id = id;
-			_ravenDatabase = db;
+			_mongoDatabase = db;
 			this.callback = callback;
 			this.cancellationToken = cancellationToken;
 
@@ -29,7 +29,7 @@ namespace Selrivo.Core.Database.MongoCast
 
 		private async Task StartAsync()
 		{
-			var collectoion = _ravenDatabase
+			var collectoion = _mongoDatabase
 				.GetCollection<BsonDocument>(_mongoRegister.CollectionName);
 
 			FilterDefinition<ChangeStreamDocument<BsonDocument>> filter = new BsonDocument();

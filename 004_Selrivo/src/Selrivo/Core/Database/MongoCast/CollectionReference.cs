@@ -13,13 +13,13 @@ namespace Selrivo.Core.Database.MongoCast;
 internal class CollectionReference : Query, ICollectionReference
 {
     private Google.Cloud.Firestore.CollectionReference _collectionReference;
-    private IMongoDatabase _ravenDatabase;
+    private IMongoDatabase _mongoDatabase;
     private static readonly object _addIdLock = new object();
     private static long _lastAddId;
 
     public CollectionReference(string path, IMongoDatabase mongoDatabase) : base(path, mongoDatabase)
     {
-        _ravenDatabase = mongoDatabase;
+        _mongoDatabase = mongoDatabase;
 
     }
 
@@ -35,13 +35,13 @@ internal class CollectionReference : Query, ICollectionReference
         // adds within the same tick still get different ids.
         string Id;
         lock (_addIdLock) Id = (_lastAddId = Math.Max(DateTime.Now.Ticks, _lastAddId + 1)).ToString();
-        DocumentReference document = new DocumentReference(this._path, Id, _ravenDatabase);
+        DocumentReference document = new DocumentReference(this._path, Id, _mongoDatabase);
         return document.SetAsync(dic);
     }
 
     public IDocumentReference Document(string id)
     {
-        return new DocumentReference(_path, id, _ravenDatabase);
+        return new DocumentReference(_path, id, _mongoDatabase);
     }
 
     public async Task<IWriteResult> DeleteAsync()
@@ -107,7 +107,7 @@ internal class CollectionReference : Query, ICollectionReference
             // Always written, so a plain field update clears a previous soft delete.
             updateItems.Add(Builders<BsonDocument>.Update.Set("_removed", removed));
             var update = Builders<BsonDocument>.Update.Combine(updateItems);
-            var updateResult = _ravenDatabase.GetCollection<BsonDocument>(reg.CollectionName).UpdateMany(filter, update, new UpdateOptions { IsUpsert = allowCreate }); ;
+            var updateResult = _mongoDatabase.GetCollection<BsonDocument>(reg.CollectionName).UpdateMany(filter, update, new UpdateOptions { IsUpsert = allowCreate }); ;
 
             SelrivoDebugger.Instance.Log(DebugTag.Repository, $"Resultado campos especificos  {bson.Elements.Count()}: " + updateResult.ToString(), _path, _path);
         }

@@ -14,13 +14,13 @@ namespace Selrivo.Core.Database.MongoCast
         public DocumentWatcherOld(string identifier, string path, string id, IMongoDatabase db, Action<IDocumentSnapshot> callback, CancellationToken cancellationToken) : base(identifier)
         {
             _id = id;
-            _ravenDatabase = db;
+            _mongoDatabase = db;
             this.callback = callback;
             this.cancellationToken = cancellationToken;
             _path = path;
             _mongoRegister = MongoUtil.ConvertPathToMongoRegister(_path, _id);
 
-            _collection = _ravenDatabase.GetCollection<BsonDocument>(_mongoRegister.CollectionName);
+            _collection = _mongoDatabase.GetCollection<BsonDocument>(_mongoRegister.CollectionName);
 
             var filter = new BsonDocument();
             filter.Add("_id", BsonString.Create(_mongoRegister.DocId));
@@ -33,7 +33,7 @@ namespace Selrivo.Core.Database.MongoCast
 
         async Task StartAsync()
         {
-            var mongoCollection = _ravenDatabase.GetCollection<BsonDocument>(_mongoRegister.CollectionName);
+            var mongoCollection = _mongoDatabase.GetCollection<BsonDocument>(_mongoRegister.CollectionName);
 
             var filterBuilder = Builders<ChangeStreamDocument<BsonDocument>>.Filter;
 

@@ -10,7 +10,7 @@ namespace Selrivo.Core.Database.MongoCast
 		protected readonly string _identifier;
 		protected string _path;
 		protected string _id;
-		protected IMongoDatabase _ravenDatabase;
+		protected IMongoDatabase _mongoDatabase;
 		protected MongoRegister _mongoRegister;
 		protected IMongoCollection<BsonDocument> _collection;
 		protected IFindFluent<BsonDocument, BsonDocument> _findFluent;

@@ -12,7 +12,7 @@ namespace Selrivo.Core.Database.MongoCast {
         public MongoWatcherOld (String identifier, String path, String id, IMongoDatabase db, Action<ChangeStreamDocument<BsonDocument>> callback, CancellationToken cancellationToken) : base (identifier) {
             _path = path;
             _id = id;
-            _ravenDatabase = db;
+            _mongoDatabase = db;
             this.callback = callback;
             this.cancellationToken = cancellationToken;
             _mongoRegister = MongoUtil.ConvertPathToMongoRegister (_path, _id);
@@ -21,7 +21,7 @@ namespace Selrivo.Core.Database.MongoCast {
             Task.Run (StartAsync);
         }
         private async Task StartAsync () {
-            var collection = _ravenDatabase.GetCollection<BsonDocument> (_mongoRegister.CollectionName);
+            var collection = _mongoDatabase.GetCollection<BsonDocument> (_mongoRegister.CollectionName);
             var builderFilter = Builders<ChangeStreamDocument<BsonDocument>>.Filter;
             PipelineDefinition<ChangeStreamDocument<BsonDocument>, ChangeStreamDocument<BsonDocument>> options;
             // When PathId equals DocId, every document whose _id begins with PathId followed by
