@@ -74,7 +74,7 @@ namespace Selrivo.Core.Database.MongoCast
 
 		public override async Task Fire(ChangeStreamDocument<BsonDocument> change)
 		{
-			var s = new ChangeSnapshot
+			var snapshot = new ChangeSnapshot
 			{
 				fullDocument = change.FullDocument,
 				operationType = (int)change.OperationType,
@@ -83,7 +83,7 @@ namespace Selrivo.Core.Database.MongoCast
 				documentKey = change.DocumentKey
 			};
 		
-			callback(s);
+			callback(snapshot);
 		}
 	}
 }

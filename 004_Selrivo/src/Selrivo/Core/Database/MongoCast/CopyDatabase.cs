@@ -36,12 +36,12 @@ public class CopyDatabase
          
         foreach (var doc in collection.Documents)
         {
-               var d = doc.ToDictionary();
+               var data = doc.ToDictionary();
             Console.WriteLine(doc.Id);
             // A failed document write is logged and skipped, so the copy continues with the rest.
             try
 			{
-                await collectionTarget.Document(doc.Id).SetAsync(d);
+                await collectionTarget.Document(doc.Id).SetAsync(data);
             }
             catch (Exception err)
             {

@@ -37,7 +37,7 @@ namespace Selrivo.Core.Database.MongoCast
       _findFluent = _collection.Find(find);
       // The change callback is wrapped so the shared collection watcher can route changes without
       // knowing this listener.
-      var task = new Action<ChangeStreamDocument<BsonDocument>>(changeSnapshot =>
+      var mongoCallback = new Action<ChangeStreamDocument<BsonDocument>>(changeSnapshot =>
       {
         Fire(changeSnapshot);
       });
@@ -47,7 +47,7 @@ namespace Selrivo.Core.Database.MongoCast
       {
         _cancellationToken.Cancel();
       });
-      Commom.SingletonPattern<MongoWatcherManager>.Instance.Register(_identifier, path, id, db, task, _cancellationToken.Token);
+      Commom.SingletonPattern<MongoWatcherManager>.Instance.Register(_identifier, path, id, db, mongoCallback, _cancellationToken.Token);
     }
 
     public string Identifier => _identifier;

@@ -59,20 +59,20 @@ namespace Selrivo.Core.Database.MongoCast
         IFindFluent<BsonDocument, BsonDocument> BuildFind()
         {
 
-            MongoRegister o = MongoUtil.ConvertPathToMongoRegister(_path, _id);
+            MongoRegister register = MongoUtil.ConvertPathToMongoRegister(_path, _id);
 
-            var collection = _mongoDatabase.GetCollection<BsonDocument>(o.CollectionName);
+            var collection = _mongoDatabase.GetCollection<BsonDocument>(register.CollectionName);
 
             var builder = Builders<BsonDocument>.Filter;
 
-            var filter = builder.Eq("_id", o.DocId);
+            var filter = builder.Eq("_id", register.DocId);
 
 
-            if (o.PathIds.Any())
+            if (register.PathIds.Any())
             {
                 // This compares the whole array, so the parent ids must match in both count and
                 // order.
-                filter = filter & builder.Eq("_pathIds", BsonArray.Create(o.PathIds.Select(x => x.Value).ToArray()));
+                filter = filter & builder.Eq("_pathIds", BsonArray.Create(register.PathIds.Select(x => x.Value).ToArray()));
             }
 
             // Soft-deleted documents are filtered out here, so Exists and both snapshot reads
@@ -184,7 +184,7 @@ namespace Selrivo.Core.Database.MongoCast
         public async Task<IWriteResult> SetAsync(object documentData, SetOptions options = null, CancellationToken cancellationToken = new CancellationToken())
         {
 
-            MongoRegister o = MongoUtil.ConvertPathToMongoRegister(_path, _id);
+            MongoRegister register = MongoUtil.ConvertPathToMongoRegister(_path, _id);
 
             var json = JsonConvert.SerializeObject(documentData);
             BsonDocument doc = BsonSerializer.Deserialize<BsonDocument>(json);
@@ -202,11 +202,11 @@ namespace Selrivo.Core.Database.MongoCast
                 if (!doc.Contains("_id"))
                 {
                     // The stored _id always comes from the path, whatever the payload carried.
-                    doc.Add(new BsonElement("_id", BsonString.Create(o.DocId)));
+                    doc.Add(new BsonElement("_id", BsonString.Create(register.DocId)));
                 }
                 else
                 {
-                    doc.Set("_id", BsonString.Create(o.DocId));
+                    doc.Set("_id", BsonString.Create(register.DocId));
                 }
 
                 if (!doc.Contains("id"))
@@ -221,7 +221,7 @@ namespace Selrivo.Core.Database.MongoCast
 
                 // Each parent id is stored as "_" + segment key. A value the payload already has
                 // under that name is kept as is.
-                o.PathIds.ForEach(x =>
+                register.PathIds.ForEach(x =>
                 {
                     if (!doc.Contains("_" + x.Key))
                     {
@@ -229,18 +229,18 @@ namespace Selrivo.Core.Database.MongoCast
                     }
                 });
 
-                if (o.PathIds.Any())
+                if (register.PathIds.Any())
                 {
 
                     if (!doc.Contains("_pathIds"))
                     {
-                        doc.Add(new BsonElement("_pathIds", BsonArray.Create(o.PathIds.Select(x => x.Value).ToArray())));
+                        doc.Add(new BsonElement("_pathIds", BsonArray.Create(register.PathIds.Select(x => x.Value).ToArray())));
                     }
                     else
                     {
                         // _pathIds is rebuilt from the path so the lookup filter in BuildFind
                         // keeps matching this record.
-                        doc.Set("_pathIds", BsonArray.Create(o.PathIds.Select(x => x.Value).ToArray()));
+                        doc.Set("_pathIds", BsonArray.Create(register.PathIds.Select(x => x.Value).ToArray()));
                     }
 
                 }
@@ -251,11 +251,11 @@ namespace Selrivo.Core.Database.MongoCast
                 // This filter does not exclude _removed. The upsert therefore matches a
                 // soft-deleted record with the same _id and overwrites it instead of inserting a
                 // second one.
-                var filter = filterBuilder.Eq("_id", o.DocId);
+                var filter = filterBuilder.Eq("_id", register.DocId);
 
-                if (o.PathIds.Any())
+                if (register.PathIds.Any())
                 {
-                    filter = filter & filterBuilder.Eq("_pathIds", BsonArray.Create(o.PathIds.Select(x => x.Value).ToArray()));
+                    filter = filter & filterBuilder.Eq("_pathIds", BsonArray.Create(register.PathIds.Select(x => x.Value).ToArray()));
                 }
 
                 List<UpdateDefinition<BsonDocument>> list = new List<UpdateDefinition<BsonDocument>>();
@@ -279,7 +279,7 @@ namespace Selrivo.Core.Database.MongoCast
 
                 var update = Builders<BsonDocument>.Update.Combine(list);
 
-                var result = _mongoDatabase.GetCollection<BsonDocument>(o.CollectionName).UpdateOne(filter, update, new UpdateOptions { IsUpsert = true });
+                var result = _mongoDatabase.GetCollection<BsonDocument>(register.CollectionName).UpdateOne(filter, update, new UpdateOptions { IsUpsert = true });
 
                 SelrivoDebugger.Instance.Log(SelrivoPriority.PMassiveLowDebug, "Resultado SAlvando  " + doc.Elements.Count() + ": " + result.ToString(), _path, _path);
 
@@ -342,7 +342,7 @@ namespace Selrivo.Core.Database.MongoCast
                 createSafe = false;
             }
 
-            MongoRegister o = MongoUtil.ConvertPathToMongoRegister(_path, _id);
+            MongoRegister register = MongoUtil.ConvertPathToMongoRegister(_path, _id);
 
             BsonDocument doc = BsonSerializer.Deserialize<BsonDocument>(JsonConvert.SerializeObject(documentData));
 
@@ -356,11 +356,11 @@ namespace Selrivo.Core.Database.MongoCast
 
                 var filterBuilder = Builders<BsonDocument>.Filter;
 
-                var filter = filterBuilder.Eq("_id", o.DocId);
+                var filter = filterBuilder.Eq("_id", register.DocId);
 
-                if (o.PathIds.Any())
+                if (register.PathIds.Any())
                 {
-                    filter = filter & filterBuilder.Eq("_pathIds", BsonArray.Create(o.PathIds.Select(x => x.Value).ToArray()));
+                    filter = filter & filterBuilder.Eq("_pathIds", BsonArray.Create(register.PathIds.Select(x => x.Value).ToArray()));
                 }
 
 
@@ -386,7 +386,7 @@ namespace Selrivo.Core.Database.MongoCast
 
                 var update = Builders<BsonDocument>.Update.Combine(list);
 
-                var result = _mongoDatabase.GetCollection<BsonDocument>(o.CollectionName).UpdateOne(filter, update, new UpdateOptions { IsUpsert = createSafe });
+                var result = _mongoDatabase.GetCollection<BsonDocument>(register.CollectionName).UpdateOne(filter, update, new UpdateOptions { IsUpsert = createSafe });
 
                 SelrivoDebugger.Instance.Log(SelrivoPriority.PLowDebug, "Resultado campos especificos  " + doc.Elements.Count() + ": " + result.ToString(), _path, _path);
 
@@ -405,7 +405,7 @@ namespace Selrivo.Core.Database.MongoCast
         {
 
 
-            MongoRegister o = MongoUtil.ConvertPathToMongoRegister(_path, _id);
+            MongoRegister register = MongoUtil.ConvertPathToMongoRegister(_path, _id);
 
             BsonDocument doc = BsonSerializer.Deserialize<BsonDocument>(JsonConvert.SerializeObject(documentData));
 
@@ -425,7 +425,7 @@ namespace Selrivo.Core.Database.MongoCast
 
                 var filterBuilder = Builders<BsonDocument>.Filter;
 
-                var filter = filterBuilder.Eq("_id", o.DocId);
+                var filter = filterBuilder.Eq("_id", register.DocId);
 
                     // Unset never touches soft-deleted documents and never creates one, because
                     // upsert is off below.
@@ -443,7 +443,7 @@ namespace Selrivo.Core.Database.MongoCast
 
                 var update = Builders<BsonDocument>.Update.Combine(list);
 
-                _mongoDatabase.GetCollection<BsonDocument>(o.CollectionName).UpdateOne(filter, update, new UpdateOptions { IsUpsert = false });
+                _mongoDatabase.GetCollection<BsonDocument>(register.CollectionName).UpdateOne(filter, update, new UpdateOptions { IsUpsert = false });
 
             }
             catch (Exception e)

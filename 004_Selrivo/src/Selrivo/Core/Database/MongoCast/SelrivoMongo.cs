@@ -161,10 +161,10 @@ namespace Selrivo.Core.Database.MongoCast
         public IChangeListener CreateListener(IMongoDatabase db, string path, List<QueryOperation> queryOperations, Action<IQuerySnapshot> callback, string? identifier = null, CancellationToken cancellationToken = default)
         {
             var query = new Query(path, db) { QueryOperations = queryOperations };
-            var m = new QueryListener(identifier, path, null, db, s => callback(query.GetSnapshotAsync().GetAwaiter().GetResult()), cancellationToken);
-            m.Fire(null);
+            var listener = new QueryListener(identifier, path, null, db, s => callback(query.GetSnapshotAsync().GetAwaiter().GetResult()), cancellationToken);
+            listener.Fire(null);
 
-            return m;
+            return listener;
         }
 
         public IChangeListener CreateListener(IMongoDatabase db, string path, string id, Action<IDocumentSnapshot> callback, string? identifier = null, CancellationToken cancellationToken = default)
