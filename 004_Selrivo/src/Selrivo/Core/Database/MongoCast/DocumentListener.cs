@@ -79,7 +79,7 @@ namespace Selrivo.Core.Database.MongoCast
           }
         }
       }
-      _callback(new DocumentSnapshot((BsonDocument)result));
+      _callback(new DocumentSnapshot(result));
     }
 
     public async Task StopAsync(CancellationToken cancellationToken = default)

@@ -79,16 +79,14 @@ namespace Selrivo.Core.Database.MongoCast
             // treat them as absent.
             filter = filter & builder.Ne("_removed", true);
 
-            var retorno = collection.Find(filter);
-            return retorno;
+            return collection.Find(filter);
         }
         public ICollectionReference Collection(string path)
         {
 
 
             // Subcollection paths nest as parent path / this id / child name.
-            CollectionReference cref = new CollectionReference(_path + "/" + _id + "/" + path, _mongoDatabase);
-            return cref;
+            return new CollectionReference(_path + "/" + _id + "/" + path, _mongoDatabase);
 
 
         }
@@ -299,7 +297,7 @@ namespace Selrivo.Core.Database.MongoCast
 
             var mongoCol = MongoUtil.ConvertPathToMongoRegister(_path, _id);
 
-            var total = this._mongoDatabase.ListCollectionNames().ToList().ToList();
+            var total = this._mongoDatabase.ListCollectionNames().ToList();
 
             List<ICollectionReference> result = new List<ICollectionReference>();
             total.ForEach(x =>

@@ -74,7 +74,7 @@ namespace Selrivo.Core.Database.MongoCast
         // counts as success. The loop makes at most six attempts, since count goes 0 through 5.
         do
         {
-          removed = _identifierDic.TryRemove(identifier, out var temp);
+          removed = _identifierDic.TryRemove(identifier, out _);
           if (!removed)
             removed = !_identifierDic.ContainsKey(identifier);
           if (removed)
@@ -87,7 +87,7 @@ namespace Selrivo.Core.Database.MongoCast
         // another call.
         do
         {
-          removed = _watcherDocuments[docId].TryRemove(identifier, out var temp);
+          removed = _watcherDocuments[docId].TryRemove(identifier, out _);
           if (!removed)
             removed = !_watcherDocuments[docId].ContainsKey(identifier);
           if (removed)
@@ -99,7 +99,7 @@ namespace Selrivo.Core.Database.MongoCast
           // on its first try, count is 0 and this loop gets the same six attempts.
           do
           {
-            removed = _watcherDocuments.TryRemove(docId, out var temp);
+            removed = _watcherDocuments.TryRemove(docId, out _);
             if (!removed)
               removed = !_watcherDocuments.ContainsKey(docId);
             if (removed)

@@ -80,7 +80,7 @@ namespace Selrivo.Core.Database.MongoCast
             // Results over 50 documents are logged as a suspicious listener but are still
             // delivered in full.
             if(list.Count > 50)
-                SelrivoDebugger.Instance.Log(-1, $"Ocorrendo  um monitoramento de listener supeito com retorno de  {list.Count} registros:" + _path);
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Ocorrendo  um monitoramento de listener supeito com retorno de  {list.Count} registros:" + _path);
 
             var snapshot = new QuerySnapshot(list);
             _callback(snapshot);
