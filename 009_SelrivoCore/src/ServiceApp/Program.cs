@@ -65,15 +65,15 @@ namespace Selrivo.Core.ServiceApp
             AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
             {
                 var ex = (Exception)e.ExceptionObject;
-                SelrivoDebugger.Instance.Log(-1, "Exceção não tratada:");
-                SelrivoDebugger.Instance.Log(-1, ex.ToString());
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Exceção não tratada:");
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, ex.ToString());
                 SentrySdk.CaptureException(ex);
             };
 
             TaskScheduler.UnobservedTaskException += (sender, e) =>
             {
-                SelrivoDebugger.Instance.Log(-1, "Exceção não observada em Task:");
-                SelrivoDebugger.Instance.Log(-1, e.Exception.ToString());
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Exceção não observada em Task:");
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, e.Exception.ToString());
                 SentrySdk.CaptureException(e.Exception);
 
                 // Marks the exception as observed once it has been logged and sent to Sentry.
@@ -137,7 +137,7 @@ namespace Selrivo.Core.ServiceApp
                         var stored = Selrivo.Core.Commom.Machines.ServerTokenStore.TryLoad();
                         if (stored == null)
                         {
-                            SelrivoDebugger.Instance.Log(-1,
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated,
                                 "Sem credencial: faca login no aplicativo LanlaRia nesta maquina para ativar o servidor local." +
                                 $" (esperado em {Selrivo.Core.Commom.Machines.ServerTokenStore.FilePath})");
                             return null;
@@ -149,7 +149,7 @@ namespace Selrivo.Core.ServiceApp
                         if (!string.Equals(stored.MachineId, Selrivo.Core.Commom.Machines.MachineIdentifier.GetMachineId(),
                             StringComparison.OrdinalIgnoreCase))
                         {
-                            SelrivoDebugger.Instance.Log(-1,
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated,
                                 $"Token gravado e' de outra maquina ({stored.MachineId}); faca login no aplicativo de novo.");
                             return null;
                         }
@@ -158,7 +158,7 @@ namespace Selrivo.Core.ServiceApp
                         // expired.
                         if (stored.ExpiresAtUtc <= DateTime.UtcNow)
                         {
-                            SelrivoDebugger.Instance.Log(-1, "Token de servidor expirado: faca login no aplicativo para renovar.");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Token de servidor expirado: faca login no aplicativo para renovar.");
                             return null;
                         }
 
@@ -219,8 +219,8 @@ namespace Selrivo.Core.ServiceApp
                 // returns and the mutex is released.
                 SentrySdk.CaptureException(ex);
                 Thread.Sleep(5000);
-                SelrivoDebugger.Instance.Log(-1, "ERRO:");
-                SelrivoDebugger.Instance.Log(-1, ex.ToString());
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO:");
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, ex.ToString());
                 Console.WriteLine($"Erro catastrófico :{ex.ToString()}");
             }
 
@@ -256,7 +256,7 @@ namespace Selrivo.Core.ServiceApp
                 if (fromServer != null)
                 {
                     Selrivo.Core.Commom.Machines.ServerConfigurationStore.Apply(fromServer);
-                    SelrivoDebugger.Instance.Log(-1,
+                    SelrivoDebugger.Instance.Log(ErrorCode.NotTreated,
                         $"Configuracao do cadastro: tier {fromServer.Tier}, " +
                         $"{(fromServer.Enabled ? "habilitado" : "DESABILITADO")}, " +
                         $"operacoes: {string.Join(", ", fromServer.Operations ?? Array.Empty<string>())}");
@@ -285,13 +285,13 @@ namespace Selrivo.Core.ServiceApp
                     && string.Equals(stored.MachineId, Selrivo.Core.Commom.Machines.MachineIdentifier.GetMachineId(),
                         StringComparison.OrdinalIgnoreCase))
                 {
-                    if (announced) SelrivoDebugger.Instance.Log(-1, "Login feito no aplicativo: saindo do modo deslogado.");
+                    if (announced) SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Login feito no aplicativo: saindo do modo deslogado.");
                     return;
                 }
                 if (!announced)
                 {
                     announced = true;
-                    SelrivoDebugger.Instance.Log(-1,
+                    SelrivoDebugger.Instance.Log(ErrorCode.NotTreated,
                         "Modo deslogado: sem credencial de servidor nesta maquina. Nada sobe ate' alguem entrar no aplicativo LanlaRia." +
                         $" (token esperado em {Selrivo.Core.Commom.Machines.ServerTokenStore.FilePath})");
                 }

@@ -33,7 +33,7 @@ namespace Selrivo.Core.ServiceApp
             if (Interlocked.Exchange(ref _requested, 1) == 1)
                 return;
 
-            SelrivoDebugger.Instance.Log(-1, $"Reinicio pedido ({reason}): encerrando para subir com o cadastro atual.");
+            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Reinicio pedido ({reason}): encerrando para subir com o cadastro atual.");
 
             // Runs on its own thread so the caller returns immediately. IsBackground keeps this
             // thread from holding the process open.
@@ -53,7 +53,7 @@ namespace Selrivo.Core.ServiceApp
                     // Only arguments containing a space are quoted. For example, --dir and C:\My
                     // Data become --dir "C:\My Data".
                     var args = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(Quote));
-                    SelrivoDebugger.Instance.Log(-1, $"Sem supervisor: relancando {executable} {args}");
+                    SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Sem supervisor: relancando {executable} {args}");
                     // The new process is started before this one exits. If the launch fails, the
                     // process exits anyway.
                     Process.Start(new ProcessStartInfo(executable, args)
@@ -69,7 +69,7 @@ namespace Selrivo.Core.ServiceApp
             }
             else
             {
-                SelrivoDebugger.Instance.Log(-1, $"Supervisionado por {Environment.GetEnvironmentVariable(SupervisedVariable)}: ele sobe de novo.");
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Supervisionado por {Environment.GetEnvironmentVariable(SupervisedVariable)}: ele sobe de novo.");
             }
 
             // Both paths end with code 3, which a supervisor reads as a restart request.

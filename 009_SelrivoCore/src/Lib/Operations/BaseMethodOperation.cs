@@ -336,7 +336,7 @@ public class BaseMethodOperation
 					}
 					catch (Exception e)
 					{
-						SelrivoDebugger.Instance.Log(-1, $" Erro em {_method.MethodName} {e.Message}");
+						SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $" Erro em {_method.MethodName} {e.Message}");
 					}
 					// Removed even after an exception, so a later snapshot can start the task
 					// again.

@@ -61,7 +61,7 @@ public static class CoverProcessLauncher
         string exe = ResolveExePath();
         if(!File.Exists(exe))
         {
-            SelrivoDebugger.Instance.Log(-1,
+            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated,
                 "CoverProcess nao encontrado em " + exe + ": esta maquina nao calcula desdobramento.");
             return null;
         }

@@ -63,7 +63,7 @@ public class StatisticsOperatation
         long startedAt = JavascriptUtil.GetJavascriptTimeStamp(DateTime.Now);
         task.executionId ??= TaskExecutionAudit.NewExecutionId();
 
-        SelrivoDebugger.Instance.Log(-1, $"Relatorio {task.reportType} da loteria {task.lotteryId} ({task.id})");
+        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Relatorio {task.reportType} da loteria {task.lotteryId} ({task.id})");
         await db.Document(path).SetFieldsAsync(new { status = (int)LotteryTaskStatuses.Processing, task.executionId });
         await TaskExecutionAudit.StartAsync(task.executionId, "statistics", task.reportType, task.id, machineId, task.requesterUserId, task.lotteryId, null, task.data);
 

@@ -37,7 +37,7 @@ public class UpdateResultsOperatation
             }
             catch (Exception ex)
             {
-                SelrivoDebugger.Instance.Log(-1, $"ERRO atualizar resultados de {lottery}: {ex.Message}");
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"ERRO atualizar resultados de {lottery}: {ex.Message}");
             }
         }
     }
@@ -61,7 +61,7 @@ public class UpdateResultsOperatation
             database.Document(root + "/results/" + draw.Id).SetAsync(draw).GetAwaiter().GetResult();
             ids.Add(draw.Id);
             stored++;
-            SelrivoDebugger.Instance.Log(-1, $"Resultado {lottery} {draw.Id} gravado");
+            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Resultado {lottery} {draw.Id} gravado");
         }
 
         if (!ids.Contains(last.Id)) Store(last);

@@ -22,7 +22,7 @@ namespace Selrivo.Core.ServiceApp.Operations
             _initialized = true;
 
             var operations = new HashSet<string>(ServerConfigurationStore.EffectiveOperations, StringComparer.OrdinalIgnoreCase);
-            SelrivoDebugger.Instance.Log(-1, "Operacoes configuradas: " + string.Join(", ", operations));
+            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Operacoes configuradas: " + string.Join(", ", operations));
             OnLineOperatation.ApplyRoles(ServerConfigurationStore.Current);
 
             if (operations.Contains("online")) TryCreateOperation("online", () => _onLineOperatation = new OnLineOperatation());
@@ -40,7 +40,7 @@ namespace Selrivo.Core.ServiceApp.Operations
             var methods = ServerOperations.EnabledCoverMethods(operations);
             if (methods.Count > 0 && !CoverProcessLauncher.IsAvailable())
             {
-                SelrivoDebugger.Instance.Log(-1, "CoverProcess nao encontrado em " + CoverProcessLauncher.ResolveExePath() + ": os metodos de desdobramento nao sobem.");
+                SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "CoverProcess nao encontrado em " + CoverProcessLauncher.ResolveExePath() + ": os metodos de desdobramento nao sobem.");
                 methods.Clear();
             }
             if (methods.Contains("GreeAlg")) TryCreateOperation("greedy", () => _greedyMethodOperation = new GreedyMethodOperation());

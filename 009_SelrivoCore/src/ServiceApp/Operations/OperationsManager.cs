@@ -57,7 +57,7 @@ namespace Selrivo.Core.ServiceApp.Operations
             // SignalR and customer loops share it, so one of them may still wait out its full
             // one-second pause before it notices _stop.
             _event.Set();
-            SelrivoDebugger.Instance.Log(-1, "Finalizando processo...");
+            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Finalizando processo...");
         }
 
         /// <summary>
@@ -83,13 +83,13 @@ namespace Selrivo.Core.ServiceApp.Operations
         /// </summary>
         public void Execute()
         {
-            SelrivoDebugger.Instance.Log(-1, "Inicializando Daemon");
+            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Inicializando Daemon");
 
             // Initialize must run before the null checks below, since any operation it leaves null
             // gets no worker loop.
             Initialize();
 
-            SelrivoDebugger.Instance.Log(-1, "Inicializando Pool");
+            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Inicializando Pool");
             // The pool must hold at least one thread per loop started here, because every loop
             // runs until shutdown and never hands its thread back. That is up to sixteen loops,
             // fifteen operations plus the status loop. If more operations are added and the count
@@ -111,7 +111,7 @@ namespace Selrivo.Core.ServiceApp.Operations
                             // long should trip it.
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_signalROperatation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando Tarefa SignalR...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando Tarefa SignalR...");
                             _signalROperatation.Execute();
                         }
                         catch (Exception ex)
@@ -121,10 +121,10 @@ namespace Selrivo.Core.ServiceApp.Operations
                             // must be safe to call again after it throws.
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_signalROperatation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO:\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO:\r\n" + ex);
                         }
 
-                        SelrivoDebugger.Instance.Log(-1, $"Aguardando SignalR ...");
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Aguardando SignalR ...");
                         // This loop waits on _event rather than sleeping, so a quit signal can
                         // wake it early. The loops that use Thread.Sleep can take up to a full
                         // pause to notice _stop.
@@ -144,17 +144,17 @@ namespace Selrivo.Core.ServiceApp.Operations
                             // the monitor by this string.
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_solveCustomersOperation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, "Iniciando Tarefas dos clientes...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Iniciando Tarefas dos clientes...");
                             _solveCustomerOperation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_solveCustomersOperation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO tarefa dos clientes:\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO tarefa dos clientes:\r\n" + ex);
                         }
 
-                        SelrivoDebugger.Instance.Log(-1, $"Aguardando  Tarefas dos clientes...");
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Aguardando  Tarefas dos clientes...");
                         _event.WaitOne(TimeSpan.FromSeconds(1));
                     }
                 });
@@ -170,17 +170,17 @@ namespace Selrivo.Core.ServiceApp.Operations
 
                         try
                         {
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando join method ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando join method ...");
                             _solveJoinMethodOperation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_solveJoinMethodOperation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO Join method:\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO Join method:\r\n" + ex);
                         }
 
-                        SelrivoDebugger.Instance.Log(-1, $"Aguardando join method ...");
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Aguardando join method ...");
                         Thread.Sleep(TimeSpan.FromSeconds(5));
                     }
                 });
@@ -194,17 +194,17 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_greedyMethodOperation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando greed method ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando greed method ...");
                             _greedyMethodOperation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_greedyMethodOperation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO Greed method :\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO Greed method :\r\n" + ex);
                         }
 
-                        SelrivoDebugger.Instance.Log(-1, $"Aguardando greed method ...");
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Aguardando greed method ...");
                         Thread.Sleep(TimeSpan.FromSeconds(5));
                     }
                 });
@@ -218,17 +218,17 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_simulatedAnnealingOperation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando  simulated method ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando  simulated method ...");
                             _simulatedAnnealingOperation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_simulatedAnnealingOperation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO simulated method:\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO simulated method:\r\n" + ex);
                         }
 
-                        SelrivoDebugger.Instance.Log(-1, $"Aguardando simulated method...");
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Aguardando simulated method...");
                         Thread.Sleep(TimeSpan.FromSeconds(5));
                     }
                 });
@@ -242,17 +242,17 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_linearMethodOperation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando  linear method ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando  linear method ...");
                             _linearMethodOperation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_linearMethodOperation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO linear method:\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO linear method:\r\n" + ex);
                         }
 
-                        SelrivoDebugger.Instance.Log(-1, $"Aguardando linear method...");
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Aguardando linear method...");
                         Thread.Sleep(TimeSpan.FromSeconds(5));
                     }
                 });
@@ -266,17 +266,17 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_renvitiaMethodOperation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando  renvitia metodo ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando  renvitia metodo ...");
                             _renvitiaMethodOperation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_renvitiaMethodOperation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO renvitia metodo:\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO renvitia metodo:\r\n" + ex);
                         }
 
-                        SelrivoDebugger.Instance.Log(-1, $"Aguardando renvitia metodo...");
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Aguardando renvitia metodo...");
                         Thread.Sleep(TimeSpan.FromSeconds(5));
                     }
                 });
@@ -290,17 +290,17 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_renvitiaInverseMethodOperation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando  renvitia inverso metodo ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando  renvitia inverso metodo ...");
                             _renvitiaInverseMethodOperation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_renvitiaInverseMethodOperation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO renvitia inverso  metodo:\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO renvitia inverso  metodo:\r\n" + ex);
                         }
 
-                        SelrivoDebugger.Instance.Log(-1, $"Aguardando renvitia inverso metodo...");
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Aguardando renvitia inverso metodo...");
                         Thread.Sleep(TimeSpan.FromSeconds(5));
                     }
                 });
@@ -314,17 +314,17 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_importMethodOperation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando  _importMethodOperation  ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando  _importMethodOperation  ...");
                             _importMethodOperation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_importMethodOperation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO _importMethodOperation :\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO _importMethodOperation :\r\n" + ex);
                         }
 
-                        SelrivoDebugger.Instance.Log(-1, $"Aguardando _importMethodOperation ...");
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Aguardando _importMethodOperation ...");
                         Thread.Sleep(TimeSpan.FromSeconds(5));
                     }
                 });
@@ -334,7 +334,7 @@ namespace Selrivo.Core.ServiceApp.Operations
                 {
                     // This start message is logged once, before the loop, and not on every pass as
                     // in the other loops.
-                    SelrivoDebugger.Instance.Log(-1, $"Iniciando atualizar resultados ...");
+                    SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando atualizar resultados ...");
 
                     while (!_stop)
                     {
@@ -347,7 +347,7 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_updateResultsOperatation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO atualizar resultadoss:\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO atualizar resultadoss:\r\n" + ex);
                         }
 
                         Thread.Sleep(TimeSpan.FromSeconds(5));
@@ -363,14 +363,14 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_statisticsOperatation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando relatorios estatisticos ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando relatorios estatisticos ...");
                             _statisticsOperatation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_statisticsOperatation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO relatorios estatisticos :\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO relatorios estatisticos :\r\n" + ex);
                         }
 
                         Thread.Sleep(TimeSpan.FromSeconds(5));
@@ -386,14 +386,14 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_fixErrosOperatation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando relatorios _fixErrosOperatation ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando relatorios _fixErrosOperatation ...");
                             _fixErrosOperatation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_fixErrosOperatation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO relatorios _fixErrosOperatation :\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO relatorios _fixErrosOperatation :\r\n" + ex);
                         }
 
                         Thread.Sleep(TimeSpan.FromSeconds(5));
@@ -409,14 +409,14 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_cleanGhostOperatation", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando relatorios _cleanGhostOperatation ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando relatorios _cleanGhostOperatation ...");
                             _cleanGhostOperatation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_cleanGhostOperatation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO relatorios _cleanGhostOperatation :\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO relatorios _cleanGhostOperatation :\r\n" + ex);
                         }
 
                         Thread.Sleep(TimeSpan.FromSeconds(5));
@@ -442,7 +442,7 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_onLineOperatation", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO  _onLineOperatation :\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO  _onLineOperatation :\r\n" + ex);
                         }
 
                         Thread.Sleep(TimeSpan.FromSeconds(3));
@@ -460,14 +460,14 @@ namespace Selrivo.Core.ServiceApp.Operations
                             // loop also pauses only one second between passes.
                             SingletonPattern<ThreadsMonitor>.Instance.Check("_cleanTrash", TimeSpan.FromMinutes(5));
 
-                            SelrivoDebugger.Instance.Log(-1, $"Iniciando  _cleanTrash ...");
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Iniciando  _cleanTrash ...");
                             _cleanTrashOperatation.Execute();
                         }
                         catch (Exception ex)
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_cleanTrash", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO  _cleanTrash :\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO  _cleanTrash :\r\n" + ex);
                         }
 
                         Thread.Sleep(TimeSpan.FromSeconds(1));
@@ -494,7 +494,7 @@ namespace Selrivo.Core.ServiceApp.Operations
                         {
                             SingletonPattern<ThreadsMonitor>.Instance.NotifyException("_localCache", ex);
 
-                            SelrivoDebugger.Instance.Log(-1, "ERRO  _localCache :\r\n" + ex);
+                            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "ERRO  _localCache :\r\n" + ex);
                         }
 
                         Thread.Sleep(TimeSpan.FromSeconds(5));
@@ -519,7 +519,7 @@ namespace Selrivo.Core.ServiceApp.Operations
                     // straight away.
                     if (time < DateTime.Now || count != lastCount)
                     {
-                        SelrivoDebugger.Instance.Log(-1, $"Server Rodando " + count);
+                        SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, $"Server Rodando " + count);
                         time = DateTime.Now.AddMinutes(1);
                     }
 
@@ -536,7 +536,7 @@ namespace Selrivo.Core.ServiceApp.Operations
             // calls Check or NotifyException on a monitor that has already stopped.
             SingletonPattern<ThreadsMonitor>.Instance.Stop();
 
-            SelrivoDebugger.Instance.Log(-1, "Processo finalizado!!!");
+            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Processo finalizado!!!");
         }
     }
 }

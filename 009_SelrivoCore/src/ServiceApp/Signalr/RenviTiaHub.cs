@@ -38,7 +38,7 @@ namespace Selrivo.Core.Lib.Signalr
         /// <summary>Avisa as GUIs para salvar e fechar antes de o atualizador trocar os arquivos.</summary>
         public async Task PrepareToUpdate()
         {
-            SelrivoDebugger.Instance.Log(-1, "Preparando para atualizar: avisando as GUIs");
+            SelrivoDebugger.Instance.Log(ErrorCode.NotTreated, "Preparando para atualizar: avisando as GUIs");
             await Clients.Others.SendAsync("PrepareToUpdate");
         }
 
